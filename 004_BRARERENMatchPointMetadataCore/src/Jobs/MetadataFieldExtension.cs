@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
+{
+	/// <summary>
+	/// Extension methods for manipulating fields and values
+	/// </summary>
+	public static class MetadataFieldExtension
+	{
+		/// <summary>
+		/// Extracts the field names from a field spec list
+		/// </summary>
+		/// <typeparam name="T">IFieldSpecModel</typeparam>
+		/// <param name="fields">The fields</param>
+		/// <returns>Array with the field names</returns>
+		public static string[] GetFieldNames<T>(this IEnumerable<T> fields) where T : IMetadataField
+		{
+			// Enumerates the source once; a null sequence throws.
+			return fields.Select(f => f.FieldName).ToArray();
+		}
+
+		/// <summary>
+		/// Returns the values as array of strings
+		/// </summary>
+		/// <param name="values">The values</param>
+		/// <returns>Array with the values as strings</returns>
+		public static string[] AsStrings(this IEnumerable<MetadataValue> values)
+		{
+			// A null sequence yields an empty array instead of throwing.
+			return values?.Select(v => v.ToString()).ToArray() ?? Array.Empty<string>();
+		}
+	}
+}
