@@ -150,7 +150,7 @@ namespace BRAREREN.MatchPoint.Common
             );
         }
 
-        public static Field EnsureBoolean(FieldCollection fields, string name, MuiString muiString = null, bool forceAdd = false, string internalName = null, AddFieldOptions addFieldOptions = AddFieldOptions.AddFieldInternalNameHint)
+        public static Field EnsureBoolean(this FieldCollection fields, string name, MuiString muiString = null, bool forceAdd = false, string internalName = null, AddFieldOptions addFieldOptions = AddFieldOptions.AddFieldInternalNameHint)
         {
             return EnsureSimpleField(
                 fields,
@@ -186,7 +186,7 @@ namespace BRAREREN.MatchPoint.Common
             );
         }
 
-        public static Field EnsureDateTime(FieldCollection fields, string name, MuiString muiString = null, bool forceAdd = false, string internalName = null, AddFieldOptions addFieldOptions = AddFieldOptions.AddFieldInternalNameHint)
+        public static Field EnsureDateTime(this FieldCollection fields, string name, MuiString muiString = null, bool forceAdd = false, string internalName = null, AddFieldOptions addFieldOptions = AddFieldOptions.AddFieldInternalNameHint)
         {
             return EnsureSimpleField(
                 fields,

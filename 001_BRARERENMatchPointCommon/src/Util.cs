@@ -26,19 +26,19 @@ namespace BRAREREN.MatchPoint.Common
         }
 
         /// <summary>
-        /// Keeps only the scheme and host, so a port in the URL is dropped.
+        /// Keeps only the scheme, host and a non-default port.
         /// </summary>
         public static string GetRootUrl(string url)
         {
             var urlAsUri = new Uri(url);
-            return urlAsUri.Scheme + Uri.SchemeDelimiter + urlAsUri.Host;
+            return urlAsUri.GetLeftPart(UriPartial.Authority);
         }
 
         /// <summary>
         /// Site admins pass straight away. Otherwise the user needs ManageWeb on the web, and a
         /// null permission value counts as false.
         /// </summary>
-        public static bool IsOwnerOrAdmin(ClientContext ctx, string userName)
+        public static bool IsOwnerOrAdmin(this ClientContext ctx, string userName)
         {
             var user = ctx.Web.EnsureUser(userName);
             ctx.Load(user, u => u.LoginName, u => u.IsSiteAdmin);

@@ -16,7 +16,7 @@ public static class ProvisioningJobManager
             throw new Exception("templateWebUrl, templateContainerName and templateName must be specified.");
         }
         var job = GetProvisioningJob(db, workspaceUrl);
-        if (job == null || (job != null && job.Status != ProvisioningJobStatus.QUEUED && job.Status != ProvisioningJobStatus.RUNNING))
+        if (job == null || (job != null && job.Status != ProvisioningJobStatus.Initialized && job.Status != ProvisioningJobStatus.Running))
         {
             job = db.ProvisioningJobs.AddOrUpdate(new ProvisioningJob(creator, workspaceUrl, templateWebUrl, templateContainerName, templateName, parameters));
             return job;
@@ -65,7 +65,7 @@ public static class ProvisioningJobManager
 
     private static void MarkJobAsRunning(TenantScopedProvisioningDb db, ProvisioningJob job)
     {
-        job.Status = ProvisioningJobStatus.RUNNING;
+        job.Status = ProvisioningJobStatus.Running;
         db.SaveChanges();
     }
 
@@ -74,7 +74,7 @@ public static class ProvisioningJobManager
     {
         job.FinishedDate = DateTime.Now;
         job.ProvisioningInformation = string.Empty;
-        job.Status = ProvisioningJobStatus.COMPLETED;
+        job.Status = ProvisioningJobStatus.Successful;
         db.SaveChanges();
     }
 
@@ -82,7 +82,7 @@ public static class ProvisioningJobManager
     {
         job.FinishedDate = DateTime.Now;
         job.ProvisioningInformation = errorMessage;
-        job.Status = ProvisioningJobStatus.ERROR;
+        job.Status = ProvisioningJobStatus.Error;
         db.SaveChanges();
     }
 }

@@ -9,6 +9,6 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
         /// An empty message falls back to the inner exception's message, which is null when no
         /// inner exception is given.
         /// </summary>
-        public MPWorkspaceException(ErrorCode errorCode, Exception innerException, string message = "") : base(errorCode.ToString(), string.IsNullOrEmpty(message) ? innerException?.Message : message, innerException) { }
+        public MPWorkspaceException(ErrorCode errorCode, Exception innerException = null, string message = "") : base(errorCode.ToString(), string.IsNullOrEmpty(message) ? innerException?.Message : message, innerException) { }
     }
 }

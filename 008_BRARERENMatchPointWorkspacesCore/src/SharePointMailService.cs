@@ -14,7 +14,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
         private readonly IClientContextFactory clientContextFactory;
         private readonly IGroupHandler groupHandler;
 
-        public SharePointMailService(ILogger<SharePointMailService> logger, IClientContextFactory clientContextFactory, IGroupHandler groupHandler)
+        public SharePointMailService(ILogger<SharePointMailService> logger, IClientContextFactory clientContextFactory, IGroupHandler groupHandler = null)
         {
             this.logger = logger;
             this.clientContextFactory = clientContextFactory;

@@ -20,6 +20,8 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
         {
             Basic = 0,
             Full = 1,
+            IncludeWorkspaces = Full,
+            ExcludeWorkspaces = Full,
         }
 
         /// <summary>
@@ -363,9 +365,9 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
             var adminPermissions = isGlobalAdmin ? PermissionMask.ClearRequest : config.Assignments.Where(a => a.Identity.MatchesUser(userName, securityGroups)).Aggregate(PermissionMask.None, (acc, cur) => acc | cur.Role.Mask);
             // If the type has any assignment in the gating role (Requestor when approval is on,
             // Creator when it is off), the user gets only the masks of their own assignments.
-            // Otherwise everyone gets a default on top: Request when approval is off, and
-            // ClearRequest when approval is on, unless the user already holds Approve.
-            var currentUserPermission = (PermissionMask)((config.IsApprovalEnabled ? containsRequestorRole : containsCreatorRole) ? (int)adminPermissions : (int)adminPermissions | (config.IsApprovalEnabled ? (adminPermissions.HasFlag(PermissionMask.Approve) ? 0 : (int)PermissionMask.ClearRequest) : (int)PermissionMask.Request));
+            // Otherwise everyone gets a default on top: Create when approval is off, and Request
+            // when approval is on, unless the user already holds Approve.
+            var currentUserPermission = (PermissionMask)((config.IsApprovalEnabled ? containsRequestorRole : containsCreatorRole) ? (int)adminPermissions : (int)adminPermissions | (config.IsApprovalEnabled ? (adminPermissions.HasFlag(PermissionMask.Approve) ? 0 : (int)PermissionMask.Request) : (int)PermissionMask.Create));
             // A user holding both Request and Approve under approval has the result masked down to
             // the ClearRequest bits, so the two rights are not kept together as they stand.
             if (config.IsApprovalEnabled && adminPermissions.HasFlag(PermissionMask.Request) && adminPermissions.HasFlag(PermissionMask.Approve))

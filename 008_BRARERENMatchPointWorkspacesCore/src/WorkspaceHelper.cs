@@ -11,7 +11,7 @@ using OfficeDevPnP.Core.Extensions;
 namespace BRAREREN.MatchPoint.Workspaces.Core
 {
 	// #### This class and all methods are for internal use in the Worksapce Core project ####
-	public partial class WorkspaceHelper
+	public static partial class WorkspaceHelper
 	{
 		/// <summary>
 		/// Ensures that a SharePoint content type with given name exists within the consuming site's content type collection.
@@ -316,7 +316,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 			ctx.ExecuteQueryRetry();
 		}
 
-		public static User EnsureAndLoadUser(ClientContext ctx, string userLookupValue)
+		public static User EnsureAndLoadUser(this ClientContext ctx, string userLookupValue)
 		{
 			var user = ctx.Web.EnsureUser(userLookupValue);
 			ctx.Load(user);
@@ -456,6 +456,91 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 
 			ctx.ExecuteQuery();
 			return retVal;
+		}
+
+		/// <summary>
+		/// Returns the workspace list of the context's web, or null when the web has none.
+		/// </summary>
+		public static List GetWorkspaceList(ClientContext ctx)
+		{
+			return ctx.Web.ListExists(WorkspaceConstants.WorkspaceListName)
+				? ctx.Web.Lists.GetByTitle(WorkspaceConstants.WorkspaceListName)
+				: null;
+		}
+
+		/// <summary>
+		/// Reads one value per config field, in the form a payload carries it. Only the values
+		/// already loaded on the item are read, because the item may belong to another context;
+		/// ctx serves the web's groups and users.
+		/// </summary>
+		public static Dictionary<string, object> GetWorkspaceItemValues(WorkspaceTypeConfigDTO config, ListItem item, ClientContext ctx, IGroupHandler groupHandler)
+		{
+			var values = new Dictionary<string, object>();
+			foreach (var field in config.Fields)
+			{
+				object value = null;
+				if (field.DoNotPersist)
+				{
+				}
+				else if (Enum.TryParse<ReservedFieldIds>(field.Id, out ReservedFieldIds reservedFieldId)
+					&& reservedFieldId != ReservedFieldIds.Title && reservedFieldId != ReservedFieldIds.Description)
+				{
+					switch (reservedFieldId)
+					{
+						case ReservedFieldIds.Owners:
+							value = GetUsersInGroup(ctx, ctx.Web.AssociatedOwnerGroup);
+							break;
+						case ReservedFieldIds.Members:
+							value = GetUsersInGroup(ctx, ctx.Web.AssociatedMemberGroup);
+							break;
+						case ReservedFieldIds.Visitors:
+							value = GetUsersInGroup(ctx, ctx.Web.AssociatedVisitorGroup);
+							break;
+						case ReservedFieldIds.GroupOwners:
+							value = groupHandler?.GetOwners(ctx).Result;
+							break;
+						case ReservedFieldIds.GroupMembers:
+							value = groupHandler?.GetMembers(ctx).Result;
+							break;
+						case ReservedFieldIds.IsPrivate:
+							value = groupHandler?.GetIsPrivate(ctx).Result;
+							break;
+					}
+				}
+				else if (item.FieldValues.TryGetValue(field.Id, out object itemValue))
+				{
+					value = ToPayloadValue(ctx, itemValue);
+				}
+				values[field.Id] = value;
+			}
+			return values;
+		}
+
+		private static object ToPayloadValue(ClientContext ctx, object itemValue)
+		{
+			switch (itemValue)
+			{
+				case TaxonomyFieldValue term:
+					return term.TermGuid;
+				case IEnumerable<TaxonomyFieldValue> terms:
+					return terms.Select(t => t.TermGuid).ToList();
+				case FieldUserValue user:
+					return GetLoginName(ctx, user.LookupId);
+				case IEnumerable<FieldUserValue> users:
+					return users.Select(u => GetLoginName(ctx, u.LookupId)).ToList();
+				case IEnumerable<string> strings when !(itemValue is string):
+					return strings.ToList();
+				default:
+					return itemValue;
+			}
+		}
+
+		private static string GetLoginName(ClientContext ctx, int userId)
+		{
+			var user = ctx.Web.GetUserById(userId);
+			ctx.Load(user, u => u.LoginName);
+			ctx.ExecuteQuery();
+			return user.LoginName;
 		}
 	}
 }

@@ -26,7 +26,7 @@ namespace BRAREREN.MatchPoint.Common.Context
         /// </summary>
         public ClientContext Create(string webUrl, bool addFormsBasedAuthHeaders = false)
         {
-            return new AuthenticationManager()
+            return new OfficeDevPnP.Core.AuthenticationManager()
                 .GetAzureADAppOnlyAuthenticatedContext(webUrl, clientId, tenantId, certificate.Certificate);
         }
 

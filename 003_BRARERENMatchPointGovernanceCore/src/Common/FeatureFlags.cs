@@ -33,12 +33,12 @@ namespace BRAREREN.MatchPoint.Governance.Core.Common
         /// <summary>
         /// Throws unless the tenant has Revisions, with the tenant id in the message.
         /// </summary>
-        public static void EnsureRevisionFeature(Tenant tenant)
+        public static void EnsureRevisionFeature(this Tenant tenant)
         {
             if (!HasFeature(tenant, GovernanceFeatures.Revisions))
                 throw new Exception($"Revisions feature is not enabled on tenant {tenant.TenantId}");
         }
-        public static void EnsurePublishingFeature(Tenant tenant)
+        public static void EnsurePublishingFeature(this Tenant tenant)
         {
             if (!HasFeature(tenant, GovernanceFeatures.Publishing))
                 throw new Exception($"Publishing feature is not enabled on tenant {tenant.TenantId}");

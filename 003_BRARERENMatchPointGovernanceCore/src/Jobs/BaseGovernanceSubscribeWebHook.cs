@@ -49,7 +49,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Jobs
             var ensuredResource =
                 await
                     ResourceHelper.EnsureResource<TResource>(logger, webHookSubscriber, spHelper, Resources, resource,
-                        () => new TResource { }, resourceUrl);
+                        () => new TResource { }, resourceUrl, true);
 
             logger.LogTrace($"Ensured resource {resourceUrl}");
 

@@ -1,6 +1,7 @@
 using BRAREREN.MatchPoint.Common;
 using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
+using BRAREREN.MatchPoint.Governance.Core.Common;
 using BRAREREN.MatchPoint.Governance.Core.Database;
 using Microsoft.Extensions.Logging;
 using Microsoft.SharePoint.Client;
@@ -17,6 +18,21 @@ namespace BRAREREN.MatchPoint.Governance.Core.Publishing
     /// </summary>
     public static class PublishingHelper
     {
+        public static void SyncItems(TenantScopedGovernanceDb db, PublishingResource resource, List list, bool isDev, DateTime? utcNow, ILogger logger)
+        {
+            list.DoForAllItems(item =>
+            {
+                try
+                {
+                    SyncItem(db, resource, item, item.Id, null, utcNow ?? DateTime.UtcNow);
+                }
+                catch (Exception e)
+                {
+                    logger?.LogError(e, $"Failed to sync publishing item {item.Id} on list {resource.ResourceUrl}: {e.Message}");
+                }
+            });
+        }
+
         public static PublishingItem SyncItem(TenantScopedGovernanceDb db, PublishingResource resource, ListItem spItem, int spItemId, List<ChangeType> changes)
         {
             return SyncItem(db, resource, spItem, spItemId, changes, DateTime.UtcNow);

@@ -75,7 +75,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Publishing
         /// Ensures that the <b>IsPublished</b> <b>SharePoint</b> field exists in the list,
         /// and if not - creates a <c>Boolean</c> column with a <i>Yes/No</i> toggle for it.<br/>
         /// </summary>
-        public static Field EnsureIsPublishedField(List list)
+        public static Field EnsureIsPublishedField(this List list)
         {
 
             // The internal name is passed explicitly because the publishing jobs read and write

@@ -158,7 +158,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
 
                 // Only called when something changed, so items that did not change get no new
                 // version.
-                spItem.Update(updateInTransaction: true);
+                spItem.Update(isNewPublishedVersion: true);
             }           
 
             return dbItem;
@@ -386,8 +386,8 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             // written as an empty field, and the sync then recomputes it.
             ApplyItemValues(itemChanges, spRevisionItem, itemChanges.ChangedPropNames);
 
-            // Not transactional, unlike the write in SyncItem.
-            spRevisionItem.Update(updateInTransaction: false);
+            // No new published version here, unlike the write in SyncItem.
+            spRevisionItem.Update(isNewPublishedVersion: false);
 
             //--- RELOAD SP ITEM -------------------------
 

@@ -4,6 +4,7 @@ using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Metadata.Core.Jobs;
 using BRAREREN.MatchPoint.Metadata.Core.SharePoint;
 using System.Threading.Tasks;
+using Job = BRAREREN.MatchPoint.Metadata.Core.Jobs.Job;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.Activation
 {

@@ -13,6 +13,7 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
+using Job = BRAREREN.MatchPoint.Metadata.Core.Jobs.Job;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.Activation
 {

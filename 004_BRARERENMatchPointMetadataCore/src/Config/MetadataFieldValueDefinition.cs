@@ -8,7 +8,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Config
     public class MetadataFieldValueDefinition
     {
         public object Value { get; set; }
-        public FieldType FieldType { get; set; } = FieldType.Text;
+        public FieldType FieldType { get; set; } = FieldType.String;
 
         public MetadataFieldValueDefinition() { }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BRAREREN.MatchPoint.Metadata.Core.Config;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 {
@@ -30,6 +31,16 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		{
 			// A null sequence yields an empty array instead of throwing.
 			return values?.Select(v => v.ToString()).ToArray() ?? Array.Empty<string>();
+		}
+
+		/// <summary>
+		/// Returns the field definitions of a source or target definition
+		/// </summary>
+		/// <param name="fieldsDefiner">The source or target definition</param>
+		/// <returns>Array with the field definitions</returns>
+		public static MetadataFieldDefinition[] GetFieldSpecs(this IFieldsDefiner fieldsDefiner)
+		{
+			return fieldsDefiner.Fields;
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		/// <summary>
 		/// The type of the field
 		/// </summary>
-		public FieldType Type => FieldType ?? BRAREREN.MatchPoint.Common.FieldType.Text;
+		public FieldType Type => FieldType ?? BRAREREN.MatchPoint.Common.FieldType.String;
 
 
 		/// <summary>

@@ -38,7 +38,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 			{
 				// A string array counts as multi-valued even when the field type says otherwise.
 				return FieldType == FieldType.MultiChoice
-						|| FieldType == FieldType.MultiUser
+						|| FieldType == FieldType.MultiPerson
 						|| FieldType == FieldType.MultiTaxonomy
 						|| Value is string[];
 			}
@@ -47,7 +47,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		/// <summary>
 		/// The type of the field that is being set
 		/// </summary>
-		public FieldType FieldType { get; private set; } = FieldType.Text;
+		public FieldType FieldType { get; private set; } = FieldType.String;
 
 		/// <summary>
 		/// Default constructor to support serialization
@@ -332,7 +332,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 					break;
 
 				case DateTime dtv:
-					mv.FieldType = FieldType.DateTime;
+					mv.FieldType = FieldType.Date;
 					mv.Value = dtv;
 					break;
 

@@ -125,7 +125,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client
         {
             // The label here is a literal string of its own. Change it only together with whatever
             // reads these labels on the proxy side.
-            return this.proxy.ExecuteOnChannel("GetProvisioningState ", (IApiService channel) =>
+            return this.proxy.ExecuteOnChannel("GetProvisioningState", (IApiService channel) =>
             {
                 return channel.GetProvisioningState(workspaceUrl);
             });
@@ -533,7 +533,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client
         /// </summary>
         public string UpdateRevisionsItem(string webUrl, string listId, string requestBody)
         {
-            return this.proxy.ExecuteOnChannel("SyncRevisionsItems", (IApiService channel) =>
+            return this.proxy.ExecuteOnChannel("UpdateRevisionsItem", (IApiService channel) =>
             {
                 return channel.UpdateRevisionsItem(webUrl, listId, requestBody);
             });

@@ -19,7 +19,6 @@ using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.Exceptions;
 using BRAREREN.MatchPoint.Common.Roles;
 using BRAREREN.MatchPoint.Common.Serializers;
-using BRAREREN.MatchPoint.Common.WebHooks;
 using BRAREREN.MatchPoint.Governance.Core.Common;
 using BRAREREN.MatchPoint.Governance.Core.Api.Actions;
 using BRAREREN.MatchPoint.Governance.Core.Api.Actions.Publishing;
@@ -44,14 +43,13 @@ using BRAREREN.MatchPoint.Common.Context;
 using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using BRAREREN.MatchPoint.Governance.Core;
-using BRAREREN.MatchPoint.Governance.Core.Database.Models;
 using BRAREREN.MatchPoint.Provisioning.Core.ApiActions;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Hub;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Management;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Provisioning;
 using BRAREREN.MatchPoint.Workspaces.Core.Models;
 using BRAREREN.MatchPoint.Workspaces.Core.SiteCollectionCreation;
-using ApiSite = BRAREREN.MatchPoint.Governance.Core.Api.Payloads.ApiSite;
+using ApiSite = BRAREREN.MatchPoint.Metadata.Core.Api.Payloads.ApiSite;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metadata;
 using BRAREREN.MatchPoint.Metadata.Core.Api.Payloads;
 using BRAREREN.MatchPoint.Metadata.Core.Database;
@@ -60,7 +58,6 @@ using BRAREREN.MatchPoint.Common.Jobs.Maintenance;
 using BRAREREN.MatchPoint.Metadata.Core.Config;
 using BRAREREN.MatchPoint.Common;
 using BRAREREN.MatchPoint.Config.Core;
-using BRAREREN.MatchPoint.Governance.Core.Publishing.Database;
 
 namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
 {
@@ -485,7 +482,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                     CurrentPrincipal,
                     new SharePointMailService(
                         null,
-                        this.AuthenticationConfig),
+                        this.AuthenticationConfig, null),
                     true));
         }        
 
@@ -522,7 +519,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                     payload,
                     new SharePointMailService(
                         null,
-                        this.AuthenticationConfig),
+                        this.AuthenticationConfig, null),
                     true
                     )
                 );
@@ -545,7 +542,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                     payload,
                     new SharePointMailService(
                         null,
-                        this.AuthenticationConfig),
+                        this.AuthenticationConfig, null),
                     true
                     )
                 );
@@ -565,7 +562,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                     payload,
                     new SharePointMailService(
                         null,
-                        this.AuthenticationConfig),
+                        this.AuthenticationConfig, null),
                     true
                     )
                 );

@@ -81,15 +81,24 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
             return new NetworkCredential(UserName, Password, Domain);
         }
 
+        /// <summary>
+        /// The farm signs in with its credentials or the federation cookie; no access token is
+        /// issued on premises.
+        /// </summary>
+        public string GetAccessToken(string resource, string scope = null)
+        {
+            throw new System.NotSupportedException("Access tokens are not available on premises; use the credentials or the cookie header.");
+        }
+
         private ClientContext CreateContext(string webUrl, bool useAdfs)
         {
             if (useAdfs)
             {
-                return new AuthenticationManager()
+                return new OfficeDevPnP.Core.AuthenticationManager()
                     .GetADFSUserNameMixedAuthenticatedContext(webUrl, this.UserName, this.Password, this.Domain, AdfsHostName, AdfsRelyingPartyIdentifier, 10); 
             }
         
-            return new AuthenticationManager()
+            return new OfficeDevPnP.Core.AuthenticationManager()
                     .GetNetworkCredentialAuthenticatedContext(webUrl, this.UserName, this.Password, this.Domain);
         }
 

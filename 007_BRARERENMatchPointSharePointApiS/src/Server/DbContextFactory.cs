@@ -55,7 +55,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
             ConfigDb = new Lazy<ConfigStoreDbContext>(() =>
             {
                 return new ConfigStoreDbContext(new DbContextOptionsBuilder<ConfigStoreDbContext>()
-                            .UseSqlServer(connectionString).Options);
+                            .UseSqlite(connectionString).Options);
             });
 
             this.provisioningDbContext = new Lazy<BRAREREN.MatchPoint.Provisioning.Core.ProvisioningDbContext>(delegate ()

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Principal;
 using BRAREREN.MatchPoint.Common.Roles;
 using BRAREREN.MatchPoint.Workspaces.Core.ApiActions;
-using BRAREREN.MatchPoint.Workspaces.Core.ApiResults;
 using BRAREREN.MatchPoint.Workspaces.Core.Models;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using BRAREREN.MatchPoint.Common;
 using BRAREREN.MatchPoint.Common.Context;
 using BRAREREN.MatchPoint.Common.Logging;
-using BRAREREN.MatchPoint.Common.Models;
 using BRAREREN.MatchPoint.Common.Provisioning;
 using BRAREREN.MatchPoint.Common.Roles;
 using BRAREREN.MatchPoint.Workspaces.Core.Counters;
@@ -22,6 +21,7 @@ using Newtonsoft.Json;
 using OfficeDevPnP.Core.Extensions;
 using OfficeDevPnP.Core.Utilities;
 using System.Security.Principal;
+using FieldType = BRAREREN.MatchPoint.Common.FieldType;
 
 namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
 {
@@ -348,7 +348,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                                             for (int i = 0; i < 100; i++)
                                             {
                                                 ProvisioningJobStatus status = GetProvisioningJobStatus();
-                                                if (status == ProvisioningJobStatus.Done)
+                                                if (status == ProvisioningJobStatus.Successful)
                                                 {
                                                     // Wait until the job is done and then register site collection for
                                                     // policies. We do not want to have a site that registers successfully
@@ -358,7 +358,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                                                     return;
                                                 }
 
-                                                if (status == ProvisioningJobStatus.Failed)
+                                                if (status == ProvisioningJobStatus.Error)
                                                 {
                                                     break;
                                                 }

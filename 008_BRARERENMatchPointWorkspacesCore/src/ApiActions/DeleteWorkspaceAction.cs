@@ -54,7 +54,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions {
 
                     var beforeDeleteResponse =
                      (BeforeWebhookResponse)Webhook.Execute(WebhookEventType.BeforeDelete, config.Webhooks, WorkspaceUrl, false, config, headers,
-                         workspaceItemValues, userName: UserName, lcid: this.lcid);
+                         workspaceItemValues, null, userName: UserName, lcid: this.lcid);
                     if (beforeDeleteResponse.ValidationResults.Count > 0) {
                         return new DeleteWorkspaceResult { ValidationResults = beforeDeleteResponse.ValidationResults, SuccessState = false };
                     }
@@ -71,7 +71,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions {
                     ctx.Web.Lists.GetByTitle(WorkspaceConstants.WorkspaceListName).DeleteObject();
                     ctx.ExecuteQuery();
                     if (config.Webhooks != null && config.Webhooks.Url != null) {
-                        Webhook.Execute(WebhookEventType.AfterDelete, config.Webhooks, WorkspaceUrl, false, config, headers, userName: UserName, lcid: this.lcid);
+                        Webhook.Execute(WebhookEventType.AfterDelete, config.Webhooks, WorkspaceUrl, false, config, headers, null, null, userName: UserName, lcid: this.lcid);
 
                     }
                 }

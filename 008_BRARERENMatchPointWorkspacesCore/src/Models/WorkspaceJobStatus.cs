@@ -3,11 +3,12 @@ using System;
 namespace BRAREREN.MatchPoint.Workspaces.Core.Models
 {
     /// <summary>
-    /// Every member is a single bit; no zero member exists, so default has no name.
+    /// Every member other than None is a single bit.
     /// </summary>
     [Flags]
     public enum WorkspaceJobStatus
     {
+        None = 0,
         Initialized = 1,
         Validating = 2,
         CreatingSiteCol = 4,

@@ -50,11 +50,8 @@ public class HubService
     public async Task<HubResult> AddOrUpdateHubConfig(string key, string version, string configJson, string changeToken = null) =>
         await ExecuteConfigStoreHubAction(changeToken, null, async (configToken, _) => await configStoreService.AddConfig(key, version, configJson, configToken));
 
-    /// <summary>
-    /// The raw user token is passed on here, not the split ConfigToken that the other actions use.
-    /// </summary>
     public async Task<ConfigurationResult> AddOrUpdateUserConfig(string userId, string version, string configJson, string userChangeToken = null) => await
-        ExecuteConfigStoreAction(userChangeToken, async (_) => await configStoreService.AddOrUpdateUserConfig(userId, version, configJson, userChangeToken));
+        ExecuteConfigStoreAction(userChangeToken, async (configToken) => await configStoreService.AddOrUpdateUserConfig(userId, version, configJson, configToken));
 
     private async Task<HubResult> ExecuteConfigStoreHubAction(string changeToken, string userChangeToken, Func<string, string, Task<ConfigResult>> configFunc)
     {

@@ -5,5 +5,8 @@ namespace BRAREREN.MatchPoint.Config.Core.Services.Intercom;
 /// </summary>
 public interface IIntercomService
 {
+    /// <summary>
+    /// Returns a hash for a user principal name.
+    /// </summary>
     string GetHash(string upn);
 }

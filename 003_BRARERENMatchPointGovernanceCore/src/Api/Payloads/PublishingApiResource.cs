@@ -1,4 +1,3 @@
-using BRAREREN.MatchPoint.Common.ApplicationCompanion;
 using BRAREREN.MatchPoint.Governance.Core.Publishing;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using BRAREREN.MatchPoint.Governance.Core.Common;

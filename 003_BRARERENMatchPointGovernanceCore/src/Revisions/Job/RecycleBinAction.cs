@@ -47,7 +47,6 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions.Job
             dbItem.IsDeleted = true;
             // The recycle bin id is kept so the item can be found in the bin later.
             dbItem.RecycleBinGuid = recycleBinGuid.Value;
-            db.RevisionsItems.Add(dbItem);
             db.SaveChanges();
             // In dev, the sync is run here directly. A null SpRevisionItem marks the item as gone.
             if (envSettings.IsDev)

@@ -124,9 +124,9 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
                     if (valueToWrite.IsMultiValue)
                     {
                         updateMultiValueInfo = true;
-                        // The whole new field value is recorded as written, including entries that
-                        // were already there.
-                        newMultiValueInfo.ValuesWritten.Add(valueToWrite.FieldName, valueToWrite.Value as string[]);
+                        // The configured entries are recorded as written, not the entries that were
+                        // already there, so these are kept when the configured ones change.
+                        newMultiValueInfo.ValuesWritten.Add(valueToWrite.FieldName, MultiValueMetadataInfo.GetValueAsStringArray(value));
                     }
                 }
             }
@@ -175,7 +175,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
 
         public async Task<MetadataFieldSpec[]> GetFieldSpecs(IFieldsDefiner fieldsDefiner)
         {
-            var definitionFieldNames = fieldsDefiner.GetFieldSpecs().Select(s => s.Name).ToArray();
+            var definitionFieldNames = fieldsDefiner.GetFieldSpecs().Select(s => s.FieldName).ToArray();
 
             return Item.ParentList.Fields
                 .ToArray()

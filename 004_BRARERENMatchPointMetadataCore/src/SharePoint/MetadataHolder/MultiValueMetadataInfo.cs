@@ -79,7 +79,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
             return MetadataValue.Create(valueToApply.FieldName, newValue, valueToApply.FieldType);
         }
 
-        static string[] GetValueAsStringArray(MetadataValue metadataValue)
+        internal static string[] GetValueAsStringArray(MetadataValue metadataValue)
         {
             var val = metadataValue?.Value;
 

@@ -36,6 +36,29 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
             return Task.FromResult<IMetadataHolder>(null);
         }
 
+        /// <summary>
+        /// Loads the web's lists with their common properties and keeps those that FilterLists
+        /// admits; the filter is compiled and applied in memory. Filters name items, so they are not
+        /// used at web level.
+        /// </summary>
+        public async Task<IMetadataHolder[]> GetChildHolders(MetadataDefinition definition, string[] filters = null)
+        {
+            var lists = ctx.Web.Lists;
+            ctx.Load(lists);
+            await ctx.ExecuteQueryAsync();
+
+            foreach (var list in lists)
+            {
+                list.LoadCommonProps(ctx);
+            }
+            await ctx.ExecuteQueryAsync();
+
+            return lists
+                .Where(FilterLists(definition).Compile())
+                .Select(l => (IMetadataHolder)new ListMetadataHolder(this, l, isOnPrem))
+                .ToArray();
+        }
+
         [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Interface type. May be implemented in the future.")]
         public Task<MetadataValue[]> GetValues(string[] fieldNames)
         {

@@ -3,7 +3,6 @@ using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using BRAREREN.MatchPoint.Metadata.Core.Activation;
-using BRAREREN.MatchPoint.Metadata.Core.Common;
 using BRAREREN.MatchPoint.Metadata.Core.Database;
 using BRAREREN.MatchPoint.Metadata.Core.Jobs;
 using BRAREREN.MatchPoint.Metadata.Core.SharePoint;

@@ -2,7 +2,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
 {
     using BRAREREN.MatchPoint.Common.Context;
     using BRAREREN.MatchPoint.Provisioning.Core;
-    using BRAREREN.MatchPoint.Workspaces.Core.Activation;
 
     /// <summary>
     /// Returns the same web template strategy for every template name.

@@ -5,6 +5,7 @@ using BRAREREN.MatchPoint.Governance.Core.Common;
 using BRAREREN.MatchPoint.Governance.Core.Database;
 using BRAREREN.MatchPoint.Governance.Core.Revisions;
 using Microsoft.Extensions.Logging;
+using Microsoft.SharePoint.Client;
 using System;
 
 namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Revisions
