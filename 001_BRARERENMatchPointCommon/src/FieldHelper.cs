@@ -34,8 +34,9 @@ namespace BRAREREN.MatchPoint.Common
             foreach (var muiTitle in muiString)
             {
                 // Keys are locale identifiers; GetCultureInfo turns each into a culture name such
-                // as "de-DE", and throws for an unknown identifier.
-                var localeId = CultureInfo.GetCultureInfo(muiTitle.Key).Name;
+                // as "de-DE", and throws for an unknown identifier. Mono lacks 1034 (Spanish,
+                // traditional sort), which .NET names "es-ES".
+                var localeId = muiTitle.Key == 1034 ? "es-ES" : CultureInfo.GetCultureInfo(muiTitle.Key).Name;
                 var title = muiTitle.Value;
 
                 field.TitleResource.SetValueForUICulture(localeId, title);

@@ -701,7 +701,10 @@ namespace Microsoft.SharePoint.Client
                     throw new ServerException("An instance of this App already exists at the specified location.");
                 }
 
-                web.Apps.Add(new AppData { Id = id, Title = app.Title, Status = AppInstanceStatus.Installed });
+                // As in SharePoint, the instance is installing first and installed a moment later.
+                var instance = new AppData { Id = id, Title = app.Title, Status = AppInstanceStatus.Installing };
+                web.Apps.Add(instance);
+                System.Threading.Tasks.Task.Delay(1000).ContinueWith(_ => { lock (Sync) instance.Status = AppInstanceStatus.Installed; });
             }
         }
 

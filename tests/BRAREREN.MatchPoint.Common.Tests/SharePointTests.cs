@@ -152,6 +152,41 @@ namespace BRAREREN.MatchPoint.Common.Tests
             Assert.Single(store.Query);
         }
 
+        [Fact]
+        public async Task WebHookSubscriber_RegistersOverSharePointRest()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var web = $"http://127.0.0.1:{port}/sites/hooks";
+            InMemorySharePoint.AddSite(web, "Hooks");
+            var listId = InMemorySharePoint.AddList(web, "Docs", 101, "Docs").ToString();
+            var subscriber = new WebHookSubscriber(new CloudWebHookStrategy(new SharePointHelper(factory)), null);
+            InMemorySharePoint.StartRestService(port);
+            try
+            {
+                await Assert.ThrowsAsync<Exception>(() => subscriber.Subscribe(web, listId, "state-1"));
+                subscriber = new WebHookSubscriber(new CloudWebHookStrategy(new SharePointHelper(factory)), new Callback());
+                var subscription = await subscriber.Subscribe(web, listId, "state-1");
+                await subscriber.Unsubscribe(web, listId, subscription.Id);
+
+                Assert.Equal("state-1", subscription.ClientState);
+                Assert.True(subscription.ExpirationDateTime > DateTime.UtcNow.AddMonths(2));
+                var ex = await Assert.ThrowsAsync<Exception>(() => subscriber.Unsubscribe(web, listId, subscription.Id));
+                Assert.Contains("Subscription not found", ex.Message);
+            }
+            finally
+            {
+                InMemorySharePoint.StopRestService();
+            }
+        }
+
+        private class Callback : IWebHookCallbackUrlProvider
+        {
+            public string GetWebHookCallbackUrl(string webUrl) => "http://127.0.0.1:1/notifications";
+        }
+
         private class Resource : BaseResource
         {
         }

@@ -77,12 +77,15 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Tests
             AddSite(team);
             InMemorySharePoint.AddList(team, "Style Library", 101);
             InMemorySharePoint.AddItem(team, "Style Library", null, "s.css");
+            InMemorySharePoint.AddList(team, "Notes");
+            InMemorySharePoint.AddItem(team, "Notes", null);
             await AddConfig("{Key:'team', Source:{SourceType:'Config', Fields:[{FieldName:'Dept', FieldValue:{Value:'Team'}}]}}");
 
             var result = await Assign("team", team + "/Docs/a.txt");
 
             Assert.Equal(team.ToLowerInvariant(), result.Url);
             Assert.Equal("Team", Value("Docs/F1/b.txt", "Dept", team));
+            Assert.Equal("Team", Value("Lists/Notes/1_.000", "Dept", team));
             Assert.Null(Value("Style Library/s.css", "Dept", team));
         }
 

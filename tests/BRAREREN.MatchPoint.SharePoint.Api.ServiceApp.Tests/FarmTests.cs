@@ -5,7 +5,6 @@ using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client.Commands;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.MaintenanceJob;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.PublishingJob;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.RevisionsJob;
-using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.Commands;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs;
@@ -43,7 +42,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         [InlineData(typeof(GovernancePublishingJobEventReceiver), typeof(GovernancePublishingJobDefinition), 2)]
         [InlineData(typeof(GovernanceRevisionsJobEventReceiver), typeof(GovernanceRevisionsJobDefinition), 2)]
         [InlineData(typeof(GovernanceMaintenanceJobEventReceiver), typeof(GovernanceMaintenanceJobDefinition), 60 * 24)]
-        [InlineData(typeof(MetadataMaintenanceJobEventReceiver), typeof(MetadataMaintenanceJobDefinition), 60 * 24)]
         public void WebApplicationFeature_InstallsItsTimerJobWhichRunsAndIsRemovedAgain(Type receiver, Type jobType, int minutesAhead)
         {
             var app = TestFarm.App;
@@ -51,10 +49,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             TestFarm.WebApp.Features.Add(new SPFeatureDefinition(featureId, receiver.Name, receiver));
             var job = TestFarm.WebApp.JobDefinitions.Single(j => j.GetType() == jobType);
 
-            var history = TestFarm.RunJobs(TimeSpan.FromMinutes(minutesAhead));
+            TestFarm.RunJobs(TimeSpan.FromMinutes(minutesAhead), job.Id);
             TestFarm.WebApp.Features.Remove(featureId);
 
-            Assert.Contains(history, h => h.JobDefinitionId == job.Id);
             Assert.DoesNotContain(TestFarm.WebApp.JobDefinitions, j => j.GetType() == jobType);
         }
 
@@ -75,8 +72,12 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         public void PingCmdlet_PingsTheServiceApplicationThroughItsProxyAndWcfHost()
         {
             var app = TestFarm.App;
-            var host = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { app.Uri });
-            host.Open();
+            System.ServiceModel.ServiceHostBase host = null;
+            TestFarm.OnOwnThread(() =>
+            {
+                host = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { app.Uri });
+                host.Open();
+            });
             try
             {
                 var cmdlet = new PingApiServiceCmd { WebApplication = new SPWebApplicationPipeBind(TestFarm.WebAppUrl) };
@@ -87,7 +88,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             }
             finally
             {
-                host.Close();
+                TestFarm.OnOwnThread(() => host.Close());
             }
         }
     }

@@ -86,16 +86,16 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 var resource = new GetResourcesAction(Logger.Current, db, Auth, site).Execute().Single();
                 Assert.False(string.IsNullOrEmpty(resource.WebHookSubscriptionId));
                 var job = new GetJobsAction(Logger.Current, db, Auth, site).Execute().Single();
-                Assert.Null(new GetJobResultAction(Logger.Current, db, Auth, job.Id).Execute());
-            }
+                Assert.Null(job.CompletedDate);
 
-            var queued = TestFarm.WebApp.JobDefinitions.OfType<MetadataTimerJob>().Where(j => j.Title.StartsWith(MetadataTimerJob.JobNamePrefix)).ToList();
-            Assert.NotEmpty(queued);
-            TestFarm.RunJobs(TimeSpan.FromMinutes(1));
+                var queued = TestFarm.WebApp.JobDefinitions.OfType<MetadataTimerJob>().Single(j => j.JobId == job.Id);
+                TestFarm.RunJobs(TimeSpan.FromMinutes(1), queued.Id);
+            }
 
             using (var f = TestFarm.Db())
             {
                 var job = new GetJobsAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute().Single();
+                Assert.NotNull(job.CompletedDate);
                 Assert.NotNull(new GetJobResultAction(Logger.Current, f.MetadataDb.Value, Auth, job.Id).Execute());
             }
         }
@@ -175,15 +175,19 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         }
 
         [Fact]
-        public void MaintenanceJob_RunIsListedWithItsLog()
+        public void MaintenanceFeature_InstallsTheJobWhoseRunIsListedWithItsLog()
         {
-            TestFarm.WebApp.Features.Add(new Microsoft.SharePoint.SPFeatureDefinition(Guid.NewGuid(), "Metadata maintenance",
+            var featureId = Guid.NewGuid();
+            TestFarm.WebApp.Features.Add(new Microsoft.SharePoint.SPFeatureDefinition(featureId, "Metadata maintenance",
                 typeof(Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob.MetadataMaintenanceJobEventReceiver)));
-            TestFarm.RunJobs(TimeSpan.FromDays(1));
+            TestFarm.RunJobs(TimeSpan.FromDays(1), TestFarm.WebApp.JobDefinitions.OfType<MetadataMaintenanceJobDefinition>().Single().Id);
+            TestFarm.WebApp.Features.Remove(featureId);
 
+            Assert.Empty(TestFarm.WebApp.JobDefinitions.OfType<MetadataMaintenanceJobDefinition>());
             using (var f = TestFarm.Db())
             {
                 var run = new GetMaintenanceJobsAction(Logger.Current, f.MetadataDb.Value, Auth).Execute().First();
+                Assert.NotNull(run.CompletedDate);
                 Assert.NotNull(new GetMaintenanceJobResultAction(Logger.Current, f.MetadataDb.Value, Auth, run.Id).Execute());
             }
         }

@@ -125,7 +125,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             {
                 var ran = ProvisioningJobManager.GetProvisioningJob(f.ProvisioningDb.Value, target);
                 Assert.NotNull(ran.FinishedDate);
-                Assert.NotEqual(ProvisioningJobStatus.Initialized, ran.Status);
+                Assert.Equal(ProvisioningJobStatus.Error, ran.Status);
+                Assert.Contains("'Templates'", ran.ProvisioningInformation);
             }
         }
     }

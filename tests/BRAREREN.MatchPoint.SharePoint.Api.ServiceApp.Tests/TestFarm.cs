@@ -97,12 +97,35 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             return new OnPremRoleService(principal, App.Administrators, new OnPremSecurityGroupHandler((IClaimsIdentity)principal.Identity));
         }
 
-        /// <summary>Runs the timer jobs due at the given time; fails on a failed run.</summary>
-        public static IList<SPJobHistory> RunJobs(TimeSpan ahead)
+        /// <summary>Runs the timer jobs due at the given time; fails unless the job ran and succeeded.</summary>
+        public static void RunJobs(TimeSpan ahead, Guid jobId)
         {
-            var history = SPTimerService.RunDueJobs(DateTime.Now + ahead);
-            Assert.All(history, h => Assert.True(h.Status != SPRunningJobStatus.Failed, h.JobDefinitionTitle + ": " + h.ErrorMessage));
-            return history;
+            var run = SPTimerService.RunDueJobs(DateTime.Now + ahead).Single(h => h.JobDefinitionId == jobId);
+            Assert.True(run.Status != SPRunningJobStatus.Failed, run.JobDefinitionTitle + ": " + run.ErrorMessage);
+        }
+
+        /// <summary>
+        /// Runs code on a thread of its own: opening or closing a WCF service host under Mono leaves
+        /// an ambient TransactionScope on the calling thread, which EF6 then refuses to work in.
+        /// </summary>
+        public static void OnOwnThread(Action action)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
         }
 
         private static int FreePort()

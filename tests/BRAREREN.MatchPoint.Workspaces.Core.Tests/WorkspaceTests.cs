@@ -90,14 +90,21 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.Tests
             parentTerm = InMemorySharePoint.AddTerm(InMemorySharePoint.AddTermSet("Workspaces"), "Projects");
             InMemorySharePoint.AppCatalog.AddRange(WorkspaceConstants.WorkspaceAppTitles.Select(t => new AppData { Id = Guid.NewGuid(), Title = t }));
 
-            http.Prefixes.Add(Root + "/");
+            InMemorySharePoint.StartRestService(port);
+            foreach (var path in new[] { "/hook/", "/sites/px/_vti_bin/", "/sites/rq/_vti_bin/" })
+                http.Prefixes.Add(Root + path);
             http.Start();
             Task.Run(Serve);
         }
 
-        public void Dispose() => http.Close();
+        public void Dispose()
+        {
+            http.Close();
+            InMemorySharePoint.StopRestService();
+        }
 
-        /// <summary>The workspace webhook receiver and the service's provisioning endpoint, on loopback.</summary>
+        /// <summary>The workspace webhook receiver and the service's provisioning endpoint, on loopback beside
+        /// the in-memory SharePoint's REST service.</summary>
         private async Task Serve()
         {
             while (http.IsListening)
@@ -136,7 +143,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.Tests
                 new { Id = "Lead", Type = "Person" },
             },
             ApprovalWorkflow = new { IsEnabled = approval },
-            Webhooks = hooks ? new { Url = Root + "/hook" } : null,
+            Webhooks = hooks ? new { Url = Root + "/hook/" } : null,
             ProvisioningConfig = provisioning ? new { TemplateWebUrl = Root, TemplateContainer = "Templates", TemplateNames = new Dictionary<string, string[]> { { "STS#0", new[] { "project.xml" } } } } : null,
         };
 

@@ -27,7 +27,8 @@ namespace BRAREREN.MatchPoint.Tests
             "BRAREREN.MatchPoint.SharePoint.Api.ServiceApp", "ApiServiceDatabase.sql");
 
         /// <summary>Creates a new database file with the full schema; returns its connection string
-        /// ("Data Source=/tmp/....db"), usable by the EF6 contexts and by EF Core's UseSqlite alike.</summary>
+        /// ("Data Source=/tmp/....db"), usable by the EF6 contexts and by EF Core's UseSqlite alike.
+        /// The file is deleted when the test run ends.</summary>
         public static string Create()
         {
             SQLitePCL.Batteries_V2.Init();
@@ -40,6 +41,9 @@ namespace BRAREREN.MatchPoint.Tests
                 command.CommandText = File.ReadAllText(SchemaPath);
                 command.ExecuteNonQuery();
             }
+            EventHandler delete = (s, e) => File.Delete(file);
+            AppDomain.CurrentDomain.DomainUnload += delete;
+            AppDomain.CurrentDomain.ProcessExit += delete;
             return connectionString;
         }
     }

@@ -1,4 +1,5 @@
 using BRAREREN.MatchPoint.Common.Context;
+using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.Jobs;
 using BRAREREN.MatchPoint.Governance.Core.Common;
 using BRAREREN.MatchPoint.Governance.Core.Database;

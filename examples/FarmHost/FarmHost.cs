@@ -1,0 +1,207 @@
+// The host example: does SharePoint's part for the service application and its REST proxy, and no more. It sets the
+// farm up as a farm administrator does (farm feature, Install-MPApiServiceInstance, the service application with its
+// database and proxy as the admin page creates them, the web-application features that install the timer jobs), hosts
+// the service application (ApiServiceHostFactory) on its internal loopback endpoint and the REST proxy
+// (ApiServiceProxyServiceHostFactory) under _vti_bin of the web application and of each seeded site, authenticates
+// callers (HTTP Basic, users from the settings), runs the due timer jobs, and serves the in-memory SharePoint's REST calls.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Collections.ObjectModel;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.Threading;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.MaintenanceJob;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.PublishingJob;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint.SharePoint.Governance.RevisionsJob;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.Commands;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Client;
+using ProxyService = BRAREREN.MatchPoint.SharePoint.Api.Proxy.ApiService;
+using ApiServiceProxyServiceHostFactory = BRAREREN.MatchPoint.SharePoint.Api.Proxy.ApiServiceProxyServiceHostFactory;
+using Newtonsoft.Json.Linq;
+
+namespace FarmHost
+{
+    public static class Farm
+    {
+        public const string ApiPath = "_vti_bin/BRAREREN.MatchPoint.SharePoint.Api.ServiceApp/Api.svc/";
+        public const string ApplicationName = "MatchPoint Api";
+
+        private static readonly Type[] WebApplicationFeatures =
+        {
+            typeof(GovernancePublishingJobEventReceiver), typeof(GovernanceRevisionsJobEventReceiver),
+            typeof(GovernanceMaintenanceJobEventReceiver), typeof(MetadataMaintenanceJobEventReceiver)
+        };
+
+        private static readonly List<ServiceHostBase> Hosts = new List<ServiceHostBase>();
+        private static CancellationTokenSource timer;
+
+        /// <summary>The web application's URL, e.g. http://127.0.0.1:8090/.</summary>
+        public static Uri WebApplicationUrl { get; private set; }
+
+        public static ApiServiceApplication Application =>
+            SPFarm.Local.Services.GetValue<ApiService>()?.Applications.OfType<ApiServiceApplication>().FirstOrDefault(a => a.Name == ApplicationName);
+
+        public static void Main()
+        {
+            var settings = ConfigurationManager.AppSettings.AllKeys.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]);
+            Start(settings);
+            Console.WriteLine("REST proxy: " + new Uri(WebApplicationUrl, ApiPath) + " (stop with Ctrl+C)");
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stop.Set();
+            };
+            stop.WaitOne();
+            Stop();
+        }
+
+        /// <summary>Sets the farm up and starts the hosts; settings as in App.config (Port, ServiceApplicationBaseUrl,
+        /// DatabaseFile, ContentSeed, Users, Administrators, TimerInterval).</summary>
+        public static void Start(IDictionary<string, string> settings)
+        {
+            // The SharePoint stand-in reads its settings (DatabaseFile, ServiceApplicationBaseUrl, ...) from SP_<name>.
+            foreach (var setting in settings)
+                Environment.SetEnvironmentVariable("SP_" + setting.Key, setting.Value);
+            WebApplicationUrl = new Uri("http://127.0.0.1:" + settings["Port"] + "/");
+
+            var seedFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["ContentSeed"]);
+            InMemorySharePoint.Reset();
+            InMemorySharePoint.Seed(seedFile);
+            InMemorySharePoint.TenantId = InMemorySharePoint.TenantId ?? SPFarm.Local.Id.ToString();
+
+            var webApplication = SPWebApplication.Lookup(WebApplicationUrl);
+            if (webApplication == null)
+            {
+                webApplication = new SPWebApplication("FarmHost", WebApplicationUrl);
+                webApplication.Update();
+            }
+
+            Activate(SPFarm.Local.Features, typeof(ApiServiceAppFeatureReceiver));
+            var install = new InstallApiServiceInstanceCmd { Provision = true };
+            install.Execute();
+            if (install.Errors.Any())
+                throw install.Errors[0].Exception;
+
+            var users = Users(settings["Users"]);
+            var application = Application ?? CreateApplication(settings["Administrators"]);
+            foreach (var feature in WebApplicationFeatures)
+                Activate(webApplication.Features, feature);
+
+            var applicationHost = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { application.Uri });
+            Open(applicationHost);
+            foreach (var web in new[] { WebApplicationUrl }.Concat(SeededWebs(seedFile)))
+            {
+                var host = new ProxyHostFactory().Create(new Uri(web, ApiPath));
+                host.Description.Behaviors.Add(new BasicAuthentication(users));
+                Open(host);
+            }
+
+            InMemorySharePoint.StartRestService(WebApplicationUrl.Port);
+            var interval = TimeSpan.FromSeconds(double.Parse(settings.TryGetValue("TimerInterval", out var seconds) ? seconds : "5"));
+            var running = timer = new CancellationTokenSource();
+            new Thread(() =>
+            {
+                while (!running.Token.WaitHandle.WaitOne(interval))
+                    SPTimerService.RunDueJobs();
+            }) { IsBackground = true, Name = "Timer" }.Start();
+        }
+
+        public static void Stop()
+        {
+            timer?.Cancel();
+            InMemorySharePoint.StopRestService();
+            foreach (var host in Hosts)
+                host.Abort();
+            Hosts.Clear();
+        }
+
+        /// <summary>As the admin page creates it: the application with its database, its proxy in the default group,
+        /// the local service instance started.</summary>
+        private static ApiServiceApplication CreateApplication(string administrators)
+        {
+            var application = ApiServiceApplicationCreator.Create(ApplicationName, SPFarm.Local.Services.GetValue<ApiService>(),
+                new SPIisWebServiceApplicationPool("FarmHost"), SPDatabaseParameters.CreateParameters("MatchPointApi", SPDatabaseParameterOptions.None),
+                false, new LicenseInformation(), new AuthenticationConfig(),
+                administrators.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(a => "i:0#.w|" + a.Trim()).ToList());
+            application.Provision();
+            var proxy = new ApiServiceApplicationProxy(ApplicationName + " Proxy", SPFarm.Local.ServiceProxies.GetValue<ApiServiceProxy>(), application.Uri);
+            proxy.Provision();
+            SPServiceApplicationProxyGroup.Default.Add(proxy);
+            SPServiceApplicationProxyGroup.Default.Update(true);
+            var instance = SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>();
+            if (instance.Status != SPObjectStatus.Online)
+                instance.Provision();
+            return application;
+        }
+
+        private static void Activate(SPFeatureCollection features, Type receiver)
+        {
+            if (features[receiver.GUID] == null)
+                features.Add(new SPFeatureDefinition(receiver.GUID, receiver.Name, receiver));
+        }
+
+        private static void Open(ServiceHostBase host)
+        {
+            host.Description.Behaviors.Add(new LoopbackOnly());
+            host.Open();
+            Hosts.Add(host);
+        }
+
+        /// <summary>The seeded sites and webs, at this host's port (_vti_bin is served under every web).</summary>
+        private static IEnumerable<Uri> SeededWebs(string seedFile)
+        {
+            var seed = JObject.Parse(System.IO.File.ReadAllText(seedFile));
+            return seed.SelectTokens("$..url").Select(u => (string)u).Where(u => u.StartsWith("http"))
+                .Select(u => new Uri(WebApplicationUrl, new Uri(u).AbsolutePath.TrimEnd('/') + "/"));
+        }
+
+        /// <summary>What Api.svc's activation does: the factory's host for the proxy's service type (Mono's
+        /// ServiceHostFactory does not resolve a type name).</summary>
+        private sealed class ProxyHostFactory : ApiServiceProxyServiceHostFactory
+        {
+            public ServiceHost Create(Uri baseAddress) => CreateServiceHost(typeof(ProxyService), new[] { baseAddress });
+        }
+
+        /// <summary>Listens on the base address's host only (127.0.0.1), not on every interface; this also lets the
+        /// hosts share the port with the in-memory SharePoint's listener.</summary>
+        private sealed class LoopbackOnly : IServiceBehavior
+        {
+            public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+            {
+                foreach (var endpoint in endpoints)
+                {
+                    if (endpoint.Binding is WebHttpBinding web)
+                        web.HostNameComparisonMode = HostNameComparisonMode.Exact;
+                    else if (endpoint.Binding is BasicHttpBinding basic)
+                        basic.HostNameComparisonMode = HostNameComparisonMode.Exact;
+                }
+            }
+
+            public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+            {
+            }
+
+            public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+            {
+            }
+        }
+
+        private static Dictionary<string, string> Users(string users)
+        {
+            return users.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(u => u.Split(new[] { ':' }, 2))
+                .ToDictionary(u => u[0].Trim(), u => u[1], StringComparer.OrdinalIgnoreCase);
+        }
+    }
+}
