@@ -481,6 +481,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 				object value = null;
 				if (field.DoNotPersist)
 				{
+					// not stored, so it has no value
 				}
 				else if (Enum.TryParse<ReservedFieldIds>(field.Id, out ReservedFieldIds reservedFieldId)
 					&& reservedFieldId != ReservedFieldIds.Title && reservedFieldId != ReservedFieldIds.Description)

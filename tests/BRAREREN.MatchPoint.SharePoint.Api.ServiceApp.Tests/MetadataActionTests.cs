@@ -175,8 +175,16 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         }
 
         [Fact]
-        public void MaintenanceFeature_InstallsTheJobWhoseRunIsListedWithItsLog()
+        public void MaintenanceFeature_InstallsTheJobWhoseRunRenewsExpiringWebHooksAndIsListedWithItsLog()
         {
+            var site = AssignedSite(out _);
+            using (var f = TestFarm.Db())
+            {
+                var resource = f.MetadataDb.Value.Resources.Query.Single(r => r.UrlAssignment.ContainerUrl == site);
+                resource.WebHookExpirationDate = DateTime.UtcNow.AddDays(2);
+                f.MetadataDb.Value.SaveChanges();
+            }
+
             var featureId = Guid.NewGuid();
             TestFarm.WebApp.Features.Add(new Microsoft.SharePoint.SPFeatureDefinition(featureId, "Metadata maintenance",
                 typeof(Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob.MetadataMaintenanceJobEventReceiver)));
@@ -187,7 +195,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             using (var f = TestFarm.Db())
             {
                 var run = new GetMaintenanceJobsAction(Logger.Current, f.MetadataDb.Value, Auth).Execute().First();
-                Assert.NotNull(run.CompletedDate);
+                Assert.True(run.ProcessedSuccessfully >= 1);
+                Assert.True(new GetResourcesAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute().Single().WebHookExpirationDate > DateTime.UtcNow.AddDays(10));
                 Assert.NotNull(new GetMaintenanceJobResultAction(Logger.Current, f.MetadataDb.Value, Auth, run.Id).Execute());
             }
         }
