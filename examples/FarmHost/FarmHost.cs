@@ -23,6 +23,11 @@ using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.Commands;
+using System.Data.Entity;
+using BRAREREN.MatchPoint.Governance.Core.Database;
+using BRAREREN.MatchPoint.Metadata.Core.Database;
+using BRAREREN.MatchPoint.Provisioning.Core;
+using BRAREREN.MatchPoint.Workspaces.Core;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Client;
@@ -71,12 +76,23 @@ namespace FarmHost
         /// DatabaseFile, ContentSeed, Users, Administrators, TimerInterval).</summary>
         public static void Start(IDictionary<string, string> settings)
         {
-            // The SharePoint stand-in reads its settings (DatabaseFile, ServiceApplicationBaseUrl, ...) from SP_<name>.
+            // The SharePoint stand-in reads its settings (DatabaseFile, ServiceApplicationBaseUrl, ...) from SP_<name>;
+            // files are named relative to the host's folder.
+            settings = new Dictionary<string, string>(settings);
+            foreach (var file in new[] { "DatabaseFile", "ContentSeed" }.Where(settings.ContainsKey).ToList())
+                settings[file] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings[file]);
             foreach (var setting in settings)
                 Environment.SetEnvironmentVariable("SP_" + setting.Key, setting.Value);
             WebApplicationUrl = new Uri("http://127.0.0.1:" + settings["Port"] + "/");
 
-            var seedFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["ContentSeed"]);
+            // The schema comes from ApiServiceDatabase.sql; EF6's initializers stay off (under Mono they leave a
+            // completed transaction scope on the thread, which fails the timer jobs' next EF6 calls there).
+            Database.SetInitializer<GovernanceDbContext>(null);
+            Database.SetInitializer<MetadataDbContext>(null);
+            Database.SetInitializer<ProvisioningDbContext>(null);
+            Database.SetInitializer<WorkspacesDbContext>(null);
+
+            var seedFile = settings["ContentSeed"];
             InMemorySharePoint.Reset();
             InMemorySharePoint.Seed(seedFile);
             InMemorySharePoint.TenantId = InMemorySharePoint.TenantId ?? SPFarm.Local.Id.ToString();
@@ -99,14 +115,16 @@ namespace FarmHost
             foreach (var feature in WebApplicationFeatures)
                 Activate(webApplication.Features, feature);
 
-            var applicationHost = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { application.Uri });
-            Open(applicationHost);
+            var hosts = new List<ServiceHostBase> { new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { application.Uri }) };
             foreach (var web in new[] { WebApplicationUrl }.Concat(SeededWebs(seedFile)))
             {
                 var host = new ProxyHostFactory().Create(new Uri(web, ApiPath));
-                host.Description.Behaviors.Add(new BasicAuthentication(users));
-                Open(host);
+                host.Description.Behaviors.Add(new ProxyHostBehavior(users));
+                hosts.Add(host);
             }
+
+            // Mono leaves an ambient transaction scope on the thread that opens a host, which EF6 must not meet later.
+            OnOwnThread(() => hosts.ForEach(Open));
 
             InMemorySharePoint.StartRestService(WebApplicationUrl.Port);
             var interval = TimeSpan.FromSeconds(double.Parse(settings.TryGetValue("TimerInterval", out var seconds) ? seconds : "5"));
@@ -122,8 +140,7 @@ namespace FarmHost
         {
             timer?.Cancel();
             InMemorySharePoint.StopRestService();
-            foreach (var host in Hosts)
-                host.Abort();
+            OnOwnThread(() => Hosts.ForEach(h => h.Abort()));
             Hosts.Clear();
         }
 
@@ -150,6 +167,26 @@ namespace FarmHost
         {
             if (features[receiver.GUID] == null)
                 features.Add(new SPFeatureDefinition(receiver.GUID, receiver.Name, receiver));
+        }
+
+        private static void OnOwnThread(Action action)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (error != null)
+                throw error;
         }
 
         private static void Open(ServiceHostBase host)

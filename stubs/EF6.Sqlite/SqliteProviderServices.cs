@@ -39,6 +39,15 @@ namespace EF6.Sqlite
         protected override void DbCreateDatabase(DbConnection connection, int? commandTimeout, StoreItemCollection storeItemCollection)
             => throw new NotSupportedException("EF6.Sqlite creates no schema: provision the database from ApiServiceDatabase.sql.");
 
+        /// <summary>The schema comes from the script, so no context runs a database initializer (which would
+        /// probe migration-history tables inside suppressed TransactionScopes that Mono leaves behind).</summary>
+        public override object GetService(Type type, object key)
+        {
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IDatabaseInitializer<>))
+                return Activator.CreateInstance(typeof(NullDatabaseInitializer<>).MakeGenericType(type.GetGenericArguments()));
+            return base.GetService(type, key);
+        }
+
         private sealed class TreeCommandDefinition : DbCommandDefinition
         {
             private readonly DbCommandTree tree;
