@@ -18,7 +18,10 @@ namespace CentralAdmin
         {
             var settings = ConfigurationManager.AppSettings.AllKeys.ToDictionary(k => k, k => Environment.GetEnvironmentVariable("SP_" + k) ?? ConfigurationManager.AppSettings[k]);
             foreach (var key in new[] { "FarmFile", "DatabaseFile" })
-                settings[key] = Path.GetFullPath(settings[key]);
+            {
+                settings[key] = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings[key]));
+                Environment.SetEnvironmentVariable("SP_" + key, settings[key]);
+            }
             var admin = CentralAdministration.Start(Path.Combine(Path.GetTempPath(), "CentralAdmin-" + settings["Port"]), settings);
 
             var root = "http://127.0.0.1:" + settings["Port"];

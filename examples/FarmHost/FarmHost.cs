@@ -9,10 +9,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Collections.ObjectModel;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
-using System.ServiceModel.Description;
 using System.Threading;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
@@ -23,17 +20,12 @@ using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BRAREREN.MatchPoint
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features.BrareRen.MatchPoint.SharePoint.Metadata.MaintenanceJob;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.Commands;
-using System.Data.Entity;
-using BRAREREN.MatchPoint.Governance.Core.Database;
-using BRAREREN.MatchPoint.Metadata.Core.Database;
-using BRAREREN.MatchPoint.Provisioning.Core;
-using BRAREREN.MatchPoint.Workspaces.Core;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Client;
+using Newtonsoft.Json.Linq;
 using ProxyService = BRAREREN.MatchPoint.SharePoint.Api.Proxy.ApiService;
 using ApiServiceProxyServiceHostFactory = BRAREREN.MatchPoint.SharePoint.Api.Proxy.ApiServiceProxyServiceHostFactory;
-using Newtonsoft.Json.Linq;
 
 namespace FarmHost
 {
@@ -79,22 +71,15 @@ namespace FarmHost
             // The SharePoint stand-in reads its settings (DatabaseFile, ServiceApplicationBaseUrl, ...) from SP_<name>;
             // files are named relative to the host's folder.
             settings = new Dictionary<string, string>(settings);
-            foreach (var file in new[] { "DatabaseFile", "ContentSeed" }.Where(settings.ContainsKey).ToList())
+            foreach (var file in new[] { "DatabaseFile", "FarmFile", "ContentSeed" }.Where(settings.ContainsKey).ToList())
                 settings[file] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings[file]);
             foreach (var setting in settings)
                 Environment.SetEnvironmentVariable("SP_" + setting.Key, setting.Value);
             WebApplicationUrl = new Uri("http://127.0.0.1:" + settings["Port"] + "/");
 
-            // The schema comes from ApiServiceDatabase.sql; EF6's initializers stay off (under Mono they leave a
-            // completed transaction scope on the thread, which fails the timer jobs' next EF6 calls there).
-            Database.SetInitializer<GovernanceDbContext>(null);
-            Database.SetInitializer<MetadataDbContext>(null);
-            Database.SetInitializer<ProvisioningDbContext>(null);
-            Database.SetInitializer<WorkspacesDbContext>(null);
-
-            var seedFile = settings["ContentSeed"];
+            var seed = Rebased(JObject.Parse(System.IO.File.ReadAllText(settings["ContentSeed"])));
             InMemorySharePoint.Reset();
-            InMemorySharePoint.Seed(seedFile);
+            InMemorySharePoint.SeedJson(seed.ToString());
             InMemorySharePoint.TenantId = InMemorySharePoint.TenantId ?? SPFarm.Local.Id.ToString();
 
             var webApplication = SPWebApplication.Lookup(WebApplicationUrl);
@@ -116,7 +101,7 @@ namespace FarmHost
                 Activate(webApplication.Features, feature);
 
             var hosts = new List<ServiceHostBase> { new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { application.Uri }) };
-            foreach (var web in new[] { WebApplicationUrl }.Concat(SeededWebs(seedFile)))
+            foreach (var web in new[] { WebApplicationUrl }.Concat(SeededWebs(seed)))
             {
                 var host = new ProxyHostFactory().Create(new Uri(web, ApiPath));
                 host.Description.Behaviors.Add(new ProxyHostBehavior(users));
@@ -191,17 +176,22 @@ namespace FarmHost
 
         private static void Open(ServiceHostBase host)
         {
-            host.Description.Behaviors.Add(new LoopbackOnly());
             host.Open();
             Hosts.Add(host);
         }
 
-        /// <summary>The seeded sites and webs, at this host's port (_vti_bin is served under every web).</summary>
-        private static IEnumerable<Uri> SeededWebs(string seedFile)
+        /// <summary>The seed with its sites and webs moved to this host's web application (the seed names them at any port).</summary>
+        private static JObject Rebased(JObject seed)
         {
-            var seed = JObject.Parse(System.IO.File.ReadAllText(seedFile));
-            return seed.SelectTokens("$..url").Select(u => (string)u).Where(u => u.StartsWith("http"))
-                .Select(u => new Uri(WebApplicationUrl, new Uri(u).AbsolutePath.TrimEnd('/') + "/"));
+            foreach (var url in seed.SelectTokens("$..url").OfType<JValue>().Where(u => ((string)u).StartsWith("http")).ToList())
+                url.Value = new Uri(WebApplicationUrl, new Uri((string)url).AbsolutePath).ToString().TrimEnd('/');
+            return seed;
+        }
+
+        /// <summary>The seeded sites and webs (_vti_bin is served under every web).</summary>
+        private static IEnumerable<Uri> SeededWebs(JObject seed)
+        {
+            return seed.SelectTokens("$..url").Select(u => (string)u).Where(u => u.StartsWith("http")).Select(u => new Uri(u + "/"));
         }
 
         /// <summary>What Api.svc's activation does: the factory's host for the proxy's service type (Mono's
@@ -209,30 +199,6 @@ namespace FarmHost
         private sealed class ProxyHostFactory : ApiServiceProxyServiceHostFactory
         {
             public ServiceHost Create(Uri baseAddress) => CreateServiceHost(typeof(ProxyService), new[] { baseAddress });
-        }
-
-        /// <summary>Listens on the base address's host only (127.0.0.1), not on every interface; this also lets the
-        /// hosts share the port with the in-memory SharePoint's listener.</summary>
-        private sealed class LoopbackOnly : IServiceBehavior
-        {
-            public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
-            {
-                foreach (var endpoint in endpoints)
-                {
-                    if (endpoint.Binding is WebHttpBinding web)
-                        web.HostNameComparisonMode = HostNameComparisonMode.Exact;
-                    else if (endpoint.Binding is BasicHttpBinding basic)
-                        basic.HostNameComparisonMode = HostNameComparisonMode.Exact;
-                }
-            }
-
-            public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
-            {
-            }
-
-            public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
-            {
-            }
         }
 
         private static Dictionary<string, string> Users(string users)

@@ -1,4 +1,5 @@
 // What the web application's IIS and ASP.NET do for the REST proxy under _vti_bin, done by the host on Mono's WCF:
+// - listening on loopback only (127.0.0.1).
 // - authentication: HTTP Basic checked against the configured users. A known user runs the operation as a Windows
 //   claims principal (0#.w|domain\name), which the proxy's channel carries on to the service application; a caller
 //   without credentials runs anonymously (the service application decides: the webhook callbacks allow it, the rest
@@ -38,8 +39,12 @@ namespace FarmHost
             this.users = users;
         }
 
+        /// <summary>Listens on the base address's host (127.0.0.1) only, not on every interface; this also lets the
+        /// hosts share the port with the in-memory SharePoint's listener.</summary>
         public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
         {
+            foreach (var binding in endpoints.Select(e => e.Binding).OfType<WebHttpBinding>())
+                binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
         }
 
         /// <summary>Applied to each endpoint after its WebHttpBehavior has set the operations' formatters.</summary>

@@ -59,6 +59,7 @@ namespace Microsoft.SharePoint
                 binding.MaxBufferSize = int.MaxValue;
                 binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
                 binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+                binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
                 foreach (var contract in contracts)
                     serviceHost.AddServiceEndpoint(ContractDescription.GetContract(contract).ConfigurationName, binding, endpoint.Value);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -39,6 +40,10 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
 
             public Host()
             {
+                // Under Mono in xunit's application domain, configuration first read on a host's thread misses this
+                // domain's App.config (the EF6.Sqlite provider and factory); read it here first.
+                DbProviderFactories.GetFactoryClasses();
+                Assert.Equal("EF6.Sqlite", System.Data.Entity.Database.DefaultConnectionFactory.GetType().Namespace);
                 var port = FreePort();
                 Farm.Start(new Dictionary<string, string>
                 {
