@@ -1,11 +1,7 @@
-using System.Linq;
 using BRAREREN.MatchPoint.Metadata.Core.Api;
 using BRAREREN.MatchPoint.Metadata.Core.Api.Payloads;
-using BRAREREN.MatchPoint.Metadata.Core.Config;
 using BRAREREN.MatchPoint.Metadata.Core.Database;
-using BRAREREN.MatchPoint.Metadata.Core.Jobs;
 using Microsoft.Extensions.Logging;
-using Newtonsoft.Json;
 
 namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metadata
 {
