@@ -93,10 +93,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Tests
             item.Context.ExecuteQuery();
 
             using (var db = new GovernanceDbContext(ConnectionString))
-            {
-                db.Tenants.Add(new Tenant { TenantId = FarmId.ToString(), Features = (int)(GovernanceFeatures.Publishing | GovernanceFeatures.Revisions) });
-                db.SaveChanges();
-            }
+                Tenant.EnsureTenant(db, FarmId.ToString(), null, (int)FeatureFlags.GovernanceDefaultFeatures);
 
             Context = new GovernanceDbContext(ConnectionString);
             Db = new TenantScopedGovernanceDb(Context, new TenantInfo { TenantId = FarmId.ToString() });

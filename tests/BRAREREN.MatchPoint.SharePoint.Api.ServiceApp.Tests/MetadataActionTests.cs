@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using BRAREREN.MatchPoint.Common.Exceptions;
 using BRAREREN.MatchPoint.Metadata.Core.Config;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
@@ -153,12 +154,12 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         }
 
         [Fact]
-        public void WebHookCallback_AnswersTheHandshakeAnonymouslyAndQueuesJobsForNotifications()
+        public void WebHookCallback_IsLicensed_AnswersTheHandshakeAndTurnsNotificationsIntoJobsTheTimerRuns()
         {
             var site = AssignedSite(out _);
             var app = TestFarm.App;
             Thread.CurrentPrincipal = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(""), null);
-            Assert.Equal("token-1", ((IApiService)app).MetadataWebHookCallback("token-1", null));
+            Assert.Throws<InvalidLicenseException>(() => ((IApiService)app).MetadataWebHookCallback("token-1", null));
 
             using (var f = TestFarm.Db())
             {
@@ -167,10 +168,49 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 {
                     value = new[] { new { subscriptionId = resource.WebHookSubscriptionId, clientState = resource.ResourceUrl, resource = resource.ResourceId, tenantId = TestFarm.TenantId, siteUrl = site } }
                 });
-                var jobsBefore = f.MetadataDb.Value.Jobs.Query.Count();
+                var jobsBefore = new GetJobsAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute().Select(j => j.Id).ToList();
 
+                Assert.Equal("token-1", new MetadataWebHookCallbackAction(Logger.Current, f.MetadataDb.Value.ConnectionString, Auth, "token-1", null).Execute());
                 Assert.Equal("", new MetadataWebHookCallbackAction(Logger.Current, f.MetadataDb.Value.ConnectionString, Auth, null, body).Execute());
-                Assert.Equal(jobsBefore + 1, f.MetadataDb.Value.Jobs.Query.Count());
+                var job = new GetJobsAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute().Single(j => !jobsBefore.Contains(j.Id));
+                TestFarm.RunJobs(TimeSpan.FromMinutes(1), TestFarm.WebApp.JobDefinitions.OfType<MetadataTimerJob>().Single(j => j.JobId == job.Id).Id);
+            }
+
+            using (var f = TestFarm.Db())
+                Assert.All(new GetJobsAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute(), j => Assert.NotNull(j.CompletedDate));
+        }
+
+        [Fact]
+        public void RefusedUrlAssignment_LeavesTheExistingAssignmentItsWebHookAndTheRefusal()
+        {
+            var site = AssignedSite(out var first);
+            var second = "cfg-" + Guid.NewGuid().ToString("N");
+            using (var f = TestFarm.Db())
+            {
+                var db = f.MetadataDb.Value;
+                new AddMetadataConfigAction(Logger.Current, db, Auth, Definition(second, site)).Execute();
+                var subscription = new GetResourcesAction(Logger.Current, db, Auth, site).Execute().Single().WebHookSubscriptionId;
+
+                var refused = Assert.ThrowsAny<Exception>(() => new AddUrlAssignmentAction(Logger.Current, db, Auth, second, JsonConvert.SerializeObject(new { url = site })).Execute());
+                var invalid = Assert.ThrowsAny<Exception>(() => new AddUrlAssignmentAction(Logger.Current, db, Auth, second, JsonConvert.SerializeObject(new { url = "notaurl" })).Execute());
+
+                Assert.Contains("already assigned to '" + first + "'", refused.GetBaseException().Message);
+                Assert.Contains("'notaurl' is an invalid URL", invalid.GetBaseException().Message);
+                Assert.Contains(site, new GetUrlAssignmentsAction(Logger.Current, db, Auth, first).Execute(), StringComparer.OrdinalIgnoreCase);
+                Assert.Equal(subscription, new GetResourcesAction(Logger.Current, db, Auth, site).Execute().Single().WebHookSubscriptionId);
+            }
+        }
+
+        [Fact]
+        public void JobResult_IsNullForAnUnknownAndAnUnfinishedJob()
+        {
+            var site = AssignedSite(out _);
+            using (var f = TestFarm.Db())
+            {
+                var queued = new GetJobsAction(Logger.Current, f.MetadataDb.Value, Auth, site).Execute().Single();
+
+                Assert.Null(new GetJobResultAction(Logger.Current, f.MetadataDb.Value, Auth, queued.Id).Execute());
+                Assert.Null(new GetJobResultAction(Logger.Current, f.MetadataDb.Value, Auth, int.MaxValue).Execute());
             }
         }
 

@@ -2,11 +2,18 @@ using System;
 using System.Linq;
 using BRAREREN.MatchPoint.Common.Exceptions;
 using BRAREREN.MatchPoint.Common.Provisioning;
+using BRAREREN.MatchPoint.Common.SharePoint;
+using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
+using BRAREREN.MatchPoint.Governance.Core.Api.Actions.Publishing;
+using BRAREREN.MatchPoint.Governance.Core.Common;
 using BRAREREN.MatchPoint.Provisioning.Core;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Hub;
+using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metadata;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Provisioning;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs;
+using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -35,6 +42,39 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.True((bool)result.Properties().First(p => p.Name.Equals("WasAlreadyRegistered", StringComparison.OrdinalIgnoreCase)).Value);
             using (var db = TestFarm.Db())
                 Assert.Equal(TestFarm.TenantId, db.MetadataDb.Value.Tenant.TenantId);
+        }
+
+        [Fact]
+        public void RegisteredTenant_HasTheDefaultGovernanceFeatures_WhichRegisteringAgainKeeps()
+        {
+            var app = TestFarm.App;
+            var list = InMemorySharePoint.AddList(TestFarm.SiteUrl, "Pages " + Guid.NewGuid().ToString("N"), 101, null, true, true);
+            var subscriber = new WebHookSubscriber(new OnPremWebHookStrategy(app.AuthenticationConfig),
+                new PublishingWebHookCallbackUrlProvider(new OnPremWebHookCallbackBaseUrlProvider()));
+            using (var f = TestFarm.Db())
+            {
+                var enabled = new EnablePublishingAction(Logger.Current, TestFarm.Roles(TestFarm.Principal(TestFarm.Admin)), app.AuthenticationConfig,
+                    new SharePointHelper(app.AuthenticationConfig), f.GovernanceDb.Value, subscriber, TestFarm.SiteUrl, list.ToString()).Execute();
+
+                Assert.True(enabled.IsEnabled);
+                Assert.Equal((int)FeatureFlags.GovernanceDefaultFeatures, f.GovernanceDb.Value.Tenant.Features);
+                Assert.Throws<LicenseNotFoundException>(() => Service.GetGovernanceSubscription());
+            }
+
+            using (var f = TestFarm.Db())
+            {
+                // a tenant without features stays so
+                f.GovernanceDb.Value.Tenant.Features = 0;
+                f.GovernanceDb.Value.SaveChanges();
+                Service.EnsureTenant();
+            }
+
+            using (var f = TestFarm.Db())
+            {
+                Assert.Equal(0, f.GovernanceDb.Value.Tenant.Features);
+                f.GovernanceDb.Value.Tenant.Features = (int)FeatureFlags.GovernanceDefaultFeatures;
+                f.GovernanceDb.Value.SaveChanges();
+            }
         }
 
         [Fact]

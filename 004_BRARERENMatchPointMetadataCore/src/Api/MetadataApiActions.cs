@@ -29,8 +29,9 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Api
         public static async Task<AddUrlAssignmentResult> AddUrlAssignment(IMetadataActivator metadataActivator, JobAdder jobAdder, IJobExecutor jobExecutor,
             string key, AddUrlAssignment addUrlAssignment)
         {
-            // Any failure, including a failure to start the job, undoes the assignment so no site
-            // stays assigned without its initial sync.
+            // Any failure, including a failure to start the job, undoes the assignment this call
+            // created, so no site stays assigned without its initial sync.
+            var assignedBefore = await metadataActivator.GetUrlAssignments(key);
             try
             {
                 var ass = await metadataActivator.AddUrlAssignment(addUrlAssignment.Url, key);
@@ -43,9 +44,10 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Api
             }
             catch
             {
-                // Rolls back by the requested URL, not the container URL the activator resolved,
-                // since the assignment may not exist when this runs.
-                await metadataActivator.RollbackUrlAssignment(addUrlAssignment.Url);
+                // A refused add (invalid URL, site assigned to another config) created nothing, and
+                // existing assignments stay untouched.
+                foreach (var created in (await metadataActivator.GetUrlAssignments(key)).Except(assignedBefore))
+                    await metadataActivator.RollbackUrlAssignment(created);
                 throw;
             }
         }
@@ -106,8 +108,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Api
         public static async Task<RunnerResult> GetRunnerResult(TenantScopedMetadataDb db, int id)
         {
             var job = await db.Jobs.Query.FirstOrDefaultAsync(j => j.Id == id);
-            // Returns null when no job has that id; a job without a result deserializes from a
-            // null string.
+            // Returns null when no job has that id or the job has no result yet.
             return GetRunnerResult(job);
         }
 
@@ -139,7 +140,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Api
 
         private static RunnerResult GetRunnerResult(Job job)
         {
-            return JsonConvert.DeserializeObject<RunnerResult>(job.ResultJson);
+            return job?.ResultJson == null ? null : JsonConvert.DeserializeObject<RunnerResult>(job.ResultJson);
         }
 
         public static async Task<string> HandleWebHookCallback(JobDispatcher jobDispatcher, IJobExecutor jobExecutor, string validationToken, string requestBody)

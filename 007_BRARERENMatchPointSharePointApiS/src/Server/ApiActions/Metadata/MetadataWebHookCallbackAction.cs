@@ -20,7 +20,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metada
         private readonly string validationToken;
         private readonly string json;
 
-        public override LicenseFeature RequiredLicense => LicenseFeature.None;
+        public override LicenseFeature RequiredLicense => LicenseFeature.MatchPoint;
 
         public MetadataWebHookCallbackAction(ILogger logger, string connectionString, AuthenticationConfig authConfig, string validationToken, string json) : base(logger)
         {
