@@ -2,7 +2,8 @@
 // farm up as a farm administrator does (farm feature, Install-MPApiServiceInstance, the service application with its
 // database and proxy as the admin page creates them, the web-application features that install the timer jobs), hosts
 // the service application (ApiServiceHostFactory) on its internal loopback endpoint and the REST proxy
-// (ApiServiceProxyServiceHostFactory) under _vti_bin of the web application and of each seeded site, authenticates
+// (ApiServiceProxyServiceHostFactory) under _vti_bin of the web application and of each seeded site (behind RestFront,
+// on the internal port), authenticates
 // callers (HTTP Basic, users from the settings), runs the due timer jobs, and serves the in-memory SharePoint's REST calls.
 using System;
 using System.Collections.Generic;
@@ -42,6 +43,7 @@ namespace FarmHost
 
         private static readonly List<ServiceHostBase> Hosts = new List<ServiceHostBase>();
         private static CancellationTokenSource timer;
+        private static RestFront front;
 
         /// <summary>The web application's URL, e.g. http://127.0.0.1:8090/.</summary>
         public static Uri WebApplicationUrl { get; private set; }
@@ -101,15 +103,19 @@ namespace FarmHost
                 Activate(webApplication.Features, feature);
 
             var hosts = new List<ServiceHostBase> { new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { application.Uri }) };
-            foreach (var web in new[] { WebApplicationUrl }.Concat(SeededWebs(seed)))
+            var internalBase = new Uri(settings["ServiceApplicationBaseUrl"]);
+            var apis = new[] { WebApplicationUrl }.Concat(SeededWebs(seed)).Select(web => new Uri(web, ApiPath)).ToList();
+            foreach (var api in apis)
             {
-                var host = new ProxyHostFactory().Create(new Uri(web, ApiPath));
+                var host = new ProxyHostFactory().Create(new Uri(internalBase, api.AbsolutePath));
                 host.Description.Behaviors.Add(new ProxyHostBehavior(users));
                 hosts.Add(host);
             }
 
             // Mono leaves an ambient transaction scope on the thread that opens a host, which EF6 must not meet later.
             OnOwnThread(() => hosts.ForEach(Open));
+            front = new RestFront(apis, internalBase);
+            front.Start();
 
             InMemorySharePoint.StartRestService(WebApplicationUrl.Port);
             var interval = TimeSpan.FromSeconds(double.Parse(settings.TryGetValue("TimerInterval", out var seconds) ? seconds : "5"));
@@ -124,13 +130,13 @@ namespace FarmHost
         public static void Stop()
         {
             timer?.Cancel();
+            front?.Stop();
             InMemorySharePoint.StopRestService();
             OnOwnThread(() => Hosts.ForEach(h => h.Abort()));
             Hosts.Clear();
         }
 
-        /// <summary>As the admin page creates it: the application with its database, its proxy in the default group,
-        /// the local service instance started.</summary>
+        /// <summary>As the admin page creates it: the application with its database, its proxy in the default group.</summary>
         private static ApiServiceApplication CreateApplication(string administrators)
         {
             var application = ApiServiceApplicationCreator.Create(ApplicationName, SPFarm.Local.Services.GetValue<ApiService>(),
@@ -142,9 +148,6 @@ namespace FarmHost
             proxy.Provision();
             SPServiceApplicationProxyGroup.Default.Add(proxy);
             SPServiceApplicationProxyGroup.Default.Update(true);
-            var instance = SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>();
-            if (instance.Status != SPObjectStatus.Online)
-                instance.Provision();
             return application;
         }
 

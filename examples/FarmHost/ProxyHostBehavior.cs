@@ -8,6 +8,7 @@
 //   ({token=null}), a variable the request leaves out is null (Mono reads it from the body), the raw body is readable
 //   with RequestMessage.GetBody<Stream>() (Mono's raw message has no such body), and a request whose values do not
 //   convert answers 400 (Mono fails writing that fault and ends the process).
+// - PATCH and DELETE, which reach the hosts as POST from RestFront: the operation of the method it names.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -153,7 +154,8 @@ namespace FarmHost
             }
         }
 
-        /// <summary>Selects the operation whose template matches with its default values where Mono's selector finds none.</summary>
+        /// <summary>Selects the operation whose template matches with its default values where Mono's selector finds none,
+        /// and the operation of the method that RestFront names for a PATCH or DELETE.</summary>
         private sealed class Selector : IDispatchOperationSelector
         {
             private readonly IDispatchOperationSelector inner;
@@ -169,10 +171,12 @@ namespace FarmHost
 
             public string SelectOperation(ref Message message)
             {
-                var selected = inner.SelectOperation(ref message);
+                var request = message.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+                var tunneled = request?.Headers[RestFront.MethodHeader];
+                var selected = tunneled == null ? inner.SelectOperation(ref message) : null;
                 if (templates.ContainsKey(selected ?? ""))
                     return selected;
-                var method = (message.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty)?.Method;
+                var method = tunneled ?? request?.Method;
                 var to = message.Headers.To;
                 return templates.FirstOrDefault(t => t.Value.Method == method && t.Value.Match(endpoint.Address.Uri, to) != null).Key ?? selected;
             }

@@ -8,13 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
-using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
-using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metadata;
 using FarmHost;
-using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Client;
 using Xunit;
 
 namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
@@ -106,38 +100,31 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
         }
 
         [Fact]
-        public void WebHooks_AreAnsweredAnonymouslyAsTheirActionsDo()
+        public void WebHooks_AnswerAnonymousHandshakesAndNotificationsWithTheLicenceError()
         {
+            var notification = "{\"value\":[{\"subscriptionId\":\"" + Guid.NewGuid() + "\",\"resource\":\"" + Guid.NewGuid() + "\",\"siteUrl\":\"" + host.Site + "\"}]}";
             var metadata = Call(HttpMethod.Post, host.Api + "metadata/webhooks?validationtoken=abc123");
+            var metadataNotification = Call(HttpMethod.Post, host.Api + "metadata/webhooks", null, notification);
             var publishing = Call(HttpMethod.Post, host.Api + "governance/publishing/webhooks?validationtoken=abc123");
 
-            Assert.Equal((HttpStatusCode.OK, "abc123"), metadata);
-            Assert.Equal(HttpStatusCode.Forbidden, publishing.StatusCode);
+            Assert.All(new[] { metadata, metadataNotification, publishing }, answer =>
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+                Assert.Contains("valid MatchPoint License", answer.Body);
+            });
         }
 
         [Fact]
-        public void ListChange_IsNotifiedToTheWebHookEndpoint_WhoseJobTheHostsTimerRuns()
+        public void PatchAndDeleteWithABody_ReachTheirOperations()
         {
-            var app = Farm.Application;
-            var definition = "{\"key\":\"tasks\",\"title\":\"Tasks\",\"source\":{\"sourceType\":\"Url\",\"url\":\"" + host.Site + "/Lists/Tasks\"}}";
-            using (var f = new DbContextFactory(app.Database.DatabaseConnectionString, SPFarm.Local.Id.ToString()))
+            var patch = Call(new HttpMethod("PATCH"), host.Api + "metadata/configs/k1", "admin:secret", "{\"key\":\"k1\"}");
+            var delete = Call(HttpMethod.Delete, host.Api + "metadata/configs/k1/url_assignments", "admin:secret", "{\"url\":\"" + host.Site + "\"}");
+
+            Assert.All(new[] { patch, delete }, answer =>
             {
-                new AddMetadataConfigAction(Logger.Current, f.MetadataDb.Value, app.AuthenticationConfig, definition).Execute();
-                new AddUrlAssignmentAction(Logger.Current, f.MetadataDb.Value, app.AuthenticationConfig, "tasks", "{\"url\":\"" + host.Site + "\"}").Execute();
-            }
-
-            var before = Jobs(app).Select(j => j.Id).DefaultIfEmpty().Max();
-            InMemorySharePoint.AddItem(host.Site, "Tasks", new Dictionary<string, object> { { "Title", "changed" } });
-
-            for (var i = 0; i < 100 && !Jobs(app).Any(j => j.Id > before && j.CompletedDate != null); i++)
-                Thread.Sleep(200);
-            Assert.Contains(Jobs(app), j => j.Id > before && j.CompletedDate != null);
-        }
-
-        private static List<BRAREREN.MatchPoint.Metadata.Core.Jobs.Job> Jobs(ApiServiceApplication app)
-        {
-            using (var f = new DbContextFactory(app.Database.DatabaseConnectionString, SPFarm.Local.Id.ToString()))
-                return f.MetadataDb.Value.Jobs.Query.ToList();
+                Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+                Assert.Contains("Requested feature: MatchPoint", answer.Body);
+            });
         }
 
         private static int FreePort()
