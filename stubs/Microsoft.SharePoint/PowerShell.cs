@@ -1,7 +1,6 @@
-// Stands in for SharePoint Server's PowerShell base classes (written for this project). PowerShellStandard.Library
-// is a reference assembly whose members do nothing at run time, so SPCmdlet keeps what a cmdlet writes: a host or
-// test sets the cmdlet's parameters, calls Execute() (one record through InternalProcessRecord) and reads Output and
-// Errors.
+// Stands in for SharePoint Server's PowerShell base classes (written for this project). There is no PowerShell engine
+// here, so SPCmdlet keeps what a cmdlet writes: a host or test sets the cmdlet's parameters, calls Execute() (one
+// record through InternalProcessRecord) and reads Output and Errors.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +29,7 @@ namespace Microsoft.SharePoint.PowerShell
         {
         }
 
-        protected new void WriteObject(object sendToPipeline)
+        protected void WriteObject(object sendToPipeline)
         {
             Output.Add(sendToPipeline);
         }

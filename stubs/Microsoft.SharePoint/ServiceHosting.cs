@@ -194,7 +194,7 @@ namespace Microsoft.SharePoint
             {
                 endpoint.DispatchRuntime.InstanceProvider = this;
                 foreach (var operation in endpoint.DispatchRuntime.Operations)
-                    operation.Invoker = new CallerInvoker(operation.Invoker);
+                    operation.Invoker = new CallerInvoker(operation.Invoker, this);
             }
         }
 
@@ -218,13 +218,17 @@ namespace Microsoft.SharePoint
         }
     }
 
+    /// <summary>Runs each operation on the application as the farm holds it now (Mono keeps the first instance of a
+    /// session-less service for later calls), as the caller.</summary>
     internal sealed class CallerInvoker : IOperationInvoker
     {
         private readonly IOperationInvoker inner;
+        private readonly IInstanceProvider farm;
 
-        public CallerInvoker(IOperationInvoker inner)
+        public CallerInvoker(IOperationInvoker inner, IInstanceProvider farm)
         {
             this.inner = inner;
+            this.farm = farm;
         }
 
         public bool IsSynchronous => inner.IsSynchronous;
@@ -240,7 +244,7 @@ namespace Microsoft.SharePoint
             Thread.CurrentPrincipal = CallerHeader.ToPrincipal(OperationContext.Current?.IncomingMessageHeaders);
             try
             {
-                return inner.Invoke(instance, inputs, out outputs);
+                return inner.Invoke(farm.GetInstance(OperationContext.Current?.InstanceContext), inputs, out outputs);
             }
             finally
             {

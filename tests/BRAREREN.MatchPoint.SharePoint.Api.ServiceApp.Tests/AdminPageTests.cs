@@ -4,12 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.ServiceModel;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using CentralAdmin;
+using Microsoft.IdentityModel.Claims;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
@@ -18,9 +21,11 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
 {
     /// <summary>
     /// Central Administration's EditForm.aspx run by Mono's ASP.NET in an application domain of its own. A second
-    /// domain does the farm administrator's part as the host example does (farm feature, first service application)
-    /// and reads the farm back; both share the farm through its file.
+    /// domain does the farm administrator's part as the host example does (farm feature, first service application
+    /// hosted through ApiServiceHostFactory) and reads the farm back; both share the farm through its file. In the
+    /// "Farm" collection, since its host may listen on TestFarm's service application base address.
     /// </summary>
+    [Collection("Farm")]
     public class AdminPageTests : IClassFixture<AdminPageTests.Site>
     {
         private readonly Site site;
@@ -54,6 +59,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
 
             public void Dispose()
             {
+                Farm.DoCallBack(CloseHost);
                 AppDomain.Unload(Farm);
                 Directory.Delete(folder, true);
             }
@@ -66,6 +72,34 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             {
                 Farm.DoCallBack(ReadFarm);
                 return (string[])Farm.GetData("applications");
+            }
+
+            /// <summary>The first application's ping answer, through its proxy and WCF host.</summary>
+            public string Ping()
+            {
+                Farm.DoCallBack(PingThroughHost);
+                return (string)Farm.GetData("ping");
+            }
+
+            private static ServiceHostBase host;
+
+            private static void PingThroughHost()
+            {
+                Thread.CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "0#.w|contoso\\admin") }, "Windows"));
+                AppDomain.CurrentDomain.SetData("ping", new ApiServiceClient(SPServiceContext.GetContext(SPServiceApplicationProxyGroup.Default, SPSiteSubscriptionIdentifier.Default)).Ping());
+            }
+
+            /// <summary>Opens or closes the host on a thread of its own (see TestFarm.OnOwnThread, whose class sets up a farm of its own).</summary>
+            private static void OnOwnThread(ThreadStart action)
+            {
+                var thread = new Thread(action);
+                thread.Start();
+                thread.Join();
+            }
+
+            private static void CloseHost()
+            {
+                OnOwnThread(() => host.Close());
             }
 
             private static void SetUpFarm()
@@ -81,6 +115,12 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 proxy.Provision();
                 SPServiceApplicationProxyGroup.Default.Add(proxy);
                 SPServiceApplicationProxyGroup.Default.Update(true);
+                OnOwnThread(() =>
+                {
+                    host = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { app.Uri });
+                    host.Open();
+                });
+                PingThroughHost();
                 AppDomain.CurrentDomain.SetData("edit", app.PropertiesLink.Url);
                 AppDomain.CurrentDomain.SetData("create", service.GetCreateApplicationLink(typeof(ApiServiceApplication)).Url);
             }
@@ -117,6 +157,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.Contains("value=\"Contoso\"", page);
             Assert.Contains("value=\"OLD-KEY\"", page);
             Assert.Contains("i:0#.w|contoso\\admin", page);
+            Assert.Contains("license holder 'Contoso'", site["ping"]);
 
             var answer = Post(site["edit"], page, new Dictionary<string, string>
             {
@@ -128,6 +169,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.Contains("commitPopup", answer);
             Assert.StartsWith("MatchPoint Api|True|True|Fabrikam|NEW-KEY|i:0#.w|contoso\\alice;i:0#.w|contoso\\bob|You don't have a valid MatchPoint License",
                 site.Applications().Single(a => a.StartsWith("MatchPoint Api|")));
+            Assert.Contains("license holder 'Fabrikam'", site.Ping());
         }
 
         [Fact]

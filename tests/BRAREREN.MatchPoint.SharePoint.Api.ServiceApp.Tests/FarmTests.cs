@@ -56,16 +56,19 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         }
 
         [Fact]
-        public void InstallCmdlet_CreatesTheMissingServiceInstance()
+        public void InstallCmdlet_CreatesTheMissingServiceInstance_WhichProvisionStarts()
         {
             var app = TestFarm.App;
             SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>()?.Delete();
 
-            var cmdlet = new InstallApiServiceInstanceCmd();
-            cmdlet.Execute();
+            var install = new InstallApiServiceInstanceCmd();
+            install.Execute();
+            Assert.Equal(SPObjectStatus.Disabled, SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>().Status);
+            var provision = new InstallApiServiceInstanceCmd { Provision = true };
+            provision.Execute();
 
-            Assert.Empty(cmdlet.Errors);
-            Assert.NotNull(SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>());
+            Assert.Empty(install.Errors.Concat(provision.Errors));
+            Assert.Equal(SPObjectStatus.Online, SPServer.Local.ServiceInstances.GetValue<ApiServiceInstance>().Status);
         }
 
         [Fact]
