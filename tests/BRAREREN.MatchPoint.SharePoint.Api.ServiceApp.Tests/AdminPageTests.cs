@@ -89,17 +89,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 AppDomain.CurrentDomain.SetData("ping", new ApiServiceClient(SPServiceContext.GetContext(SPServiceApplicationProxyGroup.Default, SPSiteSubscriptionIdentifier.Default)).Ping());
             }
 
-            /// <summary>Opens or closes the host on a thread of its own (see TestFarm.OnOwnThread, whose class sets up a farm of its own).</summary>
-            private static void OnOwnThread(ThreadStart action)
-            {
-                var thread = new Thread(action);
-                thread.Start();
-                thread.Join();
-            }
-
             private static void CloseHost()
             {
-                OnOwnThread(() => host.Close());
+                OwnThread.Run(() => host.Close());
             }
 
             private static void SetUpFarm()
@@ -115,7 +107,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 proxy.Provision();
                 SPServiceApplicationProxyGroup.Default.Add(proxy);
                 SPServiceApplicationProxyGroup.Default.Update(true);
-                OnOwnThread(() =>
+                OwnThread.Run(() =>
                 {
                     host = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { app.Uri });
                     host.Open();

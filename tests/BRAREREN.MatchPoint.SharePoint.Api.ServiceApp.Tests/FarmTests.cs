@@ -76,7 +76,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
         {
             var app = TestFarm.App;
             System.ServiceModel.ServiceHostBase host = null;
-            TestFarm.OnOwnThread(() =>
+            OwnThread.Run(() =>
             {
                 host = new ApiServiceHostFactory().CreateServiceHost(string.Empty, new[] { app.Uri });
                 host.Open();
@@ -91,7 +91,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             }
             finally
             {
-                TestFarm.OnOwnThread(() => host.Close());
+                OwnThread.Run(() => host.Close());
             }
         }
     }

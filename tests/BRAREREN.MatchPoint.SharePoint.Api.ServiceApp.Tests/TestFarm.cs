@@ -104,11 +104,24 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.True(run.Status != SPRunningJobStatus.Failed, run.JobDefinitionTitle + ": " + run.ErrorMessage);
         }
 
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    internal static class OwnThread
+    {
         /// <summary>
         /// Runs code on a thread of its own: opening or closing a WCF service host under Mono leaves
-        /// an ambient TransactionScope on the calling thread, which EF6 then refuses to work in.
+        /// an ambient TransactionScope on the calling thread, which EF6 then refuses to work in. Apart
+        /// from TestFarm, so that the admin page's farm domain can use it without TestFarm's setup.
         /// </summary>
-        public static void OnOwnThread(Action action)
+        public static void Run(Action action)
         {
             Exception error = null;
             var thread = new Thread(() =>
@@ -126,15 +139,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             thread.Join();
             if (error != null)
                 throw error;
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
