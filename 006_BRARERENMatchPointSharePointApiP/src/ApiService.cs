@@ -3,15 +3,18 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy
     using BRAREREN.MatchPoint.Common.Exceptions;
     using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client;
     using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
+    using Microsoft.SharePoint.Administration;
     using System;
     using System.IO;
     using System.Linq;
+    using System.Net;
     using System.Net.Http;
     using System.Net.Http.Headers;
     using System.ServiceModel;
     using System.ServiceModel.Activation;
     using System.ServiceModel.Description;
     using System.ServiceModel.Web;
+    using System.Text;
 
     /// <summary>
     /// Service methods
@@ -100,8 +103,17 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy
             var request = WebOperationContext.Current.IncomingRequest;
             var response = WebOperationContext.Current.OutgoingResponse;
 
-            // Override the content type for the client
+            // Only the farm's own web applications are proxied
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var target) || SPWebApplication.Lookup(target) == null)
+            {
+                response.StatusCode = HttpStatusCode.Forbidden;
+                return new MemoryStream(Encoding.UTF8.GetBytes($"The URL '{url}' is not in a web application of this farm."));
+            }
+
+            // Override the content type for the client; browsers download the content instead of showing it as a page
             response.ContentType = request.Accept;
+            response.Headers["Content-Disposition"] = "attachment";
+            response.Headers["X-Content-Type-Options"] = "nosniff";
 
             // Proxy the URL
             using (var client = new HttpClient())
@@ -876,6 +888,10 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy
                         // Set code
                         WebOperationContext.Current.OutgoingResponse.StatusCode = ExceptionUtil.GetStatusCode(fault.Detail.Type);
                     }
+                    else
+                    {
+                        WebOperationContext.Current.OutgoingResponse.StatusCode = ExceptionUtil.GetStatusCode(ex);
+                    }
 
                     results = ex.Message;
                 }
@@ -889,7 +905,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy
             }
             catch (Exception ex)
             {
-                Logger.Error(Logger.Category.Unexpected, $"Failed to process request, failed with error '${ex.Message}'");
+                Logger.Error(Logger.Category.Unexpected, $"Failed to process request, failed with error '{ex.Message}'");
                 throw;
             }
         }

@@ -97,6 +97,10 @@ namespace FarmHost
                 response.ContentType = answer.Content.Headers.ContentType?.ToString();
                 if (answer.Headers.WwwAuthenticate.Any())
                     response.Headers[HttpResponseHeader.WwwAuthenticate] = string.Join(", ", answer.Headers.WwwAuthenticate);
+                if (answer.Content.Headers.ContentDisposition != null)
+                    response.AddHeader("Content-Disposition", answer.Content.Headers.ContentDisposition.ToString());
+                if (answer.Headers.TryGetValues("X-Content-Type-Options", out var options))
+                    response.AddHeader("X-Content-Type-Options", string.Join(", ", options));
                 answer.Content.CopyToAsync(response.OutputStream).Wait();
             }
 

@@ -60,8 +60,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
             }
         }
 
-        /// <summary>Calls the URL (with Basic credentials "user:password" when given); returns status and body.</summary>
-        private static (HttpStatusCode StatusCode, string Body) Call(HttpMethod method, string url, string credentials = null, string body = null)
+        /// <summary>Calls the URL (with Basic credentials "user:password" when given); returns status, body and content
+        /// disposition.</summary>
+        private static (HttpStatusCode StatusCode, string Body, string Disposition) Call(HttpMethod method, string url, string credentials = null, string body = null)
         {
             using (var client = new HttpClient())
             {
@@ -69,7 +70,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
                 if (credentials != null)
                     request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
                 var response = client.SendAsync(request).Result;
-                return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+                return (response.StatusCode, response.Content.ReadAsStringAsync().Result, response.Content.Headers.ContentDisposition?.DispositionType);
             }
         }
 
@@ -125,6 +126,17 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy.Tests
                 Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
                 Assert.Contains("Requested feature: MatchPoint", answer.Body);
             });
+        }
+
+        [Fact]
+        public void Proxy_HandsOnAFarmUrlForDownload_AndRefusesAnAddressOutsideTheFarm()
+        {
+            var inFarm = Call(HttpMethod.Get, host.Api + "proxy?url=" + Uri.EscapeDataString(host.Site + "/_api/web/tenantappcatalog/AvailableApps"), "admin:secret");
+            var outside = Call(HttpMethod.Get, host.Api + "proxy?url=" + Uri.EscapeDataString("http://127.0.0.1:" + FreePort() + "/"), "admin:secret");
+
+            Assert.Equal(HttpStatusCode.OK, inFarm.StatusCode);
+            Assert.Equal("attachment", inFarm.Disposition);
+            Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
         }
 
         private static int FreePort()

@@ -67,7 +67,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             public string this[string name] => (string)Farm.GetData(name);
 
             /// <summary>The farm's service applications as "name|database online and filled|proxy in the default
-            /// group|licence holder|licence key|administrators|licensed call's answer".</summary>
+            /// group|licence holder|licence key|administrators|licensed call's answer|database user and
+            /// password|sign-in password".</summary>
             public string[] Applications()
             {
                 Farm.DoCallBack(ReadFarm);
@@ -99,9 +100,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                 SPFarm.Local.Features.Add(new SPFeatureDefinition(new Guid("e538ff84-0632-4ab6-8eb4-f30290752983"), "MatchPoint Api Service", typeof(ApiServiceAppFeatureReceiver)));
                 var service = SPFarm.Local.Services.GetValue<ApiService>();
                 var app = ApiServiceApplicationCreator.Create("MatchPoint Api", service, new SPIisWebServiceApplicationPool("MatchPoint"),
-                    SPDatabaseParameters.CreateParameters("MatchPointApi", SPDatabaseParameterOptions.None), false,
+                    SPDatabaseParameters.CreateParameters("MatchPointApi", null, "sql-matchpoint", "sql-secret", null, SPDatabaseParameterOptions.None), false,
                     new LicenseInformation { LicenseHolder = "Contoso", LicenseKey = "OLD-KEY" },
-                    new AuthenticationConfig { Domain = "contoso", UserName = "svc-matchpoint" }, new List<string> { "i:0#.w|contoso\\admin" });
+                    new AuthenticationConfig { Domain = "contoso", UserName = "svc-matchpoint", Password = "svc-secret" }, new List<string> { "i:0#.w|contoso\\admin" });
                 app.Provision();
                 var proxy = new ApiServiceApplicationProxy("MatchPoint Api Proxy", SPFarm.Local.ServiceProxies.GetValue<ApiServiceProxy>(), app.Uri);
                 proxy.Provision();
@@ -133,7 +134,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
                     }
 
                     return string.Join("|", app.Name, app.Database.Status == SPObjectStatus.Online && !app.Database.IsEmpty(), proxies.Contains(app.Name + " Proxy"),
-                        app.LicenseInformation.LicenseHolder, app.LicenseInformation.LicenseKey, string.Join(";", app.Administrators), answer);
+                        app.LicenseInformation.LicenseHolder, app.LicenseInformation.LicenseKey, string.Join(";", app.Administrators), answer,
+                        app.Database.Username + ":" + app.Database.Password, app.AuthenticationConfig.Password);
                 }).ToArray());
             }
         }
@@ -146,6 +148,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.Contains("value=\"MatchPoint Api\"", page);
             Assert.Contains("value=\"MatchPointApi\"", page);
             Assert.Contains("value=\"svc-matchpoint\"", page);
+            Assert.Contains("value=\"sql-matchpoint\"", page);
+            Assert.DoesNotContain("secret", page);
             Assert.Contains("value=\"Contoso\"", page);
             Assert.Contains("value=\"OLD-KEY\"", page);
             Assert.Contains("i:0#.w|contoso\\admin", page);
@@ -161,6 +165,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
             Assert.Contains("commitPopup", answer);
             Assert.StartsWith("MatchPoint Api|True|True|Fabrikam|NEW-KEY|i:0#.w|contoso\\alice;i:0#.w|contoso\\bob|You don't have a valid MatchPoint License",
                 site.Applications().Single(a => a.StartsWith("MatchPoint Api|")));
+            Assert.EndsWith("|sql-matchpoint:sql-secret|svc-secret", site.Applications().Single(a => a.StartsWith("MatchPoint Api|")));
             Assert.Contains("license holder 'Fabrikam'", site.Ping());
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,6 +9,7 @@ using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Common;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.ApiActions.Metadata;
 using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs;
+using Microsoft.IdentityModel.Claims;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
@@ -248,6 +250,13 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Tests
 
             Assert.Contains("MetadataAdmin", new GetMetadataRolesAction(Logger.Current, TestFarm.Roles(admin)).Execute());
             Assert.Empty(new GetMetadataRolesAction(Logger.Current, TestFarm.Roles(TestFarm.Principal(TestFarm.User))).Execute());
+
+            // an administrator named by a group SID, and a caller without group claims
+            var member = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "0#.w|contoso\\carol"), new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/groupsid", "S-1-5-21-1004") }, "Windows");
+            var outsider = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, "0#.w|contoso\\dave") }, "Windows");
+            var groupAdmins = new List<string> { "S-1-5-21-1004" };
+            Assert.Contains("MetadataAdmin", new GetMetadataRolesAction(Logger.Current, new OnPremRoleService(new ClaimsPrincipal(member), groupAdmins, new OnPremSecurityGroupHandler(member))).Execute());
+            Assert.Empty(new GetMetadataRolesAction(Logger.Current, new OnPremRoleService(new ClaimsPrincipal(outsider), groupAdmins, new OnPremSecurityGroupHandler(outsider))).Execute());
         }
     }
 }

@@ -138,7 +138,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
             {
                 UserDomainTextBox.Text = serviceApp.AuthenticationConfig.Domain;
                 UserNameTextBox.Text = serviceApp.AuthenticationConfig.UserName;
-                UserPasswordTextBox.Text = serviceApp.AuthenticationConfig.Password;
 
                 AdfsHostNameTextBox.Text = serviceApp.AuthenticationConfig.AdfsHostName;
                 AdfsRelyingPartyIdentifierTextBox.Text = serviceApp.AuthenticationConfig.AdfsRelyingPartyIdentifier;
@@ -263,12 +262,13 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
         private void UpdateServiceApplication(ApiServiceApplication serviceApp)
         {
             // Database credentials are written only when SQL authentication is chosen; switching
-            // to Windows authentication leaves stored credentials unchanged.
+            // to Windows authentication leaves stored credentials unchanged. Passwords are never
+            // shown in the form, so an empty one keeps the stored password.
             if (!DatabaseSection.UseWindowsAuthentication)
             {
                 // When using Windows authentication, no username or password is specified
                 serviceApp.Database.Username = DatabaseSection.DatabaseUserName;
-                serviceApp.Database.Password = DatabaseSection.DatabasePassword;
+                serviceApp.Database.Password = String.IsNullOrEmpty(DatabaseSection.DatabasePassword) ? serviceApp.Database.Password : DatabaseSection.DatabasePassword;
                 serviceApp.Database.Update(true);
             }
 
@@ -295,7 +295,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
             serviceApp.AuthenticationConfig.Domain = UserDomainTextBox.Text;
             serviceApp.AuthenticationConfig.AdfsHostName = this.AdfsHostNameTextBox.Text;
             serviceApp.AuthenticationConfig.AdfsRelyingPartyIdentifier = this.AdfsRelyingPartyIdentifierTextBox.Text;
-            serviceApp.AuthenticationConfig.Password = UserPasswordTextBox.Text;
+            serviceApp.AuthenticationConfig.Password = String.IsNullOrEmpty(UserPasswordTextBox.Text) ? serviceApp.AuthenticationConfig.Password : UserPasswordTextBox.Text;
             serviceApp.AuthenticationConfig.Update(true);
 
             serviceApp.Name = ServiceAppNameTextBox.Text;

@@ -527,10 +527,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client
             });
         }
 
-        /// <summary>
-        /// The label passed here is the same one SyncRevisionsItems uses, but the delegate calls
-        /// UpdateRevisionsItem. Anything keyed on the label will see both calls as one operation.
-        /// </summary>
         public string UpdateRevisionsItem(string webUrl, string listId, string requestBody)
         {
             return this.proxy.ExecuteOnChannel("UpdateRevisionsItem", (IApiService channel) =>

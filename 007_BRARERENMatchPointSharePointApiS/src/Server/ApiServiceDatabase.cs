@@ -75,9 +75,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
             string dataSource = db.Server.Name;
             foreach (ApiServiceApplication app in ApiServiceApplicationCreator.GetAllApplications())
             {
-                // The database name compares case-insensitively, the server name ordinally and
-                // case-sensitively.
-                if (String.Equals(databaseName, app.Database.Name, StringComparison.OrdinalIgnoreCase) && String.Equals(dataSource, app.Database.ServiceInstance.NormalizedDataSource))
+                // The database name and the server name compare case-insensitively.
+                if (String.Equals(databaseName, app.Database.Name, StringComparison.OrdinalIgnoreCase) && String.Equals(dataSource, app.Database.ServiceInstance.NormalizedDataSource, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new ArgumentException(String.Format("The database '{0}' on '{1}' is already in use by the MatchPoint Api Service Application '{2}'.", databaseName, dataSource, app.Name));
                 }

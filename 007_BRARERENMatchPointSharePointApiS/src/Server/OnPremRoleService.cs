@@ -55,7 +55,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                 .Result;
 
             var administrators = this.administrators.Select(a => a.StartsWith("i:", System.StringComparison.OrdinalIgnoreCase) ? a.Substring(2) : a).Select(a => a.ToLowerInvariant());
-            if (!administrators.Any(a => a == userName || adGroups.Contains(a)))
+            if (!administrators.Any(a => a == userName || adGroups.Contains(a, System.StringComparer.OrdinalIgnoreCase)))
             {
                 return roles;
             }

@@ -43,7 +43,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                 }
             }
 
-            return groupIds.Count > 0 ? Task.FromResult(groupIds.ToArray()) : null;
+            return Task.FromResult(groupIds.ToArray());
         }
     }
 }

@@ -32,7 +32,7 @@
     <h3>Authentication</h3>
     <p>Domain <SharePoint:InputFormTextBox ID="UserDomainTextBox" runat="server" /></p>
     <p>User name <SharePoint:InputFormTextBox ID="UserNameTextBox" runat="server" /></p>
-    <p>Password <SharePoint:InputFormTextBox ID="UserPasswordTextBox" runat="server" /></p>
+    <p>Password <SharePoint:InputFormTextBox ID="UserPasswordTextBox" runat="server" TextMode="Password" /></p>
     <p>ADFS host name <SharePoint:InputFormTextBox ID="AdfsHostNameTextBox" runat="server" /></p>
     <p>ADFS relying party identifier <SharePoint:InputFormTextBox ID="AdfsRelyingPartyIdentifierTextBox" runat="server" /></p>
 

@@ -22,10 +22,10 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
         }
 
         /// <summary>
-        /// With SPJobLockType.None the job runs on every server running the timer service. The
-        /// default schedule is per minute.
+        /// With SPJobLockType.Job only one server runs each occurrence. The default schedule is per
+        /// minute.
         /// </summary>
-        protected BaseGovernanceJobDefinition(SPWebApplication webApp, string internalName) : base(internalName, webApp, null, SPJobLockType.None)
+        protected BaseGovernanceJobDefinition(SPWebApplication webApp, string internalName) : base(internalName, webApp, null, SPJobLockType.Job)
         {
             Schedule = new SPMinuteSchedule();
         }

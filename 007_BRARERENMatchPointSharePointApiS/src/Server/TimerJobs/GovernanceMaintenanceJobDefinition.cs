@@ -41,10 +41,10 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
         }
 
         /// <summary>
-        /// SPJobLockType.None gives no lock, so the job may run on every server that runs timer
-        /// jobs. This constructor sets a daily schedule with no begin hour.
+        /// SPJobLockType.Job lets only one server run each occurrence. This constructor sets a daily
+        /// schedule with no begin hour.
         /// </summary>
-        public GovernanceMaintenanceJobDefinition(SPWebApplication webApp) : base(internalName, webApp, null, SPJobLockType.None)
+        public GovernanceMaintenanceJobDefinition(SPWebApplication webApp) : base(internalName, webApp, null, SPJobLockType.Job)
         {
             this.Schedule = new SPDailySchedule();
         }

@@ -40,7 +40,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
             MetadataMaintenanceJobDefinition.internalName,
             webApp,
             null,
-            SPJobLockType.None)
+            SPJobLockType.Job)
         {
             this.Schedule = new SPDailySchedule();
         }
@@ -106,11 +106,11 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
 
             try
             {
-                return service.Applications.OfType<ApiServiceApplication>().FirstOrDefault();
+                return service.Applications.OfType<ApiServiceApplication>().FirstOrDefault() ?? throw new ArgumentException("Config service application 'ApiServiceApplication' not found.");
             }
             catch (Exception ex)
             {
-                throw new ArgumentException("Config service application 'ApiServiceApplication' not found.");
+                throw new ArgumentException("Config service application 'ApiServiceApplication' not found.", ex);
             }
         }
     }

@@ -25,10 +25,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
                             {
                                 try
                                 {
-                                    // Deleting while enumerating JobDefinitions can throw. The
-                                    // handler one level up then logs it and moves on to the next
-                                    // web application.
-                                    foreach (var jobDefinition in webApp.JobDefinitions)
+                                    // The definitions are copied first, since deleting while
+                                    // enumerating JobDefinitions throws.
+                                    foreach (var jobDefinition in webApp.JobDefinitions.ToList())
                                     {
                                         // A failure on one definition is logged and the loop
                                         // continues with the remaining definitions.
