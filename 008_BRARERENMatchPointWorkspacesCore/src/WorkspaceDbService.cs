@@ -26,15 +26,15 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 
         /// <summary>
         /// Falls back to lcid 1033 when the requested language has no value; the result can still
-        /// be null if neither exists.
+        /// be null if neither exists or there is no string at all.
         /// </summary>
         private static string GetMuiStringValue(MuiString muiString, int lcid)
         {
-            string mui;
-            muiString.TryGetValue(lcid, out mui);
+            string mui = null;
+            muiString?.TryGetValue(lcid, out mui);
             if (mui == null)
             {
-                muiString.TryGetValue(1033, out mui);
+                muiString?.TryGetValue(1033, out mui);
             }
             return mui;
         }
@@ -244,9 +244,9 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
             if (searchQuery != null)
             {
                 searchQuery = searchQuery.ToLowerInvariant();
-                // Label and Description are lower-cased without a null check, while Category is
-                // checked for null first.
-                localQuery = localQuery.Where(c => GetMuiStringValue(c.Config.Label, lcid).ToLowerInvariant().Contains(searchQuery) || c.TypeKey.ToLowerInvariant().Contains(searchQuery) || GetMuiStringValue(c.Config.Description, lcid).ToLowerInvariant().Contains(searchQuery) || (c.Config.Category != null && GetMuiStringValue(c.Config.Category, lcid).ToLowerInvariant().Contains(searchQuery)));
+                // A Label, Description or Category without a value in the language or the
+                // fallback does not match.
+                localQuery = localQuery.Where(c => GetMuiStringValue(c.Config.Label, lcid)?.ToLowerInvariant().Contains(searchQuery) == true || c.TypeKey.ToLowerInvariant().Contains(searchQuery) || GetMuiStringValue(c.Config.Description, lcid)?.ToLowerInvariant().Contains(searchQuery) == true || (c.Config.Category != null && GetMuiStringValue(c.Config.Category, lcid)?.ToLowerInvariant().Contains(searchQuery) == true));
             }
             // TotalResults counts matches after the search filter but before skip and take.
             var totalResults = localQuery.Count();

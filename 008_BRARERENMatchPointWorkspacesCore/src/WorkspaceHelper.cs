@@ -197,8 +197,10 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 
 				return items == null || items.Count == 0 ? null : items[0];
 			}
-			catch
+			catch (ServerException)
 			{
+				// Only a server error such as a missing site or list counts as no item; any
+				// other failure is passed on.
 				return null;
 			}
 		}
@@ -407,6 +409,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 			};
 			var newList = ctx.Web.Lists.Add(creationInformation);
 			newList.EnableVersioning = true;
+			newList.Update();
 
 			RoleDefinitionBindingCollection ownerRDBs = new RoleDefinitionBindingCollection(ctx);
 			RoleDefinition ownerRoleDefinition = ctx.Web.RoleDefinitions.GetByType(RoleType.Editor);

@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using BRAREREN.MatchPoint.Tests;
 using Xunit;
 
@@ -231,6 +232,21 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.Tests
             var found = Search(alice, query: "GAM");
             Assert.Equal(1, found.TotalResults);
             Assert.Equal("c", found.Result.Single().Config.TypeKey);
+        }
+
+        [Fact]
+        public void SearchConfigs_MatchesConfigsWithoutADescription()
+        {
+            SaveConfig(admin, "alpha", Config("alpha"));
+            var bare = JObject.FromObject(Config("bare"));
+            bare.Remove("Description");
+            SaveConfig(admin, "bare", bare);
+            var german = JObject.FromObject(Config("german"));
+            german["Description"] = new JObject { ["1031"] = "Deutsch" };
+            SaveConfig(admin, "german", german);
+
+            Assert.Equal(new[] { "alpha" }, Search(alice, query: "ABOUT").Result.Select(r => r.Config.TypeKey));
+            Assert.Equal(new[] { "bare" }, Search(alice, query: "bar").Result.Select(r => r.Config.TypeKey));
         }
 
         [Fact]
@@ -506,6 +522,38 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.Tests
             Assert.Equal(new[] { "alice@contoso.com" }, mail.To);
             Assert.Contains("Use the existing site", mail.Body);
             Assert.False(DoesSiteExistAction.Exists(Factory, Site("rq")));
+        }
+
+        [Fact]
+        public void ReviewRequest_OnlyWhilePending()
+        {
+            var request = RequestReview();
+            Review(carol, request.Guid, ApprovalState.Rejected, "No");
+
+            Assert.Equal(nameof(ErrorCode.FailedToReviewWorkspace), Fails(() => Review(carol, request.Guid, ApprovalState.Approved, "Yes")).ErrorId);
+            Assert.Equal(nameof(ErrorCode.FailedToReviewWorkspace), Fails(() => Review(carol, request.Guid, ApprovalState.Rejected, "Again")).ErrorId);
+            Assert.Equal(ApprovalState.Rejected, Db().Value.WorkspaceRequests.Query.Single().ApprovalState);
+            Assert.Single(InMemorySharePoint.Outbox, m => m.Subject == "Website Rejected");
+            Assert.Null(Job(Site("rq")));
+            Assert.False(DoesSiteExistAction.Exists(Factory, Site("rq")));
+        }
+
+        [Fact]
+        public void EnsureList_KeepsTheListWhenReadingTheItemFails()
+        {
+            InMemorySharePoint.AddList(Site("plain"), WorkspaceConstants.WorkspaceListName);
+            InMemorySharePoint.AddItem(Site("plain"), WorkspaceConstants.WorkspaceListName, new Dictionary<string, object> { { "Title", "Kept" } });
+
+            using (var ctx = Factory.Create(Site("plain")))
+            {
+                var queries = 0;
+                // the second query, which reads the root item, times out
+                ctx.ExecutingWebRequest += (s, e) => { if (++queries == 2) throw new WebException("The operation has timed out."); };
+                Assert.Throws<WebException>(() => WorkspaceHelper.EnsureList(ctx, new WorkspaceTypeConfigDTO { CreationOptions = new CreationOptions() }));
+            }
+
+            using (var ctx = Factory.Create(Site("plain")))
+                Assert.Equal("Kept", WorkspaceHelper.GetWorkspaceItem(ctx)["Title"]);
         }
 
         [Fact]

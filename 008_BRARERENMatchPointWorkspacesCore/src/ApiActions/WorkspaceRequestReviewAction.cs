@@ -80,6 +80,11 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
         protected override WorkspaceRequestReviewResult ExecuteInternal()
         {
             var request = GetRequest(requestGuid);
+            // Only a pending request is reviewed, so a second approval or rejection is refused.
+            if (request.ApprovalState != ApprovalState.Pending)
+            {
+                throw new Exception($"Request with guid '{requestGuid}' is not pending");
+            }
             var reviewer = WorkspaceDbService.EnsureDbIdentityFromUserName(UserName, clientContextFactory, request.Payload.TenantUrl, LazyDb.Value);
             // Reviewer edits to payload, URL and comment are applied before the state change, so
             // creation and the rejection mail use the edited values.
