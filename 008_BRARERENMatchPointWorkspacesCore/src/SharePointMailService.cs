@@ -49,7 +49,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
                     }
                     catch (Exception ex)
                     {
-                        this.logger?.LogError("Could not send Email to " + identityEmailAddress, ex);
+                        this.logger?.LogError(ex, "Could not send Email to " + identityEmailAddress);
                     }
                 }
             }

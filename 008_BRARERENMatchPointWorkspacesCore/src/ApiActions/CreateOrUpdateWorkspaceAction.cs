@@ -285,7 +285,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
 
                                     using (ClientContext ctx = ClientContextFactory.Create(WorkspaceUrl, false))
                                     {
-                                        ctx.Web.Lists.GetByTitle(WorkspaceConstants.WorkspaceListName).DeleteObject();
+                                        WorkspaceHelper.GetWorkspaceList(ctx)?.DeleteObject();
                                         ctx.ExecuteQuery();
                                     }
 
@@ -464,10 +464,11 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
 
         private Dictionary<string, string> ValidateInput(WorkspacePayload payload, int workspaceJobId, WorkspaceTypeConfigDTO wsConfig)
         {
-            // Defaults are merged before validation so required fields with configured defaults
-            // pass. ValidateWorkspaceConfig runs after the merge, so a null config fails there.
-            payload.Values = MergeWithDefaultValues(payload.Values, wsConfig);
+            // ValidateWorkspaceConfig runs before the merge, so a null config fails there. Defaults
+            // are merged before the payload is validated so required fields with configured
+            // defaults pass.
             ValidateWorkspaceConfig(payload, wsConfig);
+            payload.Values = MergeWithDefaultValues(payload.Values, wsConfig);
 
             CreationOptions creationOptions = wsConfig.CreationOptions;
             UrlGenerationMode urlGenerationMode = creationOptions.UrlGeneration.Mode;
@@ -839,10 +840,10 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                     .ContinueWith(result =>
                     {
                         // The continuation runs after the calling task's context is gone, so it
-                        // opens its own database context.
+                        // opens its own database context. A failed poll marks the job as Error.
                         using (WorkspacesDbContext context = new WorkspacesDbContext(dbConnectionString))
                         {
-                            WorkspaceJobManager.UpdateStatus(new TenantScopedWorkspacesDb(context, db.Tenant.TenantId), workspaceJobId, WorkspaceJobStatus.AppsInstalled, WorkspaceJobStatus.InstallingApps, "Apps Installed.");
+                            WorkspaceJobManager.UpdateStatus(new TenantScopedWorkspacesDb(context, db.Tenant.TenantId), workspaceJobId, result.IsFaulted ? WorkspaceJobStatus.Error : WorkspaceJobStatus.AppsInstalled, WorkspaceJobStatus.InstallingApps, result.IsFaulted ? result.Exception.GetBaseException().Message : "Apps Installed.");
                         }
                     });
             });
