@@ -72,6 +72,20 @@ namespace BRAREREN.MatchPoint.Governance.Core.Tests
         }
 
         [Fact]
+        public void Sync_TakesThePublishDateFromTheNewestVersion()
+        {
+            AddGovernanceFields();
+            SetFields(Draft, ("Modified", DateTime.UtcNow.AddDays(-20)));
+            var item = Item(Draft);
+            item.File.Publish("");
+            item.Context.ExecuteQuery();
+
+            PublishingHelper.SyncItem(Db, StoredResource(), Item(Draft), Draft, null);
+
+            Assert.True((DateTime)Item(Draft)[Constants.PublishDateFieldInternalName] > DateTime.UtcNow.AddDays(-1));
+        }
+
+        [Fact]
         public void Disable_UnsubscribesAndClearsTheStoredSubscription()
         {
             StoredResource();
@@ -101,6 +115,24 @@ namespace BRAREREN.MatchPoint.Governance.Core.Tests
             using var db = Fresh();
             Assert.True(db.PublishingItems.Single(i => i.ItemId == Draft).IsPublished);
             Assert.NotNull(db.PublishingResources.Single().ChangeToken);
+        }
+
+        [Fact]
+        public void WebHook_KeepsTheChangeTokenWhenAnItemFailsSoItsChangeIsReadAgain()
+        {
+            AddGovernanceFields();
+            var resource = StoredResource();
+            var item = Item(Draft);
+            item.File.Publish("");
+            item.Context.ExecuteQuery();
+
+            Assert.ThrowsAny<Exception>(() => new WebHookCallbackAction<PublishingItem, PublishingResource>(Log, Context, Factory, null, Notification(resource),
+                Context.PublishingResources, (db, r, spItem, id, changes) => throw new InvalidOperationException("sync failed"), FarmId).Execute());
+            new WebHookCallbackAction<PublishingItem, PublishingResource>(Log, Context, Factory, null, Notification(resource),
+                Context.PublishingResources, PublishingHelper.SyncItem, FarmId).Execute();
+
+            using var fresh = Fresh();
+            Assert.True(fresh.PublishingItems.Single(i => i.ItemId == Draft).IsPublished);
         }
 
         [Fact]

@@ -193,6 +193,24 @@ namespace BRAREREN.MatchPoint.Governance.Core.Tests
         }
 
         [Fact]
+        public void FirstSync_ClearsTheLastRevisionOnlyOnAListWhoseVersionHistoryWasOffBefore()
+        {
+            AddGovernanceFields();
+            SetFields(Published, ("Modified", Today.AddDays(-20)));
+            var list = Item(Draft).ParentList;
+            list.RootFolder.Properties[Constants.IsVersionHistoryDisabledBeforeRevisionsProperty] = true;
+            list.RootFolder.Update();
+            list.Context.ExecuteQuery();
+
+            RevisionsHelper.SyncItems(Db, StoredResource(), list, false, Log);
+            var diff = RevisionsHelper.GetDiff(new RevisionsItem(), new ApiRevisionsItem { IsPublished = true }, 0, false, Today.AddDays(-20));
+
+            using var db = Fresh();
+            Assert.Equal(Today, db.RevisionsItems.Single(i => i.ItemId == Published).LastRevisionDate.Value.Date);
+            Assert.Equal(Today.AddDays(-20), diff.DbItem.LastRevisionDate);
+        }
+
+        [Fact]
         public void AnItemInterval_MovesTheNextDateFromTheLastRevision()
         {
             var last = Today.AddDays(-3);
@@ -202,6 +220,18 @@ namespace BRAREREN.MatchPoint.Governance.Core.Tests
 
             Assert.Equal((10, last.AddDays(10)), (diff.DbItem.RevisionInterval, diff.DbItem.NextRevisionDate));
             Assert.Equal(last.AddDays(10), diff.SpItem.NextRevisionDate);
+        }
+
+        [Fact]
+        public void AnItemIntervalSetWithARevision_CountsTheNextDateWithTheNewInterval()
+        {
+            var last = Today.AddDays(-3);
+            var db = new RevisionsItem { LastRevisionDate = last, NextRevisionDate = last.AddDays(30), IsPublished = true };
+
+            var diff = RevisionsHelper.GetDiff(db, new ApiRevisionsItem { LastRevisionDate = Today, NextRevisionDate = last.AddDays(30), RevisionInterval = 10, IsPublished = true }, 30);
+
+            Assert.Equal(10, diff.DbItem.RevisionInterval);
+            Assert.Equal(diff.DbItem.LastRevisionDate.Value.AddDays(10), diff.DbItem.NextRevisionDate);
         }
     }
 }

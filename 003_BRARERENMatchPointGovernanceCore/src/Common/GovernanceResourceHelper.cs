@@ -91,7 +91,9 @@ public static class GovernanceResourceHelper
                 }
             }
 
-            resource.ChangeToken = ChangeDetector.GetChangeToken(list).Result;
+            // The token stays put after a failed item, so its change is read again next time.
+            if (!hasError)
+                resource.ChangeToken = ChangeDetector.GetChangeToken(list).Result;
 
         }
 

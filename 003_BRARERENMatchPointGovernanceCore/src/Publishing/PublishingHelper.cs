@@ -209,9 +209,9 @@ namespace BRAREREN.MatchPoint.Governance.Core.Publishing
             }
             else
             {
-                // Takes the last version in collection order. This is null when there are no
-                // versions, and the caller would then throw when reading Created.
-                return ListItemVersionCol.LastOrDefault();
+                // Takes the first version, the newest in collection order. This is null when there
+                // are no versions, and the caller would then throw when reading Created.
+                return ListItemVersionCol.FirstOrDefault();
             }
         }
     }

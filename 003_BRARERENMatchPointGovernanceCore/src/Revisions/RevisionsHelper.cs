@@ -21,9 +21,6 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
         //--- CONSTANTS -------------------------------------------------------
         public const int DefaultIntervalInDays = Constants.DefaultRevisionInterval;
 
-        //--- PRIVATE MEMBERS -------------------------------------------------------
-        private static bool _shouldSetLastRevisionDateEmpty;
-
         public static void SyncItems(TenantScopedGovernanceDb db, RevisionsResource resource, List list, ILogger logger = null)
         {
             SyncItems(db, resource, list, isDev: false, logger: logger);
@@ -32,8 +29,8 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
         public static void SyncItems(TenantScopedGovernanceDb db, RevisionsResource resource, List list, bool isDev, ILogger logger)
         {
             // Both checks are needed because the indexer throws when the key is missing.
-            _shouldSetLastRevisionDateEmpty = list.RootFolder.Properties.FieldValues.ContainsKey(Constants.IsVersionHistoryDisabledBeforeRevisionsProperty)
-                                              && Convert.ToBoolean(list.RootFolder.Properties[Constants.IsVersionHistoryDisabledBeforeRevisionsProperty]);
+            var shouldSetLastRevisionDateEmpty = list.RootFolder.Properties.FieldValues.ContainsKey(Constants.IsVersionHistoryDisabledBeforeRevisionsProperty)
+                                                 && Convert.ToBoolean(list.RootFolder.Properties[Constants.IsVersionHistoryDisabledBeforeRevisionsProperty]);
 
             list.DoForAllItems(item =>
             {
@@ -41,7 +38,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
                 {
                     // Each item is caught on its own, so one bad item is logged and the rest of
                     // the list still syncs.
-                    SyncItem(db, resource, new SpRevisionItem(item), isDev: isDev);
+                    SyncItem(db, resource, new SpRevisionItem(item), isDev: isDev, shouldSetLastRevisionDateEmpty: shouldSetLastRevisionDateEmpty);
                 }
                 catch (Exception e)
                 {
@@ -73,14 +70,15 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             RevisionsResource resource,
             SpRevisionItem spItem,
             bool isDev = false,
-            bool isOnPrem = false)
+            bool isOnPrem = false,
+            bool shouldSetLastRevisionDateEmpty = false)
         {
             if (spItem == null)
             {
                 throw new Exception("Item must not be null");
             }
 
-            return SyncItem(db, resource, spItem, spItem.ItemId, isDev: isDev, isOnPrem: isOnPrem);
+            return SyncItem(db, resource, spItem, spItem.ItemId, isDev: isDev, isOnPrem: isOnPrem, shouldSetLastRevisionDateEmpty: shouldSetLastRevisionDateEmpty);
         }
 
 
@@ -92,7 +90,8 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             SpRevisionItem spItem,
             int spItemId,
             bool isDev,
-            bool isOnPrem)
+            bool isOnPrem,
+            bool shouldSetLastRevisionDateEmpty = false)
         {
             if (resource == null)
             {
@@ -127,7 +126,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
 
             //--- COMPUTE DIFF BEWTEEN DB ITEM AND SP ITEM -------------------------------------------
 
-            RevisionsItemsDiff diff = GetDiff(dbItem, spItem, resourceInterval: resource.RevisionInterval, isDev: isDev, LastMajorVersionDate: spItem.LastMajorVersionDate);
+            RevisionsItemsDiff diff = GetDiff(dbItem, spItem, resourceInterval: resource.RevisionInterval, isDev: isDev, LastMajorVersionDate: spItem.LastMajorVersionDate, shouldSetLastRevisionDateEmpty: shouldSetLastRevisionDateEmpty);
 
             // The database is written before the list item. If the list update throws, the
             // database already holds the new values, and the next sync compares against them.
@@ -171,7 +170,8 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             IRevisionsItem spItem,
             int resourceInterval = 0,
             bool isDev = false,
-            DateTime? LastMajorVersionDate = null)
+            DateTime? LastMajorVersionDate = null,
+            bool shouldSetLastRevisionDateEmpty = false)
         {
             // Trimmed to whole seconds so that later comparisons with list dates, which have no
             // sub-second part, do not flag false changes.
@@ -184,7 +184,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             if (dbItem.IsEmpty())
             {
                 DateTime? lastRevisionDate;
-                if (!_shouldSetLastRevisionDateEmpty)
+                if (!shouldSetLastRevisionDateEmpty)
                 {
                     lastRevisionDate = spItem.LastRevisionDate ?? LastMajorVersionDate;
                 }
@@ -307,13 +307,13 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
 
         /// <summary>
         /// The review date parameter is always today in the calls shown. The next date uses
-        /// dbItem's interval, which is the value stored before this diff.
+        /// spItem's interval, the one this diff stores.
         /// </summary>
         private static void SetLastRevisionDate(IRevisionsItem dbItem, IRevisionsItem spItem, RevisionsItemsDiff diff, DateTime lastRevisionDate, int resourceInterval, bool isDev, DateTime? LastMajorVersionDate = null)
         {
             diff.DbItem.LastRevisionDate = lastRevisionDate;
 
-            var newNextRevisionDate = AddInterval(lastRevisionDate, dbItem, resourceInterval, isDev);
+            var newNextRevisionDate = AddInterval(lastRevisionDate, spItem, resourceInterval, isDev);
 
             // compute new next revision date and set fields accordingly in SP item
             diff.DbItem.NextRevisionDate = newNextRevisionDate;
@@ -506,7 +506,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
                 // Clearing the next date makes the sync recompute it with the new resource
                 // interval. Items whose gap was changed by hand do not match the filter and are
                 // left alone.
-                UpdateItem(db, ctx, list, new RevisionItemChanges() { ItemId = item.ItemId, NextRevisionDate = null });
+                UpdateItem(db, ctx, list, new RevisionItemChanges() { ItemId = item.ItemId, NextRevisionDate = null }, isDev: isDev);
             }
         }
     }

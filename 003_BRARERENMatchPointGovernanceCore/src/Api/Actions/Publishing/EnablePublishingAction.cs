@@ -41,8 +41,13 @@ namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Publishing
                 // A null factory is passed here, unlike the revisions action, which builds its
                 // resource through a factory.
                 var resource = GovernanceResourceHelper.EnsureResource<PublishingResource>(Logger, Db.PublishingResources, webHookSubscriber, spHelper, list, null);
+                // The background task opens its own client context, since ctx is disposed once
+                // the method returns.
                 StartAsyncTask(scopedDb =>
-                    PublishingHelper.SyncItems(scopedDb, resource, list, false, null, null));
+                {
+                    using (var taskCtx = ClientContextFactory.Create(WebUrl, false))
+                        PublishingHelper.SyncItems(scopedDb, resource, taskCtx.Web.GetListById(Guid.Parse(ListId)), false, null, null);
+                });
                 return PublishingApiResource.FromResource(resource);
             }
         }

@@ -54,11 +54,12 @@ namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Revisions
                     // The new interval is saved before the background sync starts, so the sync
                     // reads the updated resource.
                     resource = Db.RevisionResources.AddOrUpdate(resource);
-                    // The background task uses the same client context and list as this request,
-                    // while the using block disposes ctx once the method returns.
+                    // The background task opens its own client context, since the using block
+                    // disposes ctx once the method returns.
                     StartAsyncTask(scopedDb =>
                     {
-                        RevisionsHelper.SyncResourceRevisionInterval(scopedDb, list, ctx, resource, oldRevisionInterval, envSettings.IsDev);
+                        using (var taskCtx = ClientContextFactory.Create(WebUrl, false))
+                            RevisionsHelper.SyncResourceRevisionInterval(scopedDb, taskCtx.Web.GetListById(Guid.Parse(ListId)), taskCtx, resource, oldRevisionInterval, envSettings.IsDev);
                     });
                 }
                 else
@@ -70,7 +71,8 @@ namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Revisions
                         () => new RevisionsResource { RevisionInterval = this.revisionInterval });
                     StartAsyncTask(scopedDb =>
                         {
-                            RevisionsHelper.SyncItems(scopedDb, resource, list, envSettings.IsDev, Logger);
+                            using (var taskCtx = ClientContextFactory.Create(WebUrl, false))
+                                RevisionsHelper.SyncItems(scopedDb, resource, taskCtx.Web.GetListById(Guid.Parse(ListId)), envSettings.IsDev, Logger);
                         });
                 }
                 return RevisionsApiResource.FromResource(resource);
