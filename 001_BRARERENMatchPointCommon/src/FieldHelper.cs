@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using System.Threading.Tasks;
 using BRAREREN.MatchPoint.Common.Events.FluentApi.Shared;
 using Microsoft.SharePoint.Client;
@@ -232,21 +233,21 @@ namespace BRAREREN.MatchPoint.Common
 
         private static Field EnsureBaseChoice(FieldCollection fields, string name, List<string> choices, string choiceType, MuiString muiString = null, bool forceAdd = false, string internalName = null, AddFieldOptions addFieldOptions = AddFieldOptions.AddFieldInternalNameHint)
         {
-            // The existing-field lookup uses name even when internalName is given, unlike
-            // EnsureSimpleField, which looks up internalName.
-            return EnsureField(name, fields, () =>
+            // The lookup and the schema both use internalName when it is given, as in
+            // EnsureSimpleField, so a second call finds the field instead of adding it again.
+            return EnsureField(internalName ?? name, fields, () =>
             {
-                // Choice values are inserted unescaped, so a value containing XML markup or quotes
-                // alters the schema.
+                // Choice values and the title are XML-escaped, so markup, ampersands or quotes in
+                // them stay text. No choices give an empty choice list.
                 string choicesXml = "";
-                foreach (var choice in choices)
+                foreach (var choice in choices ?? new List<string>())
                 {
-                    choicesXml += $"<CHOICE>{choice}</CHOICE>";
+                    choicesXml += $"<CHOICE>{SecurityElement.Escape(choice)}</CHOICE>";
                 }
 
                 // The display name is the title in the web's default language when present,
                 // otherwise the name itself.
-                return $"<Field Type='{choiceType}' Name='{internalName ?? name}' StaticName='{internalName ?? name}' DisplayName='{TryGetInWebLanguage(fields.Context as ClientContext, muiString) ?? name}' " +
+                return $"<Field Type='{choiceType}' Name='{internalName ?? name}' StaticName='{internalName ?? name}' DisplayName='{SecurityElement.Escape(TryGetInWebLanguage(fields.Context as ClientContext, muiString) ?? name)}' " +
                        $"Format='Dropdown'>" +
                        $"<CHOICES>{choicesXml}</CHOICES></Field>";
             }, forceAdd, muiString, addFieldOptions);
@@ -258,7 +259,7 @@ namespace BRAREREN.MatchPoint.Common
             // The lookup and the schema both use internalName when it is given, so a second call
             // finds the field instead of adding it again.
             return EnsureField(internalName ?? name, fields, () =>
-                $"<Field Type='{type}' Name='{internalName ?? name}' StaticName='{internalName ?? name}' DisplayName='{TryGetInWebLanguage(fields.Context as ClientContext, muiString) ?? name}' " +
+                $"<Field Type='{type}' Name='{internalName ?? name}' StaticName='{internalName ?? name}' DisplayName='{SecurityElement.Escape(TryGetInWebLanguage(fields.Context as ClientContext, muiString) ?? name)}' " +
                    $"{(multi ? "Mult='TRUE'" : "")}/>"
                 , forceAdd, muiString, addFieldOptions);
         }
@@ -479,8 +480,7 @@ namespace BRAREREN.MatchPoint.Common
                     break;
                 case FieldType.Choice:
                     AdditionalChoiceProps singleChoiceProps = FieldHelper.GetAdditionalProps<AdditionalChoiceProps>(fieldSpec);
-                    // With no choice props the list is null, and building the schema then fails
-                    // when enumerating the choices.
+                    // With no choice props the list is null, and the field gets no choices.
                     EnsureChoice(fields, fieldSpec.Id, singleChoiceProps?.Choices.Select(c => c.Value).ToList(), fieldSpec.Label, false);
                     break;
                 case FieldType.MultiChoice:

@@ -91,6 +91,7 @@ namespace BRAREREN.MatchPoint.Common
         /// </summary>
         public static Term EnsureChildTerm(ClientContext ctx, Term parentTerm, string termName, int lcid)
         {
+            var termStore = TaxonomySession.GetTaxonomySession(ctx).GetDefaultSiteCollectionTermStore();
             ctx.Load(parentTerm);
             ctx.ExecuteQueryRetry();
             var terms = parentTerm.Terms;
@@ -100,6 +101,8 @@ namespace BRAREREN.MatchPoint.Common
             ctx.ExecuteQueryRetry();
             var term = terms.FirstOrDefault();
             term = term ?? parentTerm.CreateTerm(termName, lcid, Guid.NewGuid());
+            // Term store changes persist only when committed in the same request.
+            termStore.CommitAll();
             ctx.Load(term);
             ctx.ExecuteQueryRetry();
             term.IsAvailableForTagging = false;
@@ -108,6 +111,7 @@ namespace BRAREREN.MatchPoint.Common
                 term.Deprecate(false);
             }
 
+            termStore.CommitAll();
             ctx.ExecuteQueryRetry();
 
             return term;
@@ -128,7 +132,7 @@ namespace BRAREREN.MatchPoint.Common
 
         /// <summary>
         /// Like DeprecateTerm, the rename is queued but not executed here. UpdateUsedTermsOnSite is
-        /// queued so that tagged values on the site follow the new name.
+        /// queued after the commit so that tagged values on the site follow the new name.
         /// </summary>
         public static Term RenameTerm(ClientContext ctx, Guid termGuid, string newName)
         {
@@ -136,8 +140,8 @@ namespace BRAREREN.MatchPoint.Common
             var termStore = session.GetDefaultSiteCollectionTermStore();
             var term = termStore.GetTerm(termGuid);
             term.Name = newName;
-            termStore.UpdateUsedTermsOnSite(ctx.Site);
             termStore.CommitAll();
+            termStore.UpdateUsedTermsOnSite(ctx.Site);
             return term;
         }
     }

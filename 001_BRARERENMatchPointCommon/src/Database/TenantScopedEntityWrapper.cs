@@ -70,10 +70,10 @@ namespace BRAREREN.MatchPoint.Common.Database
             }
             else
             {
-                // Values are copied before validation, so a rejected update leaves the tracked
-                // entity changed but unsaved.
-                dbContext.Entry(exists).CurrentValues.SetValues(entity);
+                // Validates before copying, so a rejected update leaves the tracked entity unchanged
+                // and a missing tenant id is filled in before it reaches the tracked entity.
                 ValidateTenant(entity);
+                dbContext.Entry(exists).CurrentValues.SetValues(entity);
             }
 
             dbContext.SaveChanges();

@@ -9,6 +9,7 @@ using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.SharePoint.Client;
 
 namespace BRAREREN.MatchPoint.Common.Jobs
@@ -52,7 +53,8 @@ namespace BRAREREN.MatchPoint.Common.Jobs
         {
             this.db = db;
             this.clientContextFactoryFactory = clientContextFactoryFactory;
-            this.logger = logger;
+            // Without a logger nothing is logged; the static helpers then get NullLogger.Instance.
+            this.logger = logger ?? NullLogger.Instance;
         }
 
         /// <summary>
@@ -115,8 +117,8 @@ namespace BRAREREN.MatchPoint.Common.Jobs
             {
                 ListItemCollection spItems = await GetListItems(info, ctx, logger);
 
-                // Null means the context could not be created or the list ID was not found on the
-                // web.
+                // Null means the context could not be created, the list ID was not found on the
+                // web or the items could not be loaded.
                 if (spItems == null)
                 {
                     Log("No items found in SharePoint list '" + info.ListUrl +"', List in SP may be deleted.");
@@ -268,8 +270,7 @@ namespace BRAREREN.MatchPoint.Common.Jobs
             {
                 logger.LogTrace("Action: Executing async query to get the SharePoint items from the list " + info.ListUrl);
                 // Load calls only queue work; nothing is fetched until ExecuteQueryAsync runs. If
-                // it fails, the unloaded collection is still returned, and reading Count later can
-                // then throw.
+                // it fails, null is returned instead of the unloaded collection.
                 await docLibrary.Context.ExecuteQueryAsync();
                 logger.LogTrace("Action: Succesfully executed the async query to get the SharePoint items from the list " + info.ListUrl);
             }
@@ -277,6 +278,7 @@ namespace BRAREREN.MatchPoint.Common.Jobs
             {
                 logger.LogTrace("Action: Failed to execute query to get the SharePoint items from the list " + info.ListUrl);
                 logger.LogError("Action Error: " + ex.Message);
+                spItems = null;
             }
 
             return spItems;
@@ -333,8 +335,8 @@ namespace BRAREREN.MatchPoint.Common.Jobs
 
             if (ex == null)
             {
-                // Logging is skipped when no logger is set, but the static helpers call the logger
-                // directly and need one.
+                // The constructor replaces a missing logger with NullLogger.Instance, which the
+                // static helpers also call directly.
                 this.logger?.LogInformation(logMessage);
             }
             else

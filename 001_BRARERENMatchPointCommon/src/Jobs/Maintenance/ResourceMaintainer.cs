@@ -54,7 +54,19 @@ namespace BRAREREN.MatchPoint.Common.Jobs.Maintenance
             }
             catch (Exception ex)
             {
-                OnResourceMaintenanceError(ex, resource, tenantScopedDb);
+                // Storing the error can fail too, e.g. with the database unavailable; that must not
+                // keep the failure out of the job log or stop the run.
+                try
+                {
+                    OnResourceMaintenanceError(ex, resource, tenantScopedDb);
+                }
+                catch (Exception storeEx)
+                {
+                    logger.LogError(storeEx,
+                        "Failed to store the maintenance error for resource " + resource.ResourceUrl + ": " +
+                        GetExceptionMessage(storeEx));
+                }
+
                 jobLog.FailedResources.Add(new FailedResource
                 {
                     ResourceUrl = resource.ResourceUrl,

@@ -92,7 +92,8 @@ namespace BRAREREN.MatchPoint.Common.SharePoint.WebHooks
                         }
                     }
                 }
-                while (changes.Count >= changeQuery.FetchLimit);
+                // An empty page ends the loop, also with FetchLimit at its client default of 0.
+                while (changes.Count > 0 && changes.Count >= changeQuery.FetchLimit);
 
                 return items;
             }
