@@ -32,7 +32,8 @@ namespace Microsoft.SharePoint.Client
         public bool SecurityPolicy { get; set; }
         public bool DeleteObject { get; set; }
         public ChangeToken ChangeTokenStart { get; set; }
-        public long FetchLimit { get; set; } = 1000;
+        /// <summary>0, the client default, lets the server return its default of 1000 changes.</summary>
+        public long FetchLimit { get; set; }
 
         internal bool Wants(ChangeType type)
         {
@@ -72,7 +73,7 @@ namespace Microsoft.SharePoint.Client
             var start = q.ChangeTokenStart?.StringValue;
             var wants = Enum.GetValues(typeof(ChangeType)).Cast<ChangeType>().Where(q.Wants).ToList();
             var items = q.Item || q.File;
-            var limit = q.FetchLimit;
+            var limit = q.FetchLimit > 0 ? q.FetchLimit : 1000;
             return new ChangeCollection
             {
                 ctx = ctx,

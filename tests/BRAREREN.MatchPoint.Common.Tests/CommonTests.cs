@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using BRAREREN.License.Core;
 using BRAREREN.MatchPoint.Common.ApiActions;
+using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.Exceptions;
 using BRAREREN.MatchPoint.Common.Jobs;
+using BRAREREN.MatchPoint.Common.Jobs.Maintenance;
 using BRAREREN.MatchPoint.Common.Serializers;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
+using BRAREREN.MatchPoint.Tests;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -119,6 +123,45 @@ namespace BRAREREN.MatchPoint.Common.Tests
             Assert.Null(subscription.NotificationUrl);
         }
 
+        [Fact]
+        public void TenantScopedEntityWrapper_UpdateKeepsTheRowInItsTenant()
+        {
+            var connectionString = TestDatabase.Create();
+            int ownId, configId;
+            using (var db = new TestDb(connectionString))
+            {
+                var own = Tenant.EnsureTenant(db, "own", null);
+                var other = Tenant.EnsureTenant(db, "other", null);
+                var configs = new TenantScopedEntityWrapper<MetadataConfig, TestDb>(db, db.MetadataConfigs, own, null);
+                ownId = own.Id;
+                configId = configs.AddOrUpdate(new MetadataConfig { Key = "k1", Value = "v1" }).Id;
+
+                configs.AddOrUpdate(new MetadataConfig { Id = configId, Key = "k1", Value = "v2" });
+                Assert.Throws<Exception>(() => configs.AddOrUpdate(new MetadataConfig { Id = configId, TenantId = other.Id, Key = "k1", Value = "v3" }));
+                db.SaveChanges();
+            }
+
+            using (var db = new TestDb(connectionString))
+            {
+                var stored = db.MetadataConfigs.Single(c => c.Id == configId);
+                Assert.Equal((ownId, "v2"), (stored.TenantId, stored.Value));
+            }
+        }
+
+        [Fact]
+        public async Task ResourceMaintainer_RecordsAFailedRenewalWhenTheErrorCannotBeStored()
+        {
+            var logger = new RecordingLogger();
+            var log = new TenantMaintenanceJobLog();
+            var maintainer = new ResourceMaintainer<MaintainedResource, MaintenanceError, MaintenanceJob, TenantMaintenanceJob>(
+                logger, new FailingSubscriber(), new UnavailableMaintenanceDb(), log);
+
+            await maintainer.ProcessResource(new MaintainedResource { ResourceUrl = "https://host/sites/a/docs" });
+
+            Assert.Equal("https://host/sites/a/docs", log.FailedResources.Single().ResourceUrl);
+            Assert.Contains(logger.Errors, e => e.Exception.Message == "renewal failed");
+        }
+
         private class TestAction : IAction
         {
             private readonly Action action;
@@ -153,6 +196,36 @@ namespace BRAREREN.MatchPoint.Common.Tests
         private class CallbackProvider : IWebHookCallbackUrlProvider
         {
             public string GetWebHookCallbackUrl(string webUrl) => UrlUtil.Combine(webUrl, "_vti_bin/callback");
+        }
+
+        private class MaintainedResource : BaseResource
+        {
+        }
+
+        private class MaintenanceError : BaseResourceMaintenanceError<MaintainedResource>
+        {
+        }
+
+        private class MaintenanceJob : BaseMaintenanceJob
+        {
+        }
+
+        private class TenantMaintenanceJob : BaseTenantMaintenanceJob<MaintenanceJob>
+        {
+        }
+
+        private class FailingSubscriber : ISubscribeWebHook<MaintainedResource>
+        {
+            public Task<MaintainedResource> SubscribeWebHook(string resourceUrl) => throw new InvalidOperationException("renewal failed");
+        }
+
+        // The database is unavailable: storing a maintenance error throws.
+        private class UnavailableMaintenanceDb : ITenantScopedMaintenanceJobsDb<MaintainedResource, MaintenanceError, MaintenanceJob, TenantMaintenanceJob>
+        {
+            public ITenantScopedEntityWrapper<MaintainedResource> Resources => null;
+            public IQueryable<MaintenanceError> MaintenanceErrors => throw new InvalidOperationException("database unavailable");
+            public IMaintenanceJobsDbContext<MaintenanceJob, TenantMaintenanceJob> GetMaintenanceDbContext() => throw new InvalidOperationException("database unavailable");
+            public void AddOrUpdateMaintenanceError(MaintenanceError resourceMaintenanceError) => throw new InvalidOperationException("database unavailable");
         }
     }
 
@@ -189,5 +262,30 @@ namespace BRAREREN.MatchPoint.Common.Tests
                 Errors.Add((eventId, exception));
             }
         }
+    }
+
+    // An EF6 context over the tables of the test database, as the parts' contexts map them.
+    public class TestDb : DbContext, ITenantScopedDbContext
+    {
+        public TestDb(string connectionString) : base(connectionString)
+        {
+        }
+
+        public DbSet<Tenant> Tenants { get; set; }
+        public DbSet<MetadataConfig> MetadataConfigs { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder builder)
+        {
+            builder.Entity<Tenant>().Property(t => t.Features).HasColumnName("GovernanceFeatures");
+        }
+    }
+
+    public class MetadataConfig : ITenantScopedEntity
+    {
+        public int Id { get; set; }
+        public int TenantId { get; set; }
+        public Tenant Tenant { get; set; }
+        public string Key { get; set; }
+        public string Value { get; set; }
     }
 }

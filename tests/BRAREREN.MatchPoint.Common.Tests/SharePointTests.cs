@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using BRAREREN.MatchPoint.Common.Context;
 using BRAREREN.MatchPoint.Common.Database;
+using BRAREREN.MatchPoint.Common.Jobs;
 using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using Microsoft.SharePoint.Client;
@@ -69,6 +72,23 @@ namespace BRAREREN.MatchPoint.Common.Tests
         }
 
         [Fact]
+        public async Task ChangeDetector_StopsAtTheFirstEmptyPage()
+        {
+            InMemorySharePoint.AddList(site, "Notes");
+            string token;
+            using (var ctx = factory.Create(site))
+            {
+                token = await ChangeDetector.GetChangeToken(ctx.Web.Lists.GetByTitle("Notes"));
+            }
+
+            var detector = new ChangeDetector(factory, new SharePointHelper(factory));
+            var run = Task.Run(() => detector.GetChangedItems(site + "/Lists/Notes", token));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "GetChangedItems did not return");
+            Assert.Empty(run.Result);
+        }
+
+        [Fact]
         public async Task FieldHelper_EnsuresFieldsFromSpecsOnce()
         {
             var termSetId = InMemorySharePoint.AddTermSet("Departments");
@@ -95,6 +115,29 @@ namespace BRAREREN.MatchPoint.Common.Tests
                 Assert.Equal("Notes (en)", (await FieldHelper.GetTitleResource(ctx.Web.Lists.GetByTitle("Projects"), added[0]))[1033]);
                 var ex = Assert.Throws<Exception>(() => FieldHelper.EnsureField(fields, new Spec("MP_Unbound", FieldType.Taxonomy, null)));
                 Assert.Contains("Failed to validate", ex.Message);
+            }
+        }
+
+        [Fact]
+        public void FieldHelper_EnsuresAChoiceFieldByItsInternalNameWithMarkupInItsValues()
+        {
+            InMemorySharePoint.AddList(site, "Orders");
+            using (var ctx = factory.Create(site))
+            {
+                var fields = ctx.Web.Lists.GetByTitle("Orders").Fields;
+                var title = new MuiString { { 1033, "Partner's <R&D> phase" } };
+
+                FieldHelper.EnsureChoice(fields, "Phase", new List<string> { "R&D", "Q<1>", "Partner's" }, title, false, "MP_Phase");
+                FieldHelper.EnsureChoice(fields, "Phase", new List<string> { "R&D" }, title, false, "MP_Phase");
+                FieldHelper.EnsureNumber(fields, "Cost", new MuiString { { 1033, "Partner's cost" } });
+                ctx.ExecuteQuery();
+
+                var added = fields.ToList().Where(f => f.InternalName.StartsWith("MP_Phase")).ToList();
+                Assert.Equal(new[] { "MP_Phase" }, added.Select(f => f.InternalName));
+                var schema = XElement.Parse(added[0].SchemaXml);
+                Assert.Equal("Partner's <R&D> phase", (string)schema.Attribute("DisplayName"));
+                Assert.Equal(new[] { "R&D", "Q<1>", "Partner's" }, schema.Descendants("CHOICE").Select(c => c.Value));
+                Assert.Equal("Partner's cost", (string)XElement.Parse(fields.ToList().Single(f => f.InternalName == "Cost").SchemaXml).Attribute("DisplayName"));
             }
         }
 
@@ -128,6 +171,34 @@ namespace BRAREREN.MatchPoint.Common.Tests
                 Assert.Equal(new[] { "a", "b" }, (string[])item["Tags"]);
                 Assert.Throws<ArgumentOutOfRangeException>(() => FieldHelper.WriteFieldValue(ctx, item, (FieldType)99, "Title", "x"));
             }
+        }
+
+        [Fact]
+        public async Task ItemsAction_WithoutALoggerGoesOnWithTheNextListWhenAListFailsToLoad()
+        {
+            var archive = site + "/archive";
+            InMemorySharePoint.AddWeb(archive, "Archive");
+            var oldList = InMemorySharePoint.AddList(archive, "Old");
+            var oldItem = InMemorySharePoint.AddItem(archive, "Old", new Dictionary<string, object> { { "Title", "old" } });
+            var currentList = InMemorySharePoint.AddList(site, "Current");
+            var currentItem = InMemorySharePoint.AddItem(site, "Current", new Dictionary<string, object> { { "Title", "current" } });
+            var tenant = new Tenant { TenantId = "tenant-1", Features = (int)TrackedFeatures.Tracking };
+            // The old list is deleted after the action found it and before its items are loaded.
+            var factories = new InterruptingFactory(archive, () =>
+            {
+                using (var ctx = new ClientContext(archive))
+                {
+                    ctx.Web.Lists.GetById(oldList).DeleteObject();
+                    ctx.ExecuteQuery();
+                }
+            });
+            var action = new TouchAction(factories,
+                new TrackedItem { ItemId = oldItem, Tenant = tenant, Resource = new TrackedList { ResourceUrl = archive + "/Lists/Old", ResourceId = oldList.ToString() } },
+                new TrackedItem { ItemId = currentItem, Tenant = tenant, Resource = new TrackedList { ResourceUrl = site + "/Lists/Current", ResourceId = currentList.ToString() } });
+
+            await action.Execute();
+
+            Assert.Equal(new[] { site + "/Lists/Current#" + currentItem }, action.Touched);
         }
 
         [Fact]
@@ -210,6 +281,79 @@ namespace BRAREREN.MatchPoint.Common.Tests
 
             public void RemoveRange(List<Resource> entitiesToRemove) => entitiesToRemove.ForEach(Remove);
             public void Remove(Resource entityToRemove) => items.Remove(entityToRemove);
+        }
+
+        private enum TrackedFeatures
+        {
+            None = 0,
+            Tracking = 1
+        }
+
+        private class TrackedList : BaseResource
+        {
+        }
+
+        private class TrackedItem : IBaseItem<TrackedList>
+        {
+            public int Id { get; set; }
+            public int TenantId { get; set; }
+            public Tenant Tenant { get; set; }
+            public int ItemId { get; set; }
+            public int ResourceId { get; set; }
+            public TrackedList Resource { get; set; }
+        }
+
+        // Built without a logger; the items come from memory instead of the database.
+        private class TouchAction : BaseItemsAction<TrackedItem, TrackedList, TrackedFeatures>
+        {
+            private readonly TrackedItem[] items;
+            public readonly List<string> Touched = new List<string>();
+
+            public TouchAction(IClientContextFactoryFactory factories, params TrackedItem[] items)
+                : base(new DbContext("Data Source=unused.db"), factories, null)
+            {
+                this.items = items;
+            }
+
+            protected override TrackedFeatures RequiredFeatures => TrackedFeatures.Tracking;
+            public override IQueryable<TrackedItem> GetItemsQueryable(DbSet<TrackedItem> dbSet) => items.AsQueryable();
+            public override void ProcessItem(TrackedItem dbItem, ListItem spItem) => Touched.Add(dbItem.Resource.ResourceUrl + "#" + spItem.Id);
+        }
+
+        // Runs interrupt before the second request of each context opened on the given web.
+        private class InterruptingFactory : IClientContextFactory, IClientContextFactoryFactory
+        {
+            private readonly string web;
+            private readonly Action interrupt;
+
+            public InterruptingFactory(string web, Action interrupt)
+            {
+                this.web = web;
+                this.interrupt = interrupt;
+            }
+
+            public ClientContext Create(string webUrl, bool addFormsBasedAuthHeaders = false)
+            {
+                var ctx = new ClientContext(webUrl);
+                var requests = 0;
+                if (string.Equals(webUrl.TrimEnd('/'), web, StringComparison.OrdinalIgnoreCase))
+                {
+                    ctx.ExecutingWebRequest += (s, e) =>
+                    {
+                        if (++requests == 2)
+                        {
+                            interrupt();
+                        }
+                    };
+                }
+
+                return ctx;
+            }
+
+            public string GetCookieHeader(string webUrl) => null;
+            public string GetAccessToken(string resource, string scope = null) => null;
+            public NetworkCredential GetCredentials() => null;
+            IClientContextFactory IClientContextFactoryFactory.Create(string tenantId) => this;
         }
 
         private class Spec : IFieldSpec
