@@ -37,7 +37,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Tests
         }
 
         [Fact]
-        public async Task UrlAssignment_RegistersResourcesRunsTheFirstJobAndIsDeleted()
+        public async Task UrlAssignment_RegistersResourcesRunsTheFirstJobAndIsDeletedOnlyByItsKey()
         {
             await AddConfig(Config);
 
@@ -51,6 +51,10 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Tests
             Assert.Equal(new[] { Site + "/lists/site metadata", Site + "/docs" }, resources.Select(r => r.Url));
             Assert.Equal("Source,Target", string.Join(",", resources.Select(r => r.ResourceType)));
             Assert.All(resources, r => Assert.NotNull(r.WebHookSubscriptionId));
+
+            await Activator.DeleteUrlAssignment("other", Site);
+            Assert.Equal(new[] { Site }, await Activator.GetUrlAssignments("hr"));
+            Assert.DoesNotContain(Hooks.Calls, c => c.StartsWith("DELETE"));
 
             await Activator.DeleteUrlAssignment("hr", Site);
 

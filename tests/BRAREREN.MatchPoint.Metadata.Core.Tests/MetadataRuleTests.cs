@@ -58,6 +58,42 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Tests
         }
 
         [Fact]
+        public async Task MultiValues_KeepTheRecordOfAFieldLeftUnchanged_WhenAnotherFieldIsWritten()
+        {
+            const string config = "{{Key:'t', Source:{{SourceType:'Config', Fields:[" +
+                "{{FieldName:'Tags', FieldValue:{{FieldType:'MultiChoice', Value:['{0}']}}}}, " +
+                "{{FieldName:'Cats', FieldValue:{{FieldType:'MultiChoice', Value:['{1}']}}}}]}}, Targets:[{{Url:'Docs'}}]}}";
+            InMemorySharePoint.AddField(Site, "Docs", "<Field Type='MultiChoice' Name='Tags' StaticName='Tags' DisplayName='Tags'/>");
+            InMemorySharePoint.AddField(Site, "Docs", "<Field Type='MultiChoice' Name='Cats' StaticName='Cats' DisplayName='Cats'/>");
+            await AddConfig(string.Format(config, "A", "C"));
+            await Assign("t");
+            var service = new MetadataConfigService(Db, Sp);
+
+            await service.UpdateConfig("t", JsonConvert.DeserializeObject<MetadataDefinition>(string.Format(config, "B", "C")));
+            await RunNow(Site, false, JobMode.Full);
+            await service.UpdateConfig("t", JsonConvert.DeserializeObject<MetadataDefinition>(string.Format(config, "B", "D")));
+            await RunNow(Site, false, JobMode.Full);
+
+            Assert.Equal(new[] { "B" }, (string[])Value("Docs/a.txt", "Tags"));
+            Assert.Equal(new[] { "D" }, (string[])Value("Docs/a.txt", "Cats"));
+        }
+
+        [Fact]
+        public async Task Run_WritesZeroAndFalseIntoEmptyFields()
+        {
+            InMemorySharePoint.AddField(Site, "Docs", "<Field Type='Number' Name='Count' StaticName='Count' DisplayName='Count'/>");
+            InMemorySharePoint.AddField(Site, "Docs", "<Field Type='Boolean' Name='Done' StaticName='Done' DisplayName='Done'/>");
+            SetValue("Docs/a.txt", "Count", null);
+            SetValue("Docs/a.txt", "Done", null);
+            await AddConfig("{Key:'n', Source:{SourceType:'Config', Fields:[{FieldName:'Count', FieldValue:{FieldType:'Number', Value:0}}, " +
+                "{FieldName:'Done', FieldValue:{FieldType:'Boolean', Value:false}}]}, Targets:[{Url:'Docs'}]}");
+
+            await Assign("n");
+
+            Assert.Equal(new object[] { 0d, false }, new[] { "Count", "Done" }.Select(f => Value("Docs/a.txt", f)));
+        }
+
+        [Fact]
         public async Task Run_WritesOnlyTargetedLists_AndRefusesAJobOnAnotherList()
         {
             await AddConfig(Config);

@@ -17,7 +17,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Activation
         Task<UrlAssignment> AddUrlAssignment(string url, string configKey);
         Task DeleteUrlAssignment(string key, string url);
         /// <summary>
-        /// Called after a failed add with the originally requested URL.
+        /// Called after a failed add with the URL of each assignment that add created.
         /// </summary>
         Task RollbackUrlAssignment(string url);
 

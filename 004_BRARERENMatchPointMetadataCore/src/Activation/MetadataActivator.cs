@@ -142,7 +142,8 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Activation
         public async Task DeleteUrlAssignment(string key, string url)
         {
             UrlAssignment ass = await GetUrlAssignment(url);
-            if (ass == null)
+            // An assignment of another config is not this key's to delete.
+            if (ass == null || ass.Config.Key != key)
             {
                 return;
             }

@@ -59,7 +59,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Config
 
         /// <summary>
         /// Looks the config up by its current key. A def.Key that differs renames the config,
-        /// provided the new key is free. The whole definition is then reserialized.
+        /// provided the new key is non-blank and free. The whole definition is then reserialized.
         /// </summary>
         public async Task<MetadataConfig> UpdateConfig(string key, MetadataDefinition def)
         {
@@ -76,6 +76,10 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Config
 
             if (def.Key != existing.Key)
             {
+                if (string.IsNullOrWhiteSpace(def.Key))
+                {
+                    throw new Exception("Cannot change key of MetadataDefinition from '" + key + "' to a null or empty Key.");
+                }
                 if (await db.Configs.Query.AnyAsync(c => c.Key == def.Key))
                 {
                     throw new Exception("Cannot change key of MetadataDefinition from '" + key + "' to '" + def.Key + "' as already in use.");

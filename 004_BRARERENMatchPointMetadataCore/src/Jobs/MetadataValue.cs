@@ -208,6 +208,9 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		/// <returns>A value indicating if both values are numerically equal</returns>
 		private static bool CompareAsNumbersOrBooleans(object v1, object v2)
 		{
+			// Convert.ToDouble turns null into 0, so an empty value never equals zero or false.
+			if (v1 == null || v2 == null) return false;
+
 			try
 			{
 				// Good enough

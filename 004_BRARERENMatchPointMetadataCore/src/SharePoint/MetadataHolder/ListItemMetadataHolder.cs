@@ -92,9 +92,8 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
 
             var currentFieldValues = await GetValues(values.GetFieldNames());
 
-            // A new record is built from scratch, so fields not written in this call drop out of
-            // the stored record once it is saved.
-            var newMultiValueInfo = new MultiValueMetadataInfo();
+            // The stored record is updated, so fields not written in this call keep their entries.
+            var newMultiValueInfo = await MultiValueMetadataInfo.GetFromItem(Item);
             var updateMultiValueInfo = false;
 
             var valuesWritten = new HashSet<MetadataValue>();
@@ -126,7 +125,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
                         updateMultiValueInfo = true;
                         // The configured entries are recorded as written, not the entries that were
                         // already there, so these are kept when the configured ones change.
-                        newMultiValueInfo.ValuesWritten.Add(valueToWrite.FieldName, MultiValueMetadataInfo.GetValueAsStringArray(value));
+                        newMultiValueInfo.ValuesWritten[valueToWrite.FieldName] = MultiValueMetadataInfo.GetValueAsStringArray(value);
                     }
                 }
             }
