@@ -24,7 +24,7 @@ public class WebProvisioningTemplateStrategy : IProvisioningStrategy
     {
         foreach (var parameter in parameters)
         {
-            template.Parameters.Add(parameter.Key, parameter.Value);
+            template.Parameters[parameter.Key] = parameter.Value;
         }
     }
 

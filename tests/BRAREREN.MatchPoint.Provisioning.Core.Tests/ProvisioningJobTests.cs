@@ -11,6 +11,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
+using OfficeDevPnP.Core.Framework.Provisioning.Model;
+using OfficeDevPnP.Core.Framework.Provisioning.Providers;
+using OfficeDevPnP.Core.Framework.Provisioning.Providers.Xml;
 using Xunit;
 
 namespace BRAREREN.MatchPoint.Provisioning.Core.Tests
@@ -33,6 +36,19 @@ namespace BRAREREN.MatchPoint.Provisioning.Core.Tests
         private class StrategyFactory : IProvisioningStrategyFactory
         {
             public override IProvisioningStrategy GetProvisioningStrategy(string templateName) => new WebProvisioningTemplateStrategy(new ContextFactory());
+        }
+
+        /// <summary>Reads the template as the XML provider does, with WorkspaceTypeKey declared with a default value.</summary>
+        private class DefaultsProvider : TemplateProviderBase
+        {
+            private readonly XMLSharePointTemplateProvider xml = new XMLSharePointTemplateProvider(null, TemplateWeb, "Templates");
+            public DefaultsProvider() { Connector = xml.Connector; }
+            public override ProvisioningTemplate GetTemplate(string identifier)
+            {
+                var template = xml.GetTemplate(identifier);
+                template.Parameters.Add("WorkspaceTypeKey", "Default");
+                return template;
+            }
         }
 
         public ProvisioningJobTests()
@@ -80,6 +96,23 @@ namespace BRAREREN.MatchPoint.Provisioning.Core.Tests
                 ctx.ExecuteQuery();
                 Assert.Equal("Team site", ctx.Web.Title);
                 Assert.Equal("Owner", field.InternalName);
+            }
+        }
+
+        [Fact]
+        public void Parameters_OverrideTheDefaultsTheTemplateDeclares()
+        {
+            var strategy = new WebProvisioningTemplateStrategy(new ContextFactory());
+            strategy.LoadTemplate(new DefaultsProvider(), "project.xml");
+
+            strategy.AddParameters(new ProvisioningParameters { WorkspaceTypeKey = "Team" });
+            strategy.ApplyTemplate(Target);
+
+            using (var ctx = new ClientContext(Target))
+            {
+                ctx.Load(ctx.Web);
+                ctx.ExecuteQuery();
+                Assert.Equal("Team site", ctx.Web.Title);
             }
         }
 
