@@ -92,7 +92,7 @@ namespace BRAREREN.MatchPoint.Config.Core.Database
 
         /// <summary>
         /// Adds a "default_hub" config per tenant; a failure breaks into an attached debugger and
-        /// is otherwise ignored.
+        /// is then rethrown to the caller.
         /// </summary>
         void AddDefaultConfigs(IEnumerable<Tenant> tenants)
         {
@@ -108,6 +108,7 @@ namespace BRAREREN.MatchPoint.Config.Core.Database
                 catch (Exception)
                 {
                     Debugger.Break();
+                    throw;
                 }
 
             }
