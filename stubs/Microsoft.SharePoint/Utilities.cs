@@ -1,7 +1,7 @@
 // Stands in for SharePoint Server's object model (written for this project): setup paths, form digests, monitored
 // scopes, the diagnostics log (written to the console) and long operations.
 // GetVersionedGenericSetupPath maps a path under SharePoint's setup folder to this repository's resources: the root is
-// the setting "SharePointSetupPath", else the folder 007_BRARERENMatchPointSharePointApiS found by walking up from the
+// the setting "SharePointSetupPath", else the folder BRAREREN.MatchPoint.SharePoint.Api.ServiceApp found by walking up from the
 // application's base directory, else the base directory itself (the part's project copies Template/** there).
 using System;
 using System.Diagnostics;
@@ -17,7 +17,7 @@ namespace Microsoft.SharePoint.Utilities
     {
         internal const string FormDigestField = "__REQUESTDIGEST";
         internal static readonly string FormDigest = Guid.NewGuid().ToString("N");
-        private const string PartFolder = "007_BRARERENMatchPointSharePointApiS";
+        private const string PartFolder = "BRAREREN.MatchPoint.SharePoint.Api.ServiceApp";
 
         public static int ContextCompatibilityLevel => 15;
 

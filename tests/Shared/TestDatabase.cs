@@ -9,7 +9,7 @@ namespace BRAREREN.MatchPoint.Tests
 {
     public static class TestDatabase
     {
-        private const string ServiceAppFolder = "007_BRARERENMatchPointSharePointApiS";
+        private const string ServiceAppFolder = "BRAREREN.MatchPoint.SharePoint.Api.ServiceApp";
 
         /// <summary>The repository folder, found upwards from the test assembly's folder.</summary>
         public static string RepositoryRoot
