@@ -278,9 +278,9 @@ namespace BRAREREN.MatchPoint.Common
                     ctx.Load(ctx.Web, w => w.Language);
                     // This runs a server round trip every time a field schema is built.
                     ctx.ExecuteQuery();
-                    var coll = Convert.ToInt32(ctx.Web.Language);
+                    var webLcid = Convert.ToInt32(ctx.Web.Language);
                     // A non-positive language id is treated as having no language.
-                    if (coll > 0 && muiString.TryGetValue(coll, out var label))
+                    if (webLcid > 0 && muiString.TryGetValue(webLcid, out var label))
                     {
                         return label;
                     }
@@ -555,7 +555,7 @@ namespace BRAREREN.MatchPoint.Common
             ctx.Load(fieldByName);
             ctx.ExecuteQuery();
             // Only taxonomy fields are checked; other types pass once the lookup has succeeded.
-            if (((ClientObject) fieldByName).TypedObject is TaxonomyField taxonomyField)
+            if (fieldByName.TypedObject is TaxonomyField taxonomyField)
             {
                 if (taxonomyField.TermSetId == Guid.Empty || !taxonomyField.IsTermSetValid)
                 {

@@ -20,7 +20,7 @@ namespace BRAREREN.MatchPoint.Common
         /// Static and unsynchronised, so it is shared by every context in the process and is not
         /// safe for concurrent use.
         /// </summary>
-        private static readonly Dictionary<string, FieldInfo> instance = new Dictionary<string, FieldInfo>();
+        private static readonly Dictionary<string, FieldInfo> cache = new Dictionary<string, FieldInfo>();
 
         /// <summary>
         /// Entries never expire; a forced reload overwrites the stored entry with a freshly loaded
@@ -29,12 +29,12 @@ namespace BRAREREN.MatchPoint.Common
         public static FieldInfo Get(ListItem item, string fieldName, bool forceReload = false)
         {
             var key = BuildKey(item, fieldName);
-            if (!forceReload && instance.TryGetValue(key, out FieldInfo fieldInfo))
+            if (!forceReload && cache.TryGetValue(key, out FieldInfo fieldInfo))
             {
                 return fieldInfo;
             }
 
-            instance[key] = fieldInfo = LoadFieldInfo(item, fieldName);
+            cache[key] = fieldInfo = LoadFieldInfo(item, fieldName);
 
             return fieldInfo;
         }
@@ -42,14 +42,13 @@ namespace BRAREREN.MatchPoint.Common
         private static FieldInfo LoadFieldInfo(ListItem item, string fieldName)
         {
             var field = LoadField(item, fieldName);
-            var fieldInfo = new FieldInfo
+            return new FieldInfo
             {
                 FieldType = FieldHelper.GetFieldType(field),
                 FieldId = field.Id,
                 FieldName = fieldName,
                 ParentListId = item.ParentList.Id
             };
-            return fieldInfo;
         }
 
         private static Field LoadField(ListItem item, string fieldName)

@@ -17,7 +17,7 @@ namespace BRAREREN.MatchPoint.Common
         /// <summary>
         /// Kept so stored values still map; use MultiPerson for new fields.
         /// </summary>
-        [System.ObsoleteAttribute("Use MultiPerson instead")]
+        [System.Obsolete("Use MultiPerson instead")]
         WorkspaceRole,
         Taxonomy,
         MultiTaxonomy,

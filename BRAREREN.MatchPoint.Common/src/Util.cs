@@ -84,8 +84,7 @@ namespace BRAREREN.MatchPoint.Common
             context.ExecuteQuery();
             var userPermissions = spItem.GetUserEffectivePermissions(user.LoginName);
             context.ExecuteQuery();
-            var has = userPermissions.Value.Has(requiredPermissions);
-            return has;
+            return userPermissions.Value.Has(requiredPermissions);
         }
 
         /// <summary>

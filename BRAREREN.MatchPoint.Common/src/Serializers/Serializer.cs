@@ -10,7 +10,7 @@ namespace BRAREREN.MatchPoint.Common.Serializers
         /// Enums are written by name rather than number, and extra converters come after the enum
         /// converter. Dictionary keys keep their case.
         /// </summary>
-        public static string SerializeObject(object executeAction, IList<JsonConverter> additionalConverters = null)
+        public static string SerializeObject(object value, IList<JsonConverter> additionalConverters = null)
         {
             var converters = new List<JsonConverter>
             {
@@ -22,7 +22,7 @@ namespace BRAREREN.MatchPoint.Common.Serializers
                 converters.AddRange(additionalConverters);
             }
 
-            return JsonConvert.SerializeObject(executeAction, new JsonSerializerSettings
+            return JsonConvert.SerializeObject(value, new JsonSerializerSettings
             {
                 Converters = converters,
                 ContractResolver = new CamelCaseExceptDictionaryKeysResolver()

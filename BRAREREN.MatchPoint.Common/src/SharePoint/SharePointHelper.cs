@@ -33,7 +33,7 @@ namespace BRAREREN.MatchPoint.Common.SharePoint
                 List workspaceList;
                 try
                 {
-                    workspaceList = ctx.Web.Lists.GetByTitle("Site Metadata");
+                    workspaceList = ctx.Web.Lists.GetByTitle(Constants.WorkspaceListName);
                     ctx.Load(workspaceList);
                     await ctx.ExecuteQueryAsync();
                 }

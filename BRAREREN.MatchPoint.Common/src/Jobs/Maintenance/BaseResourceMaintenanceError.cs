@@ -1,7 +1,6 @@
 using System;
 using BRAREREN.MatchPoint.Common.Database;
 using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
-using OfficeDevPnP.Core.Entities;
 
 namespace BRAREREN.MatchPoint.Common.Jobs.Maintenance
 {

@@ -33,7 +33,7 @@ namespace BRAREREN.MatchPoint.Common.SharePoint.WebHooks
                 var listId = await spHelper.GetListId(listUrl);
                 
                 // createNewResource must be supplied whenever resource is null.
-                resource = createNewResource!();
+                resource = createNewResource();
                 resource.ResourceId = listId.ToString();
                 resource.ResourceUrl = listUrl;
             }
@@ -60,7 +60,7 @@ namespace BRAREREN.MatchPoint.Common.SharePoint.WebHooks
             // cleared and a new subscription can follow.
             try
             {
-                await webHookSubscriber.Unsubscribe(webUrl, resource.ResourceId, resource.WebHookSubscriptionId!);
+                await webHookSubscriber.Unsubscribe(webUrl, resource.ResourceId, resource.WebHookSubscriptionId);
             }
             catch (Exception ex)
             {
