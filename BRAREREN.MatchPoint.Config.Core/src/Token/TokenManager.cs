@@ -24,10 +24,10 @@ public static class TokenManager
         result.RoleNames = roleNames;
 
         // The handler's first result is the remaining base token and its second is the tenant
-        // value, which is why they are assigned crosswise below.
-        var (tenantChangeToken, configToken) = tenantTokenHandler.SplitToken(t2);
-        result.TenantToken = configToken;
-        result.ConfigToken = tenantChangeToken;
+        // value.
+        var (configToken, tenantToken) = tenantTokenHandler.SplitToken(t2);
+        result.TenantToken = tenantToken;
+        result.ConfigToken = configToken;
 
         return result;
     }

@@ -85,7 +85,7 @@ public class HubService
             return null;
         }
 
-        var result = new HubResult
+        return new HubResult
         {
             SubscriptionManager = configResult.Config.Tenant.SubscriptionManager,
             LicenseInformation = configResult.Config.Tenant,
@@ -98,8 +98,6 @@ public class HubService
             UserInformation = new UserInformation(userInformation) { Roles = roles, IntercomHash = intercomService.GetHash(userInformation.Upn) },
             UserConfig = configResult.UserConfig == null ? null : await TransformConfig(configResult.UserConfig, userTokenResult)
         };
-
-        return result;
     }
 
     private async Task<ConfigurationResult> TransformConfig(ConfigResult configResult, TokenResult tokenResult)
@@ -114,7 +112,7 @@ public class HubService
             return null;
         }
 
-        var result = new ConfigurationResult
+        return new ConfigurationResult
         {
             VersionNumber = configResult.Config.VersionNumber,
             Created = configResult.Config.Created,
@@ -123,7 +121,6 @@ public class HubService
             ChangeTriggers = triggers,
             Config = configResult.Config.Value
         };
-        return result;
     }
 
     /// <summary>

@@ -30,9 +30,9 @@ public class IntercomService : IIntercomService
     {
         // The ASCII encoding turns non-ASCII characters in the key or UPN into '?', so different
         // values can give the same hash.
-        var aSciiEncoding = new ASCIIEncoding();
-        var keyByte = aSciiEncoding.GetBytes(key);
-        var messageBytes = aSciiEncoding.GetBytes(message);
+        var asciiEncoding = new ASCIIEncoding();
+        var keyByte = asciiEncoding.GetBytes(key);
+        var messageBytes = asciiEncoding.GetBytes(message);
         var hmacsha256 = new HMACSHA256(keyByte);
 
         var hashMessage = hmacsha256.ComputeHash(messageBytes);

@@ -10,9 +10,9 @@ public abstract class BaseTokenHandler<T>
 {
     public abstract string TokenDelimiter { get; }
 
-    protected abstract T GetValue(string upn);
+    protected abstract T GetValue(string value);
 
-    protected abstract bool IsEmpty(T upn);
+    protected abstract bool IsEmpty(T value);
     protected abstract string ValueToString(T tokenValue);
 
     public (string token, T result) SplitToken(string token)
