@@ -8,7 +8,7 @@ namespace BRAREREN.MatchPoint.Governance.Core
         //--- CUSTOMIZATION DATA -------------------------------------------------------
         public const int DefaultRevisionInterval = 365;
         /// <summary>
-        /// Warning threshold in days; not read anywhere in the code shown here.
+        /// Warning threshold in days.
         /// </summary>
         public const int WarningThreshold = 30;
 
@@ -26,10 +26,6 @@ namespace BRAREREN.MatchPoint.Governance.Core
 
         //--- INTERNAL NAMES, PUBLISHINGS -------------------------------------------------
         public static readonly string PublishDateFieldInternalName = "MP_PublishDate";
-        /// <summary>
-        /// The publish and unpublish fields are declared next to the revision fields but are not
-        /// read by the revision code shown here.
-        /// </summary>
         public static readonly string PublishDateFieldDisplayName = "Publish Date";
         public static readonly string UnpublishDateFieldInternalName = "MP_UnpublishDate";
         public static readonly string UnpublishDateFieldDisplayName = "Depublish date";

@@ -53,7 +53,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Common
         /// </summary>
         private static CamlQuery GetFilesRecursiveQuery(int rowLimit = 100)
         {
-            var query = new CamlQuery
+            return new CamlQuery
             {
                 ViewXml = $@"
 <View Scope=""Recursive"">
@@ -68,7 +68,6 @@ namespace BRAREREN.MatchPoint.Governance.Core.Common
   <RowLimit>{rowLimit}</RowLimit>
 </View>"
             };
-            return query;
         }
 
     }

@@ -6,7 +6,6 @@ using BRAREREN.MatchPoint.Governance.Core.Database;
 using Microsoft.Extensions.Logging;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json;
-using OfficeDevPnP.Core.Entities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -64,7 +63,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Publishing
                 var fieldName = isItemPublishedBasedOnVersions ? Constants.PublishDateFieldInternalName : Constants.UnpublishDateFieldInternalName;
                 // When published, the date comes from the latest item version and is marked as
                 // UTC. When unpublished, the current time is used.
-                var fieldValue = isItemPublishedBasedOnVersions ? DateTime.SpecifyKind(GetLatestVersion(spItem).Created.TrimToSecond(), DateTimeKind.Utc) : utcNow.TrimToSecond() as DateTime?;
+                var fieldValue = isItemPublishedBasedOnVersions ? DateTime.SpecifyKind(GetLatestVersion(spItem).Created.TrimToSecond(), DateTimeKind.Utc) : utcNow.TrimToSecond();
                 spItem[fieldName] = fieldValue;
                 spItem[Constants.IsPublishedFieldInternalName] = isItemPublishedBasedOnVersions;
                 // An unpublish date that has already passed is cleared once the item is published

@@ -306,7 +306,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
         }
 
         /// <summary>
-        /// The review date parameter is always today in the calls shown. The next date uses
+        /// The review date parameter is always today. The next date uses
         /// spItem's interval, the one this diff stores.
         /// </summary>
         private static void SetLastRevisionDate(IRevisionsItem dbItem, IRevisionsItem spItem, RevisionsItemsDiff diff, DateTime lastRevisionDate, int resourceInterval, bool isDev, DateTime? LastMajorVersionDate = null)

@@ -44,7 +44,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
         public bool IsDeleted { get; set; }
 
         /// <summary>
-        /// Stays null unless the item is recycled; the code shown never sets it.
+        /// Stays null unless the item is recycled.
         /// </summary>
         public Guid? RecycleBinGuid { get; set; }
     }

@@ -74,9 +74,6 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             set => Values["IsPublished"] = value;
         }
 
-        /// <summary>
-        /// Not read or set anywhere in the code shown.
-        /// </summary>
         public bool IsAlreadyPublished { get; set; }
 
         public Dictionary<string, object> Values = new Dictionary<string, object>();

@@ -4,7 +4,6 @@ using BRAREREN.MatchPoint.Common.SharePoint.WebHooks;
 using BRAREREN.MatchPoint.Governance.Core.Database;
 using BRAREREN.MatchPoint.Governance.Core.Publishing;
 using Microsoft.SharePoint.Client;
-using OfficeDevPnP.Core.Entities;
 using System;
 
 namespace BRAREREN.MatchPoint.Governance.Core.Revisions
@@ -165,9 +164,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions
             spItem.SystemUpdate();
             spItem.Context.Load(spItem);
 
-            // A non-short-circuit AND; both operands are plain bools, so the result is the same as
-            // with &&.
-            if (IsPublished & isNewPublishedVersion)
+            if (IsPublished && isNewPublishedVersion)
             {
                 PublishingHelper.PublishListItem(spItem);
             }

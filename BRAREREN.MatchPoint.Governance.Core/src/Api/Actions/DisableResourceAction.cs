@@ -31,7 +31,7 @@ public abstract class DisableResourceAction<T> : BaseGovernanceAction<bool> wher
         var listUrl = UrlUtil.Normalize(UrlUtil.GetAbsoluteListUrl(list));
         var resource = dbResources.Query.FirstOrDefault(r => r.ResourceUrl == listUrl);
 
-        var result = ResourceHelper.UnsubscribeWebHook(Logger, webHookSubscriber, dbResources, resource, WebUrl, updateDb: true).Result;
+        _ = ResourceHelper.UnsubscribeWebHook(Logger, webHookSubscriber, dbResources, resource, WebUrl, updateDb: true).Result;
 
         return true;
     }

@@ -54,7 +54,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Revisions.Job
                 var tenantId = db.Tenants.First(t => t.Id == dbItem.TenantId).TenantId;
                 var resource = db.RevisionsResources.First(r => r.Id == dbItem.ResourceId);
                 var scopedDb = new TenantScopedGovernanceDb(db, new TenantInfo { TenantId = tenantId });
-                RevisionsHelper.SyncItem(scopedDb, resource, (SpRevisionItem)null, dbItem.ItemId, true, envSettings.IsOnPrem);
+                RevisionsHelper.SyncItem(scopedDb, resource, null, dbItem.ItemId, true, envSettings.IsOnPrem);
             }
         }
     }

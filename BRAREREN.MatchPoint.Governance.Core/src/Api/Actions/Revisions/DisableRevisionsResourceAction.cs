@@ -66,7 +66,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Revisions
         protected override RevisionListNotification[] ExecuteInternal()
         {
             var revisionsResources = this.db.RevisionItems.Query
-                .Where(i => System.Data.Entity.DbFunctions.DiffDays(DateTime.UtcNow, i.NextRevisionDate).Value <= 30
+                .Where(i => System.Data.Entity.DbFunctions.DiffDays(DateTime.UtcNow, i.NextRevisionDate).Value <= Constants.WarningThreshold
                             && i.Resource.WebHookSubscriptionId != null
                             && i.Resource.ResourceUrl.StartsWith(url + "/")
                             && !i.IsDeleted)

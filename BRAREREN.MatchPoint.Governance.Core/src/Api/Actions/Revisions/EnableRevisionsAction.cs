@@ -49,7 +49,7 @@ namespace BRAREREN.MatchPoint.Governance.Core.Api.Actions.Revisions
                 {
                     // An old interval of zero or less counts as 365, so the sync can still
                     // recompute dates from a positive old value.
-                    var oldRevisionInterval = resource.RevisionInterval > 0 ? resource.RevisionInterval : 365;
+                    var oldRevisionInterval = resource.RevisionInterval > 0 ? resource.RevisionInterval : Constants.DefaultRevisionInterval;
                     resource.RevisionInterval = this.revisionInterval;
                     // The new interval is saved before the background sync starts, so the sync
                     // reads the updated resource.
