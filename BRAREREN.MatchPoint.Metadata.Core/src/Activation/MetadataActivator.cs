@@ -199,13 +199,11 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Activation
 
             Resource NewResource()
             {
-                Resource result = new Resource
+                return new Resource
                 {
                     UrlAssignmentId = urlAssignmentId,
                     ResourceType = resourceType
                 };
-
-                return result;
             }
 
             return await ResourceHelper.EnsureResource(logger, webHookSubscriber, spHelper, db.Resources, resource, NewResource, targetHolder.Url, reRegisterWebHook);

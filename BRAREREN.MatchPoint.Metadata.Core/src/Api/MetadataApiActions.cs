@@ -88,17 +88,17 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Api
         {
             // The config is loaded with the job so ApiJob can report the config key without lazy
             // loading after the query.
-            var setup = db.Jobs.Query.Include(j => j.UrlAssignment.Config);
+            var query = db.Jobs.Query.Include(j => j.UrlAssignment.Config);
 
             if (!string.IsNullOrEmpty(siteUrl))
             {
                 siteUrl = UrlUtil.Normalize(spHelper.GetWebUrl(siteUrl));
-                setup = setup.Where(j => j.UrlAssignment.ContainerUrl == siteUrl);
+                query = query.Where(j => j.UrlAssignment.ContainerUrl == siteUrl);
             }
 
             // Newest first by id, capped at 60 rows; with no site URL this spans every site of the
             // tenant.
-            var jobs = await setup.AsNoTracking()
+            var jobs = await query.AsNoTracking()
                 .OrderByDescending(j => j.Id).Take(60)
                 .ToArrayAsync();
 

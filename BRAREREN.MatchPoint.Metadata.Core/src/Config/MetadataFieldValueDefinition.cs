@@ -3,7 +3,7 @@ using BRAREREN.MatchPoint.Common;
 namespace BRAREREN.MatchPoint.Metadata.Core.Config
 {
     /// <summary>
-    /// A typed value for a field. A parameterless construction defaults to Text.
+    /// A typed value for a field. A parameterless construction defaults to String.
     /// </summary>
     public class MetadataFieldValueDefinition
     {

@@ -7,7 +7,6 @@ using BRAREREN.MatchPoint.Metadata.Core.Activation;
 using BRAREREN.MatchPoint.Metadata.Core.Config;
 using BRAREREN.MatchPoint.Metadata.Core.Jobs;
 using BRAREREN.MatchPoint.Metadata.Core.SharePoint.WebHooks;
-using ResourceMaintenanceJob = BRAREREN.MatchPoint.Metadata.Core.Jobs.Job;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.Database
 {
@@ -19,7 +18,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Database
     {
         public DbSet<Tenant> Tenants { get; set; }
         public DbSet<MetadataConfig> Configs { get; set; }
-        public DbSet<ResourceMaintenanceJob> Jobs { get; set; }
+        public DbSet<Job> Jobs { get; set; }
         public DbSet<MetadataMaintenanceJob> MetadataMaintenanceJobs { get; set; }
         public DbSet<MetadataTenantMaintenanceJob> MetadataTenantMaintenanceJobs { get; set; }
         public DbSet<MetadataResourceMaintenanceError> MetadataResourceMaintenanceErrors { get; set; }
@@ -80,7 +79,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Database
                 .WithMany()
                 .WillCascadeOnDelete(false);
 
-            builder.Entity<ResourceMaintenanceJob>()
+            builder.Entity<Job>()
                 .HasRequired(j => j.Tenant)
                 .WithMany()
                 .WillCascadeOnDelete(false);

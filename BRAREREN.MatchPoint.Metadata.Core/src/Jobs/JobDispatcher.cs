@@ -87,7 +87,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
                 jobTargetUrl = resource.ResourceUrl;
             }
 
-            var job = new Job
+            return new Job
             {
                 TenantId = resource.TenantId,
                 UrlAssignmentId = resource.UrlAssignmentId,
@@ -95,8 +95,6 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
                 TargetUrl = jobTargetUrl,
                 Triggers = new List<ResourceTrigger> { trigger }
             };
-
-            return job;
         }
     }
 }

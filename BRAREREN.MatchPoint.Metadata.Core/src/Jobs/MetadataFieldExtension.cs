@@ -13,7 +13,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		/// <summary>
 		/// Extracts the field names from a field spec list
 		/// </summary>
-		/// <typeparam name="T">IFieldSpecModel</typeparam>
+		/// <typeparam name="T">IMetadataField</typeparam>
 		/// <param name="fields">The fields</param>
 		/// <returns>Array with the field names</returns>
 		public static string[] GetFieldNames<T>(this IEnumerable<T> fields) where T : IMetadataField

@@ -5,7 +5,7 @@ using System.Linq;
 namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 {
 	/// <summary>
-	/// Stores metadata field as received from SChema.xml
+	/// Stores metadata field as received from Schema.xml
 	/// </summary>
 	public class MetadataFieldSpec : IMetadataField, IFieldSpec
 	{
@@ -60,7 +60,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		/// <param name="schemaXml">A string with the field schema</param>
 		public MetadataFieldSpec(string fieldName, string schemaXml)
 		{
-			// FieldType stays null here, so Type reports Text until it is set.
+			// FieldType stays null here, so Type reports String until it is set.
 			this.FieldName = fieldName;
 			this.SchemaXml = schemaXml;
 		}

@@ -271,8 +271,6 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 		{
 			var values = this.GetValues();
 
-			var definitions = this.definitions;
-
 			var targetValues = new List<MetadataValue>();
 
 			foreach (var value in values)

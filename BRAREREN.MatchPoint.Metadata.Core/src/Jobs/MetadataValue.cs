@@ -323,7 +323,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 					mv.Value = dv;
 					break;
 
-				// A plain string is typed Choice by default, not Text.
+				// A plain string is typed Choice by default, not String.
 				case string sv:
 					mv.FieldType = FieldType.Choice;
 					mv.Value = sv;
@@ -339,7 +339,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.Jobs
 					mv.Value = dtv;
 					break;
 
-				// Unmatched values such as int or bool keep the default Text type unless a type is
+				// Unmatched values such as int or bool keep the default String type unless a type is
 				// passed.
 				default:
 					mv.Value = value;

@@ -1,6 +1,4 @@
 using System;
-using BRAREREN.MatchPoint.Common.SharePoint.Utils;
-using BRAREREN.MatchPoint.Metadata.Core.SharePoint.Targeting;
 using Microsoft.SharePoint.Client;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint

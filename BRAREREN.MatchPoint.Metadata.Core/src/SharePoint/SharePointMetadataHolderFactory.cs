@@ -6,7 +6,6 @@ using BRAREREN.MatchPoint.Common.SharePoint;
 using BRAREREN.MatchPoint.Metadata.Core.Activation;
 using BRAREREN.MatchPoint.Metadata.Core.Jobs;
 using BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder;
-using BRAREREN.MatchPoint.Metadata.Core.SharePoint.Targeting;
 using Microsoft.SharePoint.Client;
 
 namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint

@@ -31,7 +31,7 @@ namespace BRAREREN.MatchPoint.Metadata.Core.SharePoint.MetadataHolder
         
         public Task<IMetadataHolder> GetParent(IMetadataHolderFactory factory)
         {
-            return Task.FromResult((IMetadataHolder)parent);
+            return Task.FromResult(parent);
         }
 
         /// <summary>
