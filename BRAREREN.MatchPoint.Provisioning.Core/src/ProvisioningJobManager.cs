@@ -39,8 +39,7 @@ public static class ProvisioningJobManager
 
     public static ProvisioningJob GetProvisioningJob(TenantScopedProvisioningDb db, string workspaceUrl)
     {
-        var job = db.ProvisioningJobs.Query.OrderByDescending(j => j.CreatedDate).FirstOrDefault(j => j.TargetWebUrl == workspaceUrl);
-        return job;
+        return db.ProvisioningJobs.Query.OrderByDescending(j => j.CreatedDate).FirstOrDefault(j => j.TargetWebUrl == workspaceUrl);
     }
 
 
