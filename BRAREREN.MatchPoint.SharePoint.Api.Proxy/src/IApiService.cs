@@ -8,7 +8,6 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.Proxy
     using System.ServiceModel;
     using System.ServiceModel.Web;
     using BRAREREN.MatchPoint.SharePoint.Api.ServiceApp;
-    using Microsoft.SharePoint.Client.ServerRuntime;
 
     /// <summary>
     /// Defines the <see cref="IApiService" />

@@ -1,6 +1,5 @@
 // Stand-in for SharePoint's client library (CSOM), written for this project: e-mail (Utilities),
-// tenant site creation (TenantAdministration), the WCF service-host bases (Services) and the
-// ServerRuntime namespace.
+// tenant site creation (TenantAdministration) and the WCF service-host bases (Services).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -98,10 +97,4 @@ namespace Microsoft.SharePoint.Client.Services
     {
         public MultipleBaseAddressWebServiceHost(Type serviceType, params Uri[] baseAddresses) : base(serviceType, baseAddresses) { }
     }
-}
-
-namespace Microsoft.SharePoint.Client.ServerRuntime
-{
-    /// <summary>Marks the namespace, which the project imports without using a type of it.</summary>
-    public static class NamespaceMarker { }
 }

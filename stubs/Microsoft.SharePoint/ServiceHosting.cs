@@ -1,5 +1,5 @@
 // Stands in for SharePoint Server's service application runtime (written for this project). (The REST host bases of
-// Microsoft.SharePoint.Client.Services and the ServerRuntime namespace are in the CSOM stand-in.)
+// Microsoft.SharePoint.Client.Services are in the CSOM stand-in.)
 // Client side: SPChannelFactoryOperations.CreateChannelActingAsLoggedOnUser opens a channel that carries the calling
 // user as a SOAP header "SPCaller": the claims of Thread.CurrentPrincipal (else of WCF's or ASP.NET's current user),
 // with SharePoint's userid, logon name and isauthenticated claims added where missing; an anonymous caller sends none.
