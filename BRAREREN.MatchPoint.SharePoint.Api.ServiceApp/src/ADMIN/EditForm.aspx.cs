@@ -198,9 +198,9 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
                 // Rejects the postback unless it carries a valid form digest, before anything in
                 // the farm is changed.
                 SPUtility.ValidateFormDigest();
-                using (var page = new SPLongOperation(this.Page))
+                using (var longOperation = new SPLongOperation(this.Page))
                 {
-                    page.Begin();
+                    longOperation.Begin();
                     try
                     {
                         // The mode is decided again from the request ID, not from state kept since
@@ -319,7 +319,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
             ApiService appService = SPFarm.Local.Services.GetValue<ApiService>();
 
             // Using this factory method makes sure the object identifier doesn't clash with existing objects
-            SPDatabaseParameters dtsDatabase = SPDatabaseParameters.CreateParameters(
+            SPDatabaseParameters databaseParameters = SPDatabaseParameters.CreateParameters(
                 DatabaseSection.DatabaseName,
                 DatabaseSection.DatabaseServer,
                 DatabaseSection.DatabaseUserName,
@@ -329,13 +329,13 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
 
             // Not bound to an application yet, unlike the edit path, which passes the application
             // to the constructor.
-            LicenseInformation dtsLicense = new LicenseInformation
+            LicenseInformation licenseInformation = new LicenseInformation
             {
                 LicenseHolder = LicenseHolderTextBox.Text,
                 LicenseKey = LicenseKeyTextBox.Text
             };
 
-            AuthenticationConfig dtsAuthentication = new AuthenticationConfig
+            AuthenticationConfig authenticationConfig = new AuthenticationConfig
             {
                 UserName = UserNameTextBox.Text,
                 Domain = UserDomainTextBox.Text,
@@ -344,21 +344,21 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.ADMIN
                 Password = UserPasswordTextBox.Text
             };
 
-            ApiServiceApplication dtsServiceApp = ApiServiceApplicationCreator.Create(
+            ApiServiceApplication serviceApp = ApiServiceApplicationCreator.Create(
                 ServiceAppNameTextBox.Text,
                 appService,
                 ApplicationPoolSection.GetOrCreateApplicationPool(),
-                dtsDatabase,
+                databaseParameters,
                 AnonymousAccessCheckBox.Checked,
-                dtsLicense,
-                dtsAuthentication,
+                licenseInformation,
+                authenticationConfig,
                 AdminPeoplePicker.ResolvedEntities.Cast<PickerEntity>().Select(entity => entity.Key).ToList());
 
             // The application must be provisioned first, because the proxy is built from its Uri.
-            dtsServiceApp.Provision();
+            serviceApp.Provision();
 
             // The proxy name follows the application name, e.g. "Api" gives "Api Proxy".
-            ApiServiceApplicationProxy proxy = new ApiServiceApplicationProxy(ServiceAppNameTextBox.Text + " Proxy", SPFarm.Local.ServiceProxies.GetValue<ApiServiceProxy>(), dtsServiceApp.Uri);
+            ApiServiceApplicationProxy proxy = new ApiServiceApplicationProxy(ServiceAppNameTextBox.Text + " Proxy", SPFarm.Local.ServiceProxies.GetValue<ApiServiceProxy>(), serviceApp.Uri);
             proxy.Provision();
 
             // Add to the Default proxy group

@@ -78,10 +78,10 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Features
             foreach (SPServer spServer in SPFarm.Local.Servers)
             {
                 // Delete the service instance
-                var service2 = spServer.ServiceInstances.GetValue<ApiServiceInstance>();
-                if (service2 != null)
+                var serviceInstance = spServer.ServiceInstances.GetValue<ApiServiceInstance>();
+                if (serviceInstance != null)
                 {
-                    service2.Delete();
+                    serviceInstance.Delete();
                 }
             }
 

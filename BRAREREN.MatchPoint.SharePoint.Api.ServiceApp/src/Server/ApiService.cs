@@ -69,9 +69,8 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
 
             // An existing proxy with this name is reused; otherwise a new one points at the
             // application's Uri.
-            var proxy = proxyService.ApplicationProxies.GetValue<ApiServiceApplicationProxy>(name) ??
-                        new ApiServiceApplicationProxy(name, proxyService, ((ApiServiceApplication)serviceApplication).Uri);
-            return proxy;
+            return proxyService.ApplicationProxies.GetValue<ApiServiceApplicationProxy>(name) ??
+                   new ApiServiceApplicationProxy(name, proxyService, ((ApiServiceApplication)serviceApplication).Uri);
         }
 
         public SPPersistedTypeDescription GetApplicationTypeDescription(Type serviceApplicationType)

@@ -215,18 +215,18 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                 {
                     try
                     {
-                        var requestedFeature = readAccessRights;
+                        var requestedRights = readAccessRights;
 
                         if (!allowAnonymous)
                         {
                             if (AnonymousAccessEnabled && !CurrentPrincipal.Identity.IsAuthenticated)
                             {
-                                if ((requestedFeature & anonymousPermissionMask) != requestedFeature)
+                                if ((requestedRights & anonymousPermissionMask) != requestedRights)
                                     throw new SecurityException(
-                                        $"Anonymous {requestedFeature} access denied.");
+                                        $"Anonymous {requestedRights} access denied.");
                             }
                             else
-                                DemandAccess(requestedFeature);
+                                DemandAccess(requestedRights);
                         }
 
                         this.EnsureValidLicense(action.RequiredLicense);
@@ -1002,7 +1002,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
                     RevisionsWebHookSubscriber,
                     webUrl,
                     listId,
-                    interval == 0 ? 365 : interval,
+                    interval == 0 ? RevisionsHelper.DefaultIntervalInDays : interval,
                     new EnvSettings())
                 );
         }

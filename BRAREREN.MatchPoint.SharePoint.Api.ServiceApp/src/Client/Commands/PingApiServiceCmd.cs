@@ -41,8 +41,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Client.Commands
             // returning keeps the cmdlet from going on with a null application.
             if (webApplication == null)
             {
-                ErrorCategory errorCategory = ErrorCategory.ObjectNotFound;
-                base.WriteError(new InvalidOperationException("Invalid web application."), errorCategory, WebApplication);
+                base.WriteError(new InvalidOperationException("Invalid web application."), ErrorCategory.ObjectNotFound, WebApplication);
                 return;
             }
 

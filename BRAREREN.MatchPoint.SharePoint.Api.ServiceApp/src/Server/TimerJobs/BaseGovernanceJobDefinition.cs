@@ -83,8 +83,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
 
         internal static T GetJob<T>(SPWebApplication webApp, string internalName) where T : SPJobDefinition, new()
         {
-            T job = webApp.GetChild<T>(internalName);
-            return job;
+            return webApp.GetChild<T>(internalName);
         }
 
         internal static void DeleteJob<T>(SPWebApplication webApp, string internalName) where T : SPJobDefinition, new()

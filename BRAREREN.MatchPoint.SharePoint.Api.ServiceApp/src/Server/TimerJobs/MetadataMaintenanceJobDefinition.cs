@@ -84,9 +84,7 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
         /// </summary>
         internal static MetadataMaintenanceJobDefinition GetJob(SPWebApplication webApp)
         {
-            MetadataMaintenanceJobDefinition metadataJob =
-                webApp.GetChild<MetadataMaintenanceJobDefinition>(MetadataMaintenanceJobDefinition.internalName);
-            return metadataJob;
+            return webApp.GetChild<MetadataMaintenanceJobDefinition>(MetadataMaintenanceJobDefinition.internalName);
         }
 
         internal static void DeleteJob(SPWebApplication webApp)

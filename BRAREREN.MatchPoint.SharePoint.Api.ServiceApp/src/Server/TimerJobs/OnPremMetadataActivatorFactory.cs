@@ -33,11 +33,11 @@ namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server.TimerJobs
         /// </summary>
         public IMetadataActivator Create(string tenantId)
         {
-            var SPContext = new SharePointHelper(clientContextFactory);
+            var sharePointHelper = new SharePointHelper(clientContextFactory);
 
             return new MetadataActivator(new TenantScopedMetadataDb(db, new TenantInfo { TenantId = tenantId }),
                 new SharePointMetadataHolderFactory(clientContextFactory, true),
-                SPContext,
+                sharePointHelper,
                 new WebHookSubscriber(new OnPremWebHookStrategy(clientContextFactory),
                     new MetadataWebHookCallbackUrlProvider(new OnPremWebHookCallbackBaseUrlProvider())), Logger.Current);
         }
