@@ -7,7 +7,6 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
     using Microsoft.SharePoint.Client;
     using Microsoft.SharePoint.Client.Taxonomy;
     using Newtonsoft.Json;
-    using OfficeDevPnP.Core.Framework.TimerJobs;
     using System;
     using System.Collections.Generic;
     using System.Data.Entity;
@@ -107,7 +106,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
             var requestList = requests.ToList();
             // The requests are enumerated twice, once here and once for requestList. Filling
             // Approvers by index relies on both enumerations returning rows in the same order.
-            var requestDtOs = WorkspaceDbService.GetWorkspaceRequestDTOs(requests);
+            var requestDtos = WorkspaceDbService.GetWorkspaceRequestDTOs(requests);
             for (var i = 0; i < requestList.Count; i++)
             {
                 var request = requestList.ElementAt(i);
@@ -117,9 +116,9 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
                     Name = a.Identity.Name,
                     Type = a.Identity.Type,
                 }).ToArray();
-                requestDtOs[i].Approvers = approvers;
+                requestDtos[i].Approvers = approvers;
             }
-            return requestDtOs;
+            return requestDtos;
         }
 
         public static ConfigDTO[] GetWorkspaceConfigs(
@@ -321,8 +320,8 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
         {
             if (orderBy == OrderByKey.Category)
             {
-                var rightWithoutList = localQuery.Where(c => c.Config.Category == null);
-                return localQuery.Where(c => c.Config.Category != null).Concat(rightWithoutList);
+                var configsWithoutCategory = localQuery.Where(c => c.Config.Category == null);
+                return localQuery.Where(c => c.Config.Category != null).Concat(configsWithoutCategory);
             }
             return localQuery;
         }
@@ -362,15 +361,15 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
             }
             bool containsRequestorRole = config.Assignments.Any(a => a.Role.RoleKey == WorkspaceConstants.DefaultRequestorRoleName);
             bool containsCreatorRole = config.Assignments.Any(a => a.Role.RoleKey == WorkspaceConstants.DefaultUserRoleName);
-            var adminPermissions = isGlobalAdmin ? PermissionMask.ClearRequest : config.Assignments.Where(a => a.Identity.MatchesUser(userName, securityGroups)).Aggregate(PermissionMask.None, (acc, cur) => acc | cur.Role.Mask);
+            var assignedPermissions = isGlobalAdmin ? PermissionMask.ClearRequest : config.Assignments.Where(a => a.Identity.MatchesUser(userName, securityGroups)).Aggregate(PermissionMask.None, (acc, cur) => acc | cur.Role.Mask);
             // If the type has any assignment in the gating role (Requestor when approval is on,
             // Creator when it is off), the user gets only the masks of their own assignments.
             // Otherwise everyone gets a default on top: Create when approval is off, and Request
             // when approval is on, unless the user already holds Approve.
-            var currentUserPermission = (PermissionMask)((config.IsApprovalEnabled ? containsRequestorRole : containsCreatorRole) ? (int)adminPermissions : (int)adminPermissions | (config.IsApprovalEnabled ? (adminPermissions.HasFlag(PermissionMask.Approve) ? 0 : (int)PermissionMask.Request) : (int)PermissionMask.Create));
+            var currentUserPermission = (PermissionMask)((config.IsApprovalEnabled ? containsRequestorRole : containsCreatorRole) ? (int)assignedPermissions : (int)assignedPermissions | (config.IsApprovalEnabled ? (assignedPermissions.HasFlag(PermissionMask.Approve) ? 0 : (int)PermissionMask.Request) : (int)PermissionMask.Create));
             // A user holding both Request and Approve under approval has the result masked down to
             // the ClearRequest bits, so the two rights are not kept together as they stand.
-            if (config.IsApprovalEnabled && adminPermissions.HasFlag(PermissionMask.Request) && adminPermissions.HasFlag(PermissionMask.Approve))
+            if (config.IsApprovalEnabled && assignedPermissions.HasFlag(PermissionMask.Request) && assignedPermissions.HasFlag(PermissionMask.Approve))
             {
                 currentUserPermission &= PermissionMask.ClearRequest;
             }

@@ -377,8 +377,8 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 		}
 		public static void EnsureList(ClientContext ctx, WorkspaceTypeConfigDTO wsConfig)
 		{
-			bool flag = ctx.Web.ListExists(WorkspaceConstants.WorkspaceListName);
-			if (flag)
+			bool listExists = ctx.Web.ListExists(WorkspaceConstants.WorkspaceListName);
+			if (listExists)
 			{
 				// A root item means the site was already built, so the list is never replaced or
 				// reused then.
@@ -434,14 +434,14 @@ namespace BRAREREN.MatchPoint.Workspaces.Core
 			ctx.ExecuteQuery();
 
             // Add Workspace CT to newList
-            var ct1 = EnsureContentType(ctx, WorkspaceConstants.WorkspaceContentTypeName);
+            var workspaceContentType = EnsureContentType(ctx, WorkspaceConstants.WorkspaceContentTypeName);
 
             // The list's content types must be loaded so the first one can still be addressed by
             // index after the workspace type is added.
             ctx.Load(newList.ContentTypes);
             ctx.ExecuteQuery();
 
-			newList.ContentTypes.AddExistingContentType(ct1);
+			newList.ContentTypes.AddExistingContentType(workspaceContentType);
 			// The first entry is the list template's default content type, which leaves the
 			// workspace type as the only one on the list.
 			newList.RemoveContentTypeByName(newList.ContentTypes[0].Name);

@@ -99,18 +99,6 @@ namespace OfficeDevPnP.Core.Utilities
     }
 }
 
-namespace OfficeDevPnP.Core.Entities
-{
-    /// <summary>Marks the namespace, which the project imports without using a type of it.</summary>
-    public static class NamespaceMarker { }
-}
-
-namespace OfficeDevPnP.Core.Framework.TimerJobs
-{
-    /// <summary>Marks the namespace, which the project imports without using a type of it.</summary>
-    public static class NamespaceMarker { }
-}
-
 namespace OfficeDevPnP.Core.Extensions
 {
     public static class DictionaryExtensions

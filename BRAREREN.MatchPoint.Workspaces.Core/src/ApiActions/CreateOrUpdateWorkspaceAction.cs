@@ -156,13 +156,13 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                     throw new MPWorkspaceException(ErrorCode.MetadataDoNotExist);
                 }
 
-                ListItem workspaceValues = WorkspaceHelper.GetWorkspaceItem(ctx, workspaceList);
-                if (workspaceValues == null)
+                ListItem workspaceItem = WorkspaceHelper.GetWorkspaceItem(ctx, workspaceList);
+                if (workspaceItem == null)
                 {
                     throw new MPWorkspaceException(ErrorCode.MetadataDoNotExist);
                 }
 
-                Dictionary<string, object> values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceValues, ctx, groupHandler);
+                Dictionary<string, object> values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceItem, ctx, groupHandler);
 
                 // Validation in Edit status is checked against the values currently stored, so
                 // rules can compare old and new values.
@@ -190,13 +190,13 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                 }
 
                 WorkspaceHelper.UpdateWeb(payload, ctx, groupHandler);
-                WorkspaceHelper.UpdateItemValues(ctx, workspaceValues, payload.Values, wsConfig.Fields, IsOnPrem);
+                WorkspaceHelper.UpdateItemValues(ctx, workspaceItem, payload.Values, wsConfig.Fields, IsOnPrem);
 
                 if (wsConfig.Webhooks != null && wsConfig.Webhooks.Url != null)
                 {
                     // Values are read again after the update so the AfterUpdate hook receives the
                     // stored state.
-                    values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceValues, ctx, groupHandler);
+                    values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceItem, ctx, groupHandler);
                     Webhook.Execute(WebhookEventType.AfterUpdate, wsConfig.Webhooks, WorkspaceUrl, false, wsConfig, headers, values, null, payload.Lcid, UserName);
                 }
 
@@ -267,7 +267,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                             // workspace list created by this action is deleted so the next attempt
                             // starts from a fresh list. The list is kept when the config uses an
                             // existing list, because that list is not ours to remove.
-                            ListItem workspaceValues = Util.Retry(() =>
+                            ListItem workspaceItem = Util.Retry(() =>
                             {
                                 try
                                 {
@@ -318,7 +318,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
                                 Dictionary<string, object> values;
                                 using (ClientContext ctx = ClientContextFactory.Create(WorkspaceUrl, false))
                                 {
-                                    values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceValues, ctx, groupHandler);
+                                    values = WorkspaceHelper.GetWorkspaceItemValues(wsConfig, workspaceItem, ctx, groupHandler);
                                 }
 
                                 Webhook.Execute(WebhookEventType.AfterCreate, wsConfig.Webhooks, WorkspaceUrl, false, wsConfig,
@@ -809,11 +809,11 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.ApiActions
         {
             WorkspaceJobManager.UpdateStatus(db, workspaceJobId, WorkspaceJobStatus.CreatingSiteCol, WorkspaceJobStatus.None, "Creating site collection.");
 
-            var onlineRequest = (requestGuid == Guid.Empty) ? null : db.WorkspaceRequests.Query.FirstOrDefault(r => r.Guid == requestGuid);
+            var approvedRequest = (requestGuid == Guid.Empty) ? null : db.WorkspaceRequests.Query.FirstOrDefault(r => r.Guid == requestGuid);
 
             // For an approved request, the requester is passed on to site creation. Direct
             // creation passes null.
-            CreateSiteCollectionAction createAction = new CreateSiteCollectionAction(Logger, RoleService, WorkspaceUrl, wsConfig, payload, ClientContextFactory, SecurityGroupHandler, advancedSiteCreator, CurrentPrincipal, IsOnPrem, onlineRequest?.Requestor);
+            CreateSiteCollectionAction createAction = new CreateSiteCollectionAction(Logger, RoleService, WorkspaceUrl, wsConfig, payload, ClientContextFactory, SecurityGroupHandler, advancedSiteCreator, CurrentPrincipal, IsOnPrem, approvedRequest?.Requestor);
             SiteCollectionCreationResult result = createAction.Execute();
 
             WorkspaceJobManager.UpdateStatus(db, workspaceJobId, WorkspaceJobStatus.SiteColExists,

@@ -86,7 +86,7 @@ namespace BRAREREN.MatchPoint.Workspaces.Core.Webhooks
                                 var result = sr.ReadToEnd();
                                 return eventType == WebhookEventType.BeforeCreate
                                     ? JsonConvert.DeserializeObject<BeforeCreateWebhookResponse>(result)
-                                    : (IWebhookResponse)JsonConvert.DeserializeObject<BeforeWebhookResponse>(result);
+                                    : JsonConvert.DeserializeObject<BeforeWebhookResponse>(result);
                             }
                     }
                 }
