@@ -6,11 +6,6 @@ using System.Runtime.InteropServices;
 
 namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
 {
-    using System;
-    using System.Runtime.InteropServices;
-
-    using Microsoft.SharePoint.Administration;
-
     /// <summary>
     /// The supported-application GUID and version bind this proxy to the service application type
     /// and must match what that application declares.

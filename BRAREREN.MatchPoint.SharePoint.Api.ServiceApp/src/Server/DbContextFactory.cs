@@ -9,9 +9,7 @@ using BRAREREN.MatchPoint.Metadata.Core.Database;
 
 namespace BRAREREN.MatchPoint.SharePoint.Api.ServiceApp.Server
 {
-    using System;
     using BRAREREN.MatchPoint.Common.Database;
-    using BRAREREN.MatchPoint.Provisioning.Core;
     using BRAREREN.MatchPoint.Workspaces.Core;
     using Microsoft.Extensions.Logging;
     using Microsoft.SharePoint.Administration;
